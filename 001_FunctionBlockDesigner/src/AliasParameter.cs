@@ -1,0 +1,28 @@
+namespace FunctionBlockDesigner
+{
+    public class AliasParameter
+    {
+        public string ParameterName { get; set; }
+        public int ArrayValue { get; set; }
+        public int RegisterValue { get; set; }
+
+        /// <summary>
+        /// Serialize the AliasParameter to an XML formatted string.
+        /// </summary>
+        /// <returns>string</returns>
+        public string ToXML()
+        {
+            string xml = string.Empty;
+
+            // Unnamed parameters produce no element at all, so they are dropped on save. The
+            // output has the form Alias="name" with body "3.12".
+            if (!string.IsNullOrEmpty(ParameterName))
+            {
+                xml = string.Format("<Parameter Alias=\"{0}\">{1}.{2}</Parameter>",
+                                    ParameterName, ArrayValue, RegisterValue);
+            }
+
+            return xml;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace FunctionBlockDesigner {
+    /// <summary>
+    /// Each value is a distinct bit, so locks combine with OR. For example, LOCKREG1 | LOCKOUTPUT =
+    /// 5.
+    /// </summary>
+    public enum OperDatFlags {
+        LOCKREG1 = 1,
+        LOCKREG2 = 2,
+        LOCKOUTPUT = 4,
+        LOCKTRIGGER = 8,
+        LOCKSELECT = 16,
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Interop;
+
+namespace FunctionBlockDesigner
+{
+    public class Win32
+    {
+        public const int MaximizeBox = 0x00010000; //Maximize Box ON 
+        public const int MinimizeBox = 0x00020000;  // Minimize Box ON
+        /// <summary>
+        /// This is GWL_STYLE, the basic window style rather than the extended one.
+        /// </summary>
+        public const int WindowStyle = -16;
+
+
+        [DllImport("user32.dll")]
+        internal static extern int GetWindowLong(IntPtr hWnd, int index);
+
+        [DllImport("user32.dll")]
+        internal static extern int SetWindowLong(
+            IntPtr hWnd, int index, int newLong);
+
+        public static void UpdateMinimizeMaximizeBoxes(Window window, bool bShowMinimizeBox, bool bShowMaximizeBox)
+        {
+            // The handle is zero until the window has been created, for example before it is
+            // shown; then nothing changes.
+            IntPtr windowHandle = new WindowInteropHelper(window).Handle;
+            if (windowHandle != IntPtr.Zero)
+            {
+                int extendedStyle = GetWindowLong(windowHandle, WindowStyle);
+                // Both boxes are always removed; the two bool arguments have no effect on the
+                // result.
+                extendedStyle &= ~MaximizeBox;
+                extendedStyle &= ~MinimizeBox;
+                SetWindowLong(windowHandle, WindowStyle, extendedStyle);
+            }
+        }
+    }
+}
