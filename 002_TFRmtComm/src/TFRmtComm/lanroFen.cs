@@ -354,7 +354,7 @@ namespace TFRmtComm
             cr.Req.retries = Convert.ToInt16(Retries);
             cr.Req.phone_nbr = ID.Phone;
             cr.Req.baud = Convert.ToInt16(CType.baud);
-            cr.Req.control_byte = (byte)'X';
+            cr.Req.control_byte = 'X';
             cr.Req.cmd_type = Convert.ToInt16(RequestInfo.CmdType);
             cr.Req.comport = Convert.ToInt16(CPort.portnum);
             cr.Req.com_type = Convert.ToByte(CType.comm_device);
@@ -600,7 +600,7 @@ namespace LanroFen
         {
             ReceivedAllData = false;
             // COM ports start on protocol 0 and every other port type on protocol 2.
-            int Protocol = Typ == PortTypes.COMM_TYPE_COM ? 0 : 2;
+            int Protocol = Typ == PortTypes.SerialType ? 0 : 2;
             // An earlier native comm object is deleted before a new one is created, so repeated
             // connects do not keep the old handle.
             if (CommObj != IntPtr.Zero)
