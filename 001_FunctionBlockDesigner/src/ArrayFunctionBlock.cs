@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
 using System.ComponentModel;
-using Communications;
-using Communications.X_SeriesCommands;
 using TorbeFen;
 using FunctionBlockDesigner.Extensions;
 

@@ -70,22 +70,22 @@ namespace FunctionBlockDesigner
         }
         //-----------------------------------------------------------------------
         [ArrayAssignment(17)]        
-        [EZBlockBuilder.FBConfigurableProperty(SortOrder = 1)]
+        [FBConfigurableProperty(SortOrder = 1)]
         public Pin R1 { get { return m_R1; } set { m_R1 = value; } }
 
        //-----------------------------------------------------------------------
         [ArrayAssignment(18)]        
-        [EZBlockBuilder.FBConfigurableProperty(SortOrder = 2)]
+        [FBConfigurableProperty(SortOrder = 2)]
         public Pin R2 { get { return m_R2; } set { m_R2 = value; } }
 
        //-----------------------------------------------------------------------
         [ArrayAssignment(15)]        
-        [EZBlockBuilder.FBConfigurableProperty(SortOrder = 1)]
+        [FBConfigurableProperty(SortOrder = 1)]
         public Pin Output { get { return m_Output; } set { m_Output = value; } }
 
         //-----------------------------------------------------------------------
         [ArrayAssignment(26)]
-        [EZBlockBuilder.FBConfigurableProperty(SortOrder = -9999)]
+        [FBConfigurableProperty(SortOrder = -9999)]
         public override string Name
         {
             get
@@ -103,7 +103,7 @@ namespace FunctionBlockDesigner
 
         //---------------------------------------------------------------------------
         [ArrayAssignment(16)]        
-        [EZBlockBuilder.FBConfigurableProperty]
+        [FBConfigurableProperty]
         public CompareOperation Operation
         {
             get { return m_eCFBOperation; }

@@ -206,7 +206,7 @@ namespace FunctionBlockDesigner
                     // finally makes sure that happens even if a draw call throws.
                     if (context != null)
                     {
-                        context.Dispose();
+                        context.Close();
                     }
                 }
                 visual.Children.Add(child);
@@ -237,7 +237,7 @@ namespace FunctionBlockDesigner
                 {
                     if (context != null)
                     {
-                        context.Dispose();
+                        context.Close();
                     }
                 }
                 visual.Children.Add(child);
@@ -483,9 +483,9 @@ namespace FunctionBlockDesigner
             // from their root. A root with no program throws here.
             eOperationalModes assignedProgram = this.AssignedProgram.OperationalMode;
             int num;
-            // Overwrite mode, or a block not yet on the device, always searches the live tree and
+            // Optimize mode, or a block not yet on the device, always searches the live tree and
             // ignores the cache. This can reuse a number that the cache still holds.
-            if ((assignedProgram == eOperationalModes.Overwrite) || !block.IsUploadedToDevice())
+            if ((assignedProgram == eOperationalModes.Optimize) || !block.IsUploadedToDevice())
             {
                 collection = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
                 collection.Sort();
@@ -1309,7 +1309,7 @@ namespace FunctionBlockDesigner
             Pin inputPin = this.GetInputPin(strColonSeparatedFBName);
             if (inputPin != null)
             {
-                if ((pinTypeFilter == PinType.NotSet) || inputPin.HasPinMask(pinTypeFilter))
+                if ((pinTypeFilter == PinType.None) || inputPin.HasPinMask(pinTypeFilter))
                 {
                     return inputPin;
                 }
@@ -1317,7 +1317,7 @@ namespace FunctionBlockDesigner
             Pin outputPin = this.GetOutputPin(strColonSeparatedFBName);
             if (outputPin != null)
             {
-                if ((pinTypeFilter == PinType.NotSet) || outputPin.HasPinMask(pinTypeFilter))
+                if ((pinTypeFilter == PinType.None) || outputPin.HasPinMask(pinTypeFilter))
                 {
                     return outputPin;
                 }

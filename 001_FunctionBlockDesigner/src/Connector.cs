@@ -6,9 +6,8 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 using TorbeFen;
-using ECodeUtility;
-using lanroFen;
 using FunctionBlockDesigner.Extensions;
+using FunctionBlockDesigner.BlockCalculator;
 
 namespace FunctionBlockDesigner
 {

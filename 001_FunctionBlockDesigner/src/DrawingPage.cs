@@ -246,56 +246,56 @@ namespace FunctionBlockDesigner
                         // drawn only when that neighbour exists.
                         if (s_bDrawStitches)
                         {
-                            AbsolutelyPrecisePoint leftTop = tile.LeftTop;
+                            Tile leftTop = tile.LeftTop;
 
                             if (leftTop != null)
                             {                                
                                 dc.DrawLine(s_penStitch1, new System.Windows.Point(tile.X + 4, tile.Y + 2), new System.Windows.Point(tile.X + 4, leftTop.Bottom - 2));
                             }
 
-                            AbsolutelyPrecisePoint rightTop = tile.RightTop;
+                            Tile rightTop = tile.RightTop;
 
                             if (rightTop != null)
                             {
                                 dc.DrawLine(s_penStitch2, new System.Windows.Point(tile.Right - 4, tile.Y + 2), new System.Windows.Point(tile.Right - 4, rightTop.Bottom - 2));
                             }
 
-                            AbsolutelyPrecisePoint leftBottom = tile.LeftBottom;
+                            Tile leftBottom = tile.LeftBottom;
 
                             if (leftBottom != null)
                             {
                                 dc.DrawLine(s_penStitch1, new System.Windows.Point(tile.X + 4, tile.Bottom - 2), new System.Windows.Point(tile.X + 4, leftBottom.Y + 2));
                             }
 
-                            AbsolutelyPrecisePoint rightBottom = tile.RightBottom;
+                            Tile rightBottom = tile.RightBottom;
 
                             if (rightBottom != null)
                             {
                                 dc.DrawLine(s_penStitch2, new System.Windows.Point(tile.Right - 4, tile.Bottom - 2), new System.Windows.Point(tile.Right - 4, rightBottom.Y + 2));
                             }
 
-                            AbsolutelyPrecisePoint topLeft = tile.TopLeft;
+                            Tile topLeft = tile.TopLeft;
 
                             if (topLeft != null)
                             {                                                                
                                 dc.DrawLine(s_penStitch1, new System.Windows.Point(tile.X + 2, tile.Y + 4), new System.Windows.Point(topLeft.Right - 2, tile.Y + 4));
                             }
 
-                            AbsolutelyPrecisePoint bottomLeft = tile.BottomLeft;
+                            Tile bottomLeft = tile.BottomLeft;
 
                             if (bottomLeft != null)
                             {
                                 dc.DrawLine(s_penStitch2, new System.Windows.Point(tile.X + 2, tile.Bottom - 4), new System.Windows.Point(bottomLeft.Right - 2, tile.Bottom - 4));
                             }
 
-                            AbsolutelyPrecisePoint topRight = tile.TopRight;
+                            Tile topRight = tile.TopRight;
 
                             if (topRight != null)
                             {
                                 dc.DrawLine(s_penStitch1, new System.Windows.Point(tile.Right + 2, tile.Y + 4), new System.Windows.Point(topRight.X - 2, tile.Y + 4));
                             }
 
-                            AbsolutelyPrecisePoint bottomRight = tile.BottomRight;
+                            Tile bottomRight = tile.BottomRight;
 
                             if (bottomRight != null)
                             {

@@ -949,7 +949,7 @@ namespace FunctionBlockDesigner
                 if (p.Address != null)
                 {
                     float fValue = 0.0f;
-                    X_Series_Comm.Communications.ReadVarFromDevice<float>(p.Address, X_Series_Comm.Variable.VariableType.Float, ref fValue);
+                    Communications.ReadVarFromDevice<float>(p.Address, X_Series_Comm.Variable.VariableType.Float, ref fValue);
                 }
             }
         }

@@ -1,5 +1,3 @@
-using tf.RDC.EZNetLib;
-
 namespace FunctionBlockDesigner
 {
     public class InstanceNameItem

@@ -3,8 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Windows.Media;
-using tfcomm;
-using tfcomm.Native;
 
 
 namespace FunctionBlockDesigner

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 
 using FunctionBlockDesigner.Extensions;
 using X_Series_Comm;
-using Communications;
 
 namespace FunctionBlockDesigner
 {

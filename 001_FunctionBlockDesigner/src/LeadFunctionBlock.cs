@@ -139,7 +139,7 @@ namespace FunctionBlockDesigner
 
             // The debug address borrows AppID, Instance and Register from R1 but swaps in this
             // block's debug array number.
-            var addr = new X_Series_Comm.XSeriesAddress(R1.Address.AppID, R1.Address.Instance, this.GetDebugArrayNumber(), R1.Address.Register);
+            var addr = new X_Series_Comm.XSeriesAddress(R1.Address.AppID, R1.Address.Instance, GetDebugArrayNumber(this), R1.Address.Register);
             Communications.UpdateDebugPinValue<LeadDat>(addr, ld);
         }
 

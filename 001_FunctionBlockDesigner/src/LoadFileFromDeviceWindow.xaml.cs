@@ -544,21 +544,21 @@ namespace FunctionBlockDesigner {
                             // is still added.
                             switch ((InternalVariable.InternalVarType)varType)
                             {
-                                case InternalVariable.InternalVarType.FloatType:
+                                case InternalVariable.InternalVarType.Float:
                                     {
                                         float value = 0.0f;
                                         ReadVarFromDevice<float>(xsaValue, Var.VariableType.Float, ref value);
                                         iv.Value = value;
                                     }
                                     break;
-                                case InternalVariable.InternalVarType.ShortType:
+                                case InternalVariable.InternalVarType.Int16:
                                     {
                                         short value = 0;
                                         ReadVarFromDevice<short>(xsaValue, Var.VariableType.Short, ref value);
                                         iv.Value = value;
                                     }
                                     break;
-                                case InternalVariable.InternalVarType.UShortType:
+                                case InternalVariable.InternalVarType.Uint16:
                                     {
                                         ushort value = 0;
                                         // Unsigned values are read with the signed wire type of
@@ -567,21 +567,21 @@ namespace FunctionBlockDesigner {
                                         iv.Value = value;       
                                     }
                                     break;
-                                case InternalVariable.InternalVarType.IntType:
+                                case InternalVariable.InternalVarType.Int32:
                                     {
                                         int value = 0;
                                         ReadVarFromDevice<int>(xsaValue, Var.VariableType.Int, ref value);
                                         iv.Value = value;
                                     }
                                     break;
-                                case InternalVariable.InternalVarType.UIntType:
+                                case InternalVariable.InternalVarType.Uint32:
                                     {
                                         uint value = 0;
                                         ReadVarFromDevice<uint>(xsaValue, Var.VariableType.Int, ref value);
                                         iv.Value = value;
                                     }
                                     break;
-                                case InternalVariable.InternalVarType.ByteType:
+                                case InternalVariable.InternalVarType.Byte:
                                     {
                                         byte value = 0;
                                         ReadVarFromDevice<byte>(xsaValue, Var.VariableType.Byte, ref value);

@@ -4,6 +4,7 @@ namespace FunctionBlockDesigner {
     /// 5.
     /// </summary>
     public enum OperDatFlags {
+        NONE = 0,
         LOCKREG1 = 1,
         LOCKREG2 = 2,
         LOCKOUTPUT = 4,

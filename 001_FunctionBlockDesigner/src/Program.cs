@@ -778,7 +778,7 @@ namespace FunctionBlockDesigner
                 ar.ArchiveProg = this;
                 m_complexFunctionBlock = ar.ReadClass<ComplexFunctionBlock>(string.Empty);
 
-                List<FullyQualifiedPinDescriptor> aPinDescriptors = ar.ReadCollection<FullyQualifiedPinDescriptor>("WatchedPins");
+                List<FullyQualifiedPinDescriptor> aPinDescriptors = (List<FullyQualifiedPinDescriptor>)ar.ReadCollection<FullyQualifiedPinDescriptor>("WatchedPins");
                 m_lstDebugWatchPins.Clear();
 
                 foreach (FullyQualifiedPinDescriptor desPin in aPinDescriptors)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using tfcomm.Native;
 using System.Windows;
 
 namespace FunctionBlockDesigner

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.IO.Ports;
-using Communications;
+using static FunctionBlockDesigner.Communications;
 using X_Series_Comm;
 using System.Threading;
 

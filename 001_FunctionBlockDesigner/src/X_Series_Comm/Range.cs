@@ -88,23 +88,22 @@ namespace X_Series_Comm
                 // Initialize default values to 0 based on type 
                 switch (m_XRegister.type)
                 {
-                    case (byte)Variable.VariableType.FLOAT_TYPE:
+                    case (byte)Variable.VariableType.Float:
                         m_aoValues[i] = 0.0f;
                         break;
-                    case (byte)Variable.VariableType.UINTEGER32_TYPE:
+                    case (byte)Variable.VariableType.Int:
                         m_aoValues[i] = 0;
                         break;
-                    case (byte)Variable.VariableType.INTEGER16_TYPE:
+                    case (byte)Variable.VariableType.Short:
                         m_aoValues[i] = (short)0;
                         break;
-                    case (byte)Variable.VariableType.INTEGER8_TYPE:
+                    case (byte)Variable.VariableType.Byte:
                         m_aoValues[i] = (byte)0;
                         break;
-                    case (byte)Variable.VariableType.ASCII_TYPE:
-                    case (byte)Variable.VariableType.UNICODE_TYPE:
+                    case (byte)Variable.VariableType.String:
                         m_aoValues[i] = string.Format("                                                                  ");
                         break;
-                    case (byte)Variable.VariableType.VFB_TYPE:
+                    case (byte)Variable.VariableType.Struct:
                         // For the VFB type, every slot starts as the block type for this array
                         // rather than as a zero.
                         m_aoValues[i] = FunctionBlock.GetFBType(m_XRegister.arry);

@@ -2,7 +2,7 @@ using System;
 
 using TorbeFen;
 using FunctionBlockDesigner;
-using FunctionBlockDesigner.Communications;
+using static FunctionBlockDesigner.Communications;
 
 namespace X_Series_Comm
 {

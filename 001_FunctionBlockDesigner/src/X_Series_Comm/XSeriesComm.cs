@@ -229,7 +229,7 @@ namespace X_Series_Comm
             FunctionBlockDesigner.CommConfigDialog config = new FunctionBlockDesigner.CommConfigDialog();
             config.ShowDialog();
         }
-        internal static void DebugLog(EventLogEntryType type, string message, bool bWriteToEventLog)
+        internal static void DebugLog(EventLogEntryType type, string message, bool bWriteToEventLog = false)
         {
             if (bWriteToEventLog)
             {
