@@ -505,7 +505,7 @@ namespace FunctionBlockDesigner
                         }
                         continue;
                     }
-                    else if (mi.Name == "menuItemNavigateUp")
+                    else if (mi.Name == "menuItemUp")
                     {
                         // A shown block with no Parent is the top level, so there is no level to
                         // move up to.
