@@ -259,7 +259,7 @@ namespace X_Series_Comm
         string strConnectionType = FunctionBlockDesigner.Properties.Settings.Default.ConnectionType;
         int iPort = FunctionBlockDesigner.Properties.Settings.Default.LocalCommPort;
         string strIPAddress = String.Empty;
-        LanroFen.PortTypes iPortType = LanroFen.PortTypes.PortTypeSerial;
+        LanroFen.PortTypes iPortType = LanroFen.PortTypes.SerialType;
         if (FunctionBlockDesigner.Communications.UseIP())
         {
           // LAN connections always use port 9999. "Simulator" targets the local host, and any
@@ -278,7 +278,7 @@ namespace X_Series_Comm
             strIPAddress = string.Empty;
           }
 
-          iPortType = LanroFen.PortTypes.PortTypeLAN;
+          iPortType = LanroFen.PortTypes.TCPType;
         }
 
         m_LocalConnection = LanroFen.LclConnect.LConnect(iPort,
@@ -329,6 +329,35 @@ namespace X_Series_Comm
         Communicating = false;
       }
 
+      return (bSucceeded);
+    }
+
+    /// <summary>
+    /// The remote counterpart of LocalConnect. RConnect looks the meter ID up and queues the app
+    /// table request, whose CONNECTED or FAILED progress reaches ProgressUpdate through
+    /// m_RemoteProgress. The comm library takes its timeout in seconds, "7777" is the default
+    /// workstation ID of a comm request, and one attempt is made as in LocalConnect.
+    /// </summary>
+    protected bool RemoteConnect()
+    {
+      Communicating = true;
+      CommunicationStatus = "Connecting";
+      m_bConnectionAttemptInProgress = true;
+      m_RemoteConnection = TFRmtComm.RmtConnect.RConnect(MeterID, FunctionBlockDesigner.Constants.ConnectTimeoutMS / 1000, "7777", 1, m_RemoteProgress);
+      bool bSucceeded = (m_RemoteConnection != null) && (WaitHandle.WaitAny(new WaitHandle[] { m_evtConnected, m_evtFailedOrAborted }, 10000, false) == 0);
+      if (bSucceeded)
+      {
+        Location = m_RemoteConnection.ID.Location;
+        m_strSecurityCode = FunctionBlockDesigner.Properties.Settings.Default.PCCUSecurityCode;
+      }
+      else
+      {
+        CommunicationStatus = "Unable to connect remotely";
+        m_RemoteConnection = null;
+      }
+
+      m_bConnectionAttemptInProgress = false;
+      Communicating = false;
       return (bSucceeded);
     }
 
@@ -1003,7 +1032,7 @@ namespace X_Series_Comm
       m_RemoteProgress = new TFRmtComm.Progress(ProgressUpdate);
       m_LocalCommComplete = new LanroFen.CommCompletion(CommComplete);
       m_RemoteCommComplete = new TFRmtComm.CommCompletion(CommComplete);
-      bRetVal = LocalConnect();
+      bRetVal = m_bLocalProtocol ? LocalConnect() : RemoteConnect();
       if (bRetVal)
       {
         ReadApplicationTable();
@@ -1054,7 +1083,7 @@ namespace X_Series_Comm
 
     /// <summary>
     /// This clears every registered variable first, so the caller's variable set is lost. Register
-    /// 0 of array 1 gives a count, and array 12, registers 1 to that count, holds revision strings.
+    /// 0 of array 1 gives a count, and array 12, registers 0 to count - 1, holds revision strings.
     /// The device counts as compatible if any of them starts with CompatibleDeviceFirmware. The
     /// search stops at the first match or at the first failed read, and the array 12 variables
     /// remain registered afterwards.
@@ -1085,7 +1114,7 @@ namespace X_Series_Comm
 
           while (bReadValue == true && iRegister <= iCount && bIsCompatible == false)
           {
-            XSeriesAddress newAddr = new XSeriesAddress((byte)0, (byte)12, (ushort)iRegister);
+            XSeriesAddress newAddr = new XSeriesAddress((byte)0, (byte)12, (ushort)(iRegister - 1));
             string strOpAppRevision = string.Empty;
             bReadValue = XSeriesComm.Device.ReadVariable<string>(newAddr, ref strOpAppRevision);
             if (bReadValue == true)
