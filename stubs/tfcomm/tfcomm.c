@@ -17,7 +17,7 @@
  *   decimal text when asked as type 4; a string or packed value is answered as its stored bytes
  *   whatever type is asked. A register the controller does not hold is left out of the response.
  *   Every register in a parsed response has at least 65 readable bytes.
- * - Seeded: 0.0.0 part number "2102838"; 0.1.0 count of firmware revisions at 0.12.1..n; app table
+ * - Seeded: 0.0.0 part number "2102838"; 0.1.0 count of firmware revisions at 0.12.0..n-1; app table
  *   0.3.0 size and 0.3.k app IDs (slot k-1: system app 0x01, Operations app 0x12, spare 0xFF),
  *   0.4.k descriptions, 0.5.k revisions; the Operations slot (1) has an empty HR table (1.244.255)
  *   and FB capacities 1.255.0..27 at 0. Revisions are "1.0.5" (system) and "1.0.2" (Operations);
@@ -232,8 +232,8 @@ static void dev_seed(void)
     copyz(g_dev.location, "Simulator", sizeof g_dev.location);
     dev_settext(0, 0, 0, "2102838");
     dev_setnum(0, 1, 0, 2);
-    dev_settext(0, 12, 1, revs[0]);
-    dev_settext(0, 12, 2, revs[1]);
+    dev_settext(0, 12, 0, revs[0]);
+    dev_settext(0, 12, 1, revs[1]);
     dev_setnum(0, 3, 0, sizeof apps);
     for (int k = 0; k < (int)sizeof apps; k++) {
         dev_setnum(0, 3, k + 1, apps[k]);

@@ -96,7 +96,7 @@ namespace TFRmtComm.Tests
                 if (File.Exists(strFile))
                 {
                     byte[] b = File.ReadAllBytes(strFile);
-                    if (b.Length >= 82 && b.Length >= 82 + BitConverter.ToInt16(b, 72))
+                    if (b.Length >= 82 && b.Length >= 82 + BitConverter.ToInt16(b, 76))
                         return b;
                 }
                 Thread.Sleep(50);
@@ -163,7 +163,7 @@ namespace TFRmtComm.Tests
                     }
                 });
 
-                new CommPort("TCP1").QueueRequest(Record("@127.0.0.1", 5));
+                new CommPort("TCP1").QueueRequest(Record("@127.0.0.1", 1));
                 await host.WaitAsync(TimeSpan.FromMilliseconds(Sim.Wait));
                 Assert.True(m_Done.Wait(Sim.Wait));
                 Assert.Equal(0, m_iStatus);

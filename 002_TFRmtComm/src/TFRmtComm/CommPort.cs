@@ -343,9 +343,9 @@ namespace TFRmtComm
                     bRetVal = false;
                 }
 
-                // The wait counter runs out after time_out+1 one-second passes, and reaching zero
-                // counts as failure even if data arrived.
-                if (timecount <= 0)
+                // The wait counter runs out after time_out+1 one-second passes; only running out
+                // counts as failure.
+                if (timecount < 0)
                 {
                     bRetVal = false;
                 }
