@@ -126,10 +126,11 @@ namespace FunctionBlockDesigner
                 }
                 else
                 {
-                    // Compares settings as saved, before the assignments below, so this sees only
-                    // changes made outside this dialog since it loaded.
+                    // The open connection is closed when the chosen connection type differs from
+                    // the one the dialog loaded.
+                    string strConnectionType = rbSimulator.IsChecked == true ? "Simulator" : ((rbIP.IsChecked == true) ? "IP" : "Serial");
                     if ((Properties.Settings.Default.UseLocalMode != (bool)m_bOriginalUsedLocalMode) ||
-                        (Properties.Settings.Default.ConnectionType != m_strOriginalConnectionType))
+                        (strConnectionType != m_strOriginalConnectionType))
                     {
                         try
                         {
@@ -144,8 +145,7 @@ namespace FunctionBlockDesigner
                     }
                     // The stored strings must match the cases in UpdateConnTypeRadioButtons, or a
                     // reload falls back to Serial.
-                    Properties.Settings.Default.ConnectionType = rbSimulator.IsChecked == true? "Simulator" :
-                                                                    ((rbIP.IsChecked == true) ? "IP" : "Serial");
+                    Properties.Settings.Default.ConnectionType = strConnectionType;
                     Properties.Settings.Default.LocalCommPort = nCommPort;
                     Properties.Settings.Default.PCCUSecurityCode = txtPCCUSecurityCode.Text;
                     Properties.Settings.Default.TargetIPAddress = txtIPTarget.Text;

@@ -777,7 +777,7 @@ namespace FunctionBlockDesigner
 
                             if (oDebugStruct != null)
                             {
-                                fbpi.fbpinDebug.FunctionBlock.UpdateDebugValues(oDebugStruct);
+                                fbpi.derefpinDebug.FunctionBlock.UpdateDebugValues(oDebugStruct);
 
                                 // Complex value pins mirror the dereferenced pin's value on both
                                 // their inner and outer sides.
@@ -909,7 +909,7 @@ namespace FunctionBlockDesigner
 
                                     if (obDebugStruct != null)
                                     {
-                                        fbPin.FunctionBlock.UpdateDebugValues(obDebugStruct);
+                                        derefPin.FunctionBlock.UpdateDebugValues(obDebugStruct);
 
                                         if (fbPin.FunctionBlock is ComplexValueOutput)
                                         {

@@ -1840,13 +1840,19 @@ namespace FunctionBlockDesigner
                 // values worked out from the paper and margins.
                 this.UpdateDrawingPageSizeBasedOnFitToPaperSetting();
                 // A static value, set before the children are read so they are read with this
-                // container's scale. Nested containers overwrite it in turn.
+                // container's scale. Nested containers set it in turn and give it back below.
                 FunctionBlock.SerializeInBlockScaleFactor = this.m_dBlockScale;
                 // Must point at this container before ReadCollection so that children read in this
                 // step can find it.
                 ar.ArchiveCFB = this;
                 List<FunctionBlock> list = (List<FunctionBlock>)ar.ReadCollection<FunctionBlock>("FunctionBlockCollection");
                 this.AddFunctionBlocks(list);
+                // The blocks read after this one belong to its parent again.
+                ar.ArchiveCFB = this.Parent;
+                if (this.Parent != null)
+                {
+                    FunctionBlock.SerializeInBlockScaleFactor = this.Parent.BlockScale;
+                }
             }
         }
 

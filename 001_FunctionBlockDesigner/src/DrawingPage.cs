@@ -369,8 +369,8 @@ namespace FunctionBlockDesigner
         }
 
         /// <summary>
-        /// The copy builds a new page over the same block and canvas, then adds a fixed ellipse as
-        /// a child visual.
+        /// The copy builds a new page over the same block and canvas, then adds one child visual
+        /// holding the drawings of this page's block visuals, each at its place.
         /// </summary>
         public DrawingPage Clone()
         {
@@ -380,12 +380,36 @@ namespace FunctionBlockDesigner
             DrawingVisual v1 = new DrawingVisual();
             using (DrawingContext dc = v1.RenderOpen())
             {
-                dc.DrawEllipse(Brushes.Blue, null, new Point(300, 300), 150, 90);
+                DrawChildren(dc, this);
             }
 
             canvas.Children.Add(v1);
 
             return canvas;
+        }
+
+        /// <summary>
+        /// Draws the drawings of the visual's children, and of theirs, under their transforms.
+        /// </summary>
+        private static void DrawChildren(DrawingContext dc, ContainerVisual visual)
+        {
+            foreach (Visual child in visual.Children)
+            {
+                DrawingVisual dv = child as DrawingVisual;
+                if (dv != null)
+                {
+                    if (dv.Transform != null)
+                    {
+                        dc.PushTransform(dv.Transform);
+                    }
+                    dc.DrawDrawing(dv.Drawing);
+                    DrawChildren(dc, dv);
+                    if (dv.Transform != null)
+                    {
+                        dc.Pop();
+                    }
+                }
+            }
         }
 
 

@@ -248,12 +248,12 @@ namespace FunctionBlockDesigner {
                 }
 				
 				Communications.Log("Load operations complete.");
-                // The handlers are swapped back so the worker is ready for another selection from
-                // the same list.
+                // The load handlers stay attached, so the worker is ready for another selection
+                // from the same list.
                 m_bgwCommWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(RunWorkerCompleted_LoadApplication);
                 btnDismiss.Content = "Close";
                 btnLoad.IsEnabled = true;
-                m_bgwCommWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(RunWorkerCompleted_GetAppTable);
+                m_bgwCommWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(RunWorkerCompleted_LoadApplication);
 
                 bool closeWindow = true;
                 // Evaluated before the branches below; it reads
@@ -560,11 +560,11 @@ namespace FunctionBlockDesigner {
                                     break;
                                 case InternalVariable.InternalVarType.Uint16:
                                     {
-                                        ushort value = 0;
+                                        short value = 0;
                                         // Unsigned values are read with the signed wire type of
                                         // the same width.
-                                        ReadVarFromDevice<ushort>(xsaValue, Var.VariableType.Short, ref value);
-                                        iv.Value = value;       
+                                        ReadVarFromDevice<short>(xsaValue, Var.VariableType.Short, ref value);
+                                        iv.Value = (ushort)value;       
                                     }
                                     break;
                                 case InternalVariable.InternalVarType.Int32:
@@ -576,9 +576,9 @@ namespace FunctionBlockDesigner {
                                     break;
                                 case InternalVariable.InternalVarType.Uint32:
                                     {
-                                        uint value = 0;
-                                        ReadVarFromDevice<uint>(xsaValue, Var.VariableType.Int, ref value);
-                                        iv.Value = value;
+                                        int value = 0;
+                                        ReadVarFromDevice<int>(xsaValue, Var.VariableType.Int, ref value);
+                                        iv.Value = (uint)value;
                                     }
                                     break;
                                 case InternalVariable.InternalVarType.Byte:

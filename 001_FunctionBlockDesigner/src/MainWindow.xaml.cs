@@ -986,6 +986,11 @@ namespace FunctionBlockDesigner
         /// <param name="item"></param>
         private void AddTemplateToToolbox(ToolBoxItem item)
         {
+            listBoxTemplate.Items.Add( item );
+            listBoxTemplate.Visibility = Visibility.Visible;
+            txtNoTemplates.Visibility = Visibility.Hidden;
+            txtNoTemplates.Height = 0.0;
+            txtNoTemplates.Margin = new Thickness( 0.0 );
         }
 
         /// <summary>
@@ -1137,7 +1142,10 @@ namespace FunctionBlockDesigner
                 // disposed.
                 m_evtCancelMonitor.Set();
 
+                // Closing the files clears the last file, which the preferences save on exit.
+                String strLastFileLoaded = m_strLastFileLoaded;
                 CloseAllFiles();
+                m_strLastFileLoaded = strLastFileLoaded;
                 // Only one connection is disposed. The local device takes precedence over the
                 // remote one.
                 if ( Communications.DeviceComm.LocalDevice != null )
@@ -1605,6 +1613,7 @@ namespace FunctionBlockDesigner
                         stream = new FileStream( strFilePath, FileMode.Create, FileAccess.Write, FileShare.None );
                         XmlArchive archive = new XmlArchive( stream, true, prog.ComplexFunctionBlock.GetType().Namespace );
                         prog.SerializeAll( archive, String.Empty );
+                        AddTemplateToToolbox( new ToolBoxItem( prog.ProgramName, typeof( ComplexFunctionBlock ), "images\\Template.gif", prog.ProgramName, strFilePath ) );
                     }
                     catch ( DirectoryNotFoundException ex1 )
                     {
@@ -2096,6 +2105,9 @@ namespace FunctionBlockDesigner
                 // Undo rebuilds the program from a copy of the undo history rather than changing
                 // the current object in place.
                 CurrentProgram.m_Undo.CopyTo( p.m_Undo );
+                p.ProgramFileFullPath = CurrentProgram.ProgramFileFullPath;
+                p.ProgramName = CurrentProgram.ProgramName;
+                p.Instance = CurrentProgram.Instance;
 
                 CurrentProgramControl = new ProgramControl();
                 // The program is set on the control directly, bypassing the CurrentProgram setter,
@@ -2486,6 +2498,11 @@ namespace FunctionBlockDesigner
         /// <param name="e"></param>
         private void OnOptionsSetup( object sender, ExecutedRoutedEventArgs e )
         {
+            if ( CurrentProgram == null )
+            {
+                NewFile();
+            }
+
             OptionsManager dlgOptions = new OptionsManager( CurrentProgram );
             Nullable<bool> dlgResult = dlgOptions.ShowDialog();
             if ( dlgResult == true )
@@ -2576,10 +2593,13 @@ namespace FunctionBlockDesigner
                             connector = fb as Connector;
                         }
                     }
+                    // The assignment is kept across the connector deletion, as for output pins.
+                    Pin assignment = pin.Assignment;
                     if ( connector != null )
                     {
                         Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.DeleteFunctionBlock( MainWindow.Window.CurrentProgram, connector );
                     }
+                    pin.Assignment = assignment;
                     FunctionBlock fb2 = pin.FunctionBlock;
 
                     // Add a connector from the Assignment block back to the pin.
@@ -2845,10 +2865,13 @@ namespace FunctionBlockDesigner
                         }
                     }
 
-                    // The tab is removed even if the user cancels the save prompt. Only the title
-                    // and last file are left untouched in that case.
-                    if ( pc != null && pc.Program != null && pc.Program.HandleDirtyBit() )
+                    // Cancelling the save prompt keeps the tab open.
+                    if ( pc != null && pc.Program != null )
                     {
+                        if ( !pc.Program.HandleDirtyBit() )
+                        {
+                            return;
+                        }
                         UpdateTitleBar();
                         m_strLastFileLoaded = "";
                     }

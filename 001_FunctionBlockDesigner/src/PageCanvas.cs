@@ -1632,7 +1632,7 @@ namespace FunctionBlockDesigner
 
         if (bAcceptableType == true)
           {
-          e.Effects = DragDropEffects.Copy;
+          e.Effects = e.AllowedEffects;
 
           // Where is the mouse cursor on the page?
           Point ptPage = CanvasToPage(pt);
@@ -2905,6 +2905,8 @@ namespace FunctionBlockDesigner
       if (m_complexFunctionBlock != null)
         {
         m_bDraggingPage = false;
+        // A click that never moved leaves no box selection pending.
+        m_bMultiSelectStartPending = false;
         if (m_sizingBlock != null)
           {
           // Ending a resize commits it: tiles are rebuilt and connectors rerouted around the

@@ -281,8 +281,8 @@ namespace FunctionBlockDesigner
                     {
                         if (PaperOrientationIsLandscape)
                         {
-                            DrawingPageWidthInches = this.PaperSize.HeightInInches - (dTopMargin + dBottomMargin);
-                            DrawingPageHeightInches = this.PaperSize.WidthInInches - (dLeftMargin + dRightMargin);
+                            DrawingPageWidthInches = this.PaperSize.HeightInInches - (dLeftMargin + dRightMargin);
+                            DrawingPageHeightInches = this.PaperSize.WidthInInches - (dTopMargin + dBottomMargin);
                         }
                         else
                         {

@@ -480,7 +480,7 @@ namespace FunctionBlockDesigner
                     {
                         // Reset Connector is enabled when at least one selected item is a
                         // Connector. The loop stops at the first one found.
-                        List<FunctionBlock> lstFB = MainWindow.Window.CurrentProgram.ComplexFunctionBlock.GetSelectedFunctionBlocks();
+                        List<FunctionBlock> lstFB = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.GetSelectedFunctionBlocks();
  
                         // Enable the reset connector command only if a connector is selected
                         bool bFoundConnector = false;

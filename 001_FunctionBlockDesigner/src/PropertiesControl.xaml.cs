@@ -503,6 +503,12 @@ namespace FunctionBlockDesigner
                 return;
             }
 
+            // Marking the program modified saves the undo step, so it comes before the change.
+            if (MainWindow.Window.CurrentProgram != null)
+            {
+                MainWindow.Window.CurrentProgram.Modified = true;
+            }
+
             if (IsFunctionBlockProperty(item.PropInfo.PropertyType))
             {
                 object objProperty = item.PropInfo.GetValue(item.Block, null);
@@ -511,11 +517,6 @@ namespace FunctionBlockDesigner
             else
             {
                 item.PropInfo.SetValue(item.Block, objNewValue, null);
-            }
-
-            if (MainWindow.Window.CurrentProgram != null)
-            {
-                MainWindow.Window.CurrentProgram.Modified = true;
             }
             if (PropertyUpdated != null)
             {
@@ -670,6 +671,11 @@ namespace FunctionBlockDesigner
                 return;
             }
 
+            if (MainWindow.Window.CurrentProgram != null)
+            {
+                MainWindow.Window.CurrentProgram.Modified = true;
+            }
+
             if (cboItem.Tag == null)
             {
                 pin.ClearConsumerPinAssignment();
@@ -677,11 +683,6 @@ namespace FunctionBlockDesigner
             else
             {
                 pin.Assignment = cboItem.Tag as Pin;
-            }
-
-            if (MainWindow.Window.CurrentProgram != null)
-            {
-                MainWindow.Window.CurrentProgram.Modified = true;
             }
 
             // The main window redraws the pin's connector and retargets this editor.

@@ -131,11 +131,11 @@ namespace FunctionBlockDesigner
                 }
                 else if ((value is TimeSpan))
                 {
-                    elem = new XElement(strElementName, ((TimeSpan)(object)value).ToStringFormattedForDisplay());
+                    elem = new XElement(strElementName, ((TimeSpan)(object)value).ToString());
                 }
                 else
                 {
-                    elem = new XElement(strElementName, value.ToString());
+                    elem = new XElement(strElementName, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
                 }
 
                 m_sbXML.Append(elem.ToString(SaveOptions.None));
