@@ -2293,11 +2293,11 @@ namespace FunctionBlockDesigner
                                 break;
                             case Variable.VariableType.Int:
                                 vdtw1.typ = typeof(int);
-                                vdtw1.value = Convert.ToInt32(iv.Value);
+                                vdtw1.value = unchecked((int)Convert.ToInt64(iv.Value));
                                 break;
                             case Variable.VariableType.Short:
                                 vdtw1.typ = typeof(short);
-                                vdtw1.value = Convert.ToInt16(iv.Value);
+                                vdtw1.value = unchecked((short)Convert.ToInt32(iv.Value));
                                 break;
                             case Variable.VariableType.String:
                                 vdtw1.typ = typeof(string);

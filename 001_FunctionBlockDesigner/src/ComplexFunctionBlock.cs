@@ -596,7 +596,8 @@ namespace FunctionBlockDesigner
 
         /// <summary>
         /// Applies the instance recursively. For a nested complex block only its children's pins
-        /// are touched, not the pins it exposes itself. Values outside 0..255 change nothing.
+        /// are touched, not the pins it exposes itself, and external locations keep the instance
+        /// they were given. Values outside 0..255 change nothing.
         /// </summary>
         public void SetAllInstances(int iInstance)
         {
@@ -608,7 +609,7 @@ namespace FunctionBlockDesigner
                     {
                         (block as ComplexFunctionBlock).SetAllInstances(iInstance);
                     }
-                    else
+                    else if (!(block is ExternalLocationFunctionBlock))
                     {
                         List<Pin> pinList = block.GetPinList(true);
                         foreach (Pin pin in pinList)

@@ -176,9 +176,7 @@ namespace FunctionBlockDesigner
                     if (prop.PropInfo.PropertyType == typeof(Pin))
                     {
                         pinValue = (Pin)prop.PropInfo.GetValue(this, null);
-                        // The cast to byte keeps only the low 8 bits. Example: register 300 is
-                        // stored in pin addresses as 44.
-                        pinValue.Address.Register = (byte)m_iRegister;
+                        pinValue.Address.Register = (ushort)m_iRegister;
                         prop.PropInfo.SetValue(this, pinValue, null);
                     }
                 }

@@ -256,16 +256,15 @@ namespace FunctionBlockDesigner {
                 m_bgwCommWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(RunWorkerCompleted_LoadApplication);
 
                 bool closeWindow = true;
-                // Evaluated before the branches below; it reads
-                // m_progFromRegisters.ComplexFunctionBlock without a null check, so it assumes the
-                // register program was built.
-                bool programsMatch = progFromFileInDevice.ContainsFunctionBlocks() && progFromFileInDevice.ComplexFunctionBlock.Equals(m_progFromRegisters.ComplexFunctionBlock);
+                // Evaluated before the branches below; with no register program the file version
+                // is opened.
+                bool programsMatch = progFromFileInDevice.ContainsFunctionBlocks() && m_progFromRegisters != null && progFromFileInDevice.ComplexFunctionBlock.Equals(m_progFromRegisters.ComplexFunctionBlock);
 
                 // If a file was read successfully and contains function blocks
                 if (progFromFileInDevice.ContainsFunctionBlocks() && bFileRead == true) {
                     // The merge and the choice dialog run only when both sources produced blocks
                     // and those blocks differ; in every other case the file version is opened.
-                    if ((m_progFromRegisters.ContainsFunctionBlocks() && bRegistersLoaded != false) && !programsMatch) {
+                    if ((bRegistersLoaded != false && m_progFromRegisters.ContainsFunctionBlocks()) && !programsMatch) {
                         if (!progFromFileInDevice.HasSameConfigurationAs(m_progFromRegisters)) {
 					        m_progFromRegisters.ComplexFunctionBlock.BlockScale = progFromFileInDevice.ComplexFunctionBlock.BlockScale;
 

@@ -880,9 +880,10 @@ namespace X_Series_Comm
             DevApp.Instance = byXBeforeThisApp;
             iSlot = iIndex;
           }
-          else
+          else if (DevApp.AppID != byOldAppID)
           {
-            // Update the instance of other apps affected by the change
+            // Update the instance of other apps affected by the change; an app put back into its
+            // own slot changes none.
             if (Dev.AppID == DevApp.AppID)
             {
               Dev.Instance++;
