@@ -360,9 +360,7 @@ namespace FunctionBlockDesigner
                     dFTWidth = ftConstant.Width;
                     ftConstant.SetForegroundBrush(Brushes.Crimson);
                     ftConstant.SetFontWeight(FontWeights.Bold);  
-                    // The Y position here does not add dOffsetY, unlike the other lines in this
-                    // method.
-                    dc.DrawText(ftConstant, new Point(dOffsetX + ((m_dWidth - dFTWidth) / 2.0), m_dHeight - (15.0 * dScale)));
+                    dc.DrawText(ftConstant, new Point(dOffsetX + ((m_dWidth - dFTWidth) / 2.0), dOffsetY + m_dHeight - (15.0 * dScale)));
                 }
             }
         }

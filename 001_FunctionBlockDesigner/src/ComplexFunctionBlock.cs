@@ -576,11 +576,12 @@ namespace FunctionBlockDesigner
 
         /// <summary>
         /// Stamps the program's instance on every pin address of one block. Instances outside
-        /// 0..255 are skipped because they are stored as a byte.
+        /// 0..255 are skipped because they are stored as a byte, and external locations keep the
+        /// instance they were given.
         /// </summary>
         protected void RecalculateInstance(Program prog, FunctionBlock block)
         {
-            if (((prog != null) && (block != null)) && ((prog.Instance >= 0) && (prog.Instance <= 0xff)))
+            if (((prog != null) && (block != null) && !(block is ExternalLocationFunctionBlock)) && ((prog.Instance >= 0) && (prog.Instance <= 0xff)))
             {
                 List<Pin> pinList = block.GetPinList(true);
                 foreach (Pin pin in pinList)

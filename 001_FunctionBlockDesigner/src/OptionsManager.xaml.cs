@@ -50,11 +50,6 @@ namespace FunctionBlockDesigner
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            // Read before the boxes are filled below, so both originals hold the XAML text, not
-            // the program's file names. Any non-empty file path then counts as changed on OK.
-            m_strOriginalAliasListFile = txtAliasListFilePath.Text;
-            m_strOriginalProfileFile = txtProfileFilePath.Text;
-
             // A checked state here enables the path box and Browse button through the Checked
             // handler.
             chkEnableAliasList.IsChecked = m_Program.AliasListEnabled;
@@ -76,6 +71,10 @@ namespace FunctionBlockDesigner
             {
                 txtProfileFilePath.Text = string.Empty;
             }
+
+            // Read once the boxes hold the program's file names, so OK reloads only a changed path.
+            m_strOriginalAliasListFile = txtAliasListFilePath.Text;
+            m_strOriginalProfileFile = txtProfileFilePath.Text;
 
             // Selection works only if Description() returns one of the combo strings "Optimize",
             // "Prompt" or "Preserve". Otherwise nothing is selected.
@@ -147,9 +146,8 @@ namespace FunctionBlockDesigner
 
             // save to the program
             m_Program.AliasListEnabled = (bool)chkEnableAliasList.IsChecked;
-            // When the list is disabled, the earlier archive is still kept here; only the enabled
-            // flag turns off.
-            m_Program.AliasListArchive = m_AliasListArchive;
+            // A disabled list leaves the program without an alias archive, as a disabled profile does.
+            m_Program.AliasListArchive = (bool)chkEnableAliasList.IsChecked ? m_AliasListArchive : null;
 
             m_Program.ProfileEnabled = (bool)chkEnableProfile.IsChecked;
             m_Program.ProfileArchive = m_ProfileArchive;
