@@ -76,15 +76,15 @@ namespace FunctionBlockDesigner
                 (rbSerial.IsChecked == true) ||
                 (rbSimulator.IsChecked == true))
             {
-                // A COM port must parse even when IP or Simulator is chosen. With no serial ports
-                // present, OK always stops here.
+                // The COM port is checked only when its box is enabled; otherwise the saved one is
+                // kept.
                 string strCommPort = cboCommPort.SelectedItem.ToStringNullSafe();
-                int nCommPort = 0;
+                int nCommPort = Properties.Settings.Default.LocalCommPort;
 
                 // Removes the "COM" prefix and parses the rest. For example, "COM12" gives 12.
                 // Names shorter than three characters throw here.
-                if ((string.IsNullOrEmpty(strCommPort)) ||
-                    (!int.TryParse(strCommPort.Remove(0, 3), out nCommPort)))
+                if ((cboCommPort.IsEnabled == true) && ((string.IsNullOrEmpty(strCommPort)) ||
+                    (!int.TryParse(strCommPort.Remove(0, 3), out nCommPort))))
                 {
                     System.Windows.MessageBox.Show("An invalid comm port value was selected.  Please choose a COM port with a value " +
                             "such as COMn (where n is an integer value of 1 or greater).",

@@ -1922,7 +1922,7 @@ namespace FunctionBlockDesigner
 					dc.DrawGeometry( null, m_pen, pathGeometry );
 
 					// Draw grip points around geometry if this is the only block selected
-					if ( MainWindow.Window.CurrentProgram.ComplexFunctionBlock.GetSelectedFunctionBlockCount() == 1 )
+					if ( MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.GetSelectedFunctionBlockCount() == 1 )
 					{
 						int iIndex = m_lstPoints.Count - 1;
 

@@ -2125,8 +2125,8 @@ namespace FunctionBlockDesigner
 
                 UpdateTitleBar();
 
-                // Undo replaces the control inside the existing tab for the same file path. A new
-                // tab is made only when none matches.
+                // Undo replaces the control inside the selected tab. A new tab is made only when
+                // there is none.
                 SetProgramInTabIfNeeded();
 
                 // Tiles are rebuilt before connectors are rerouted, because routing runs over the
@@ -2803,9 +2803,8 @@ namespace FunctionBlockDesigner
                         ProgramControl pc = ti.Content as ProgramControl;
                         if ( pc.Program != null && pc.Program.ProgramFileFullPath != null )
                         {
-                            // Programs are matched by full file path, so two untitled programs
-                            // with equal empty paths match each other.
-                            if ( pc.Program.ProgramFileFullPath == CurrentProgram.ProgramFileFullPath )
+                            // Undo acts on the selected tab, whose control is replaced here.
+                            if ( ti == tabControl.SelectedItem )
                             {
                                 ti.Content = CurrentProgramControl;
                                 ( ti.Content as ProgramControl ).Program = CurrentProgram;
