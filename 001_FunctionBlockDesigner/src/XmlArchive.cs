@@ -176,7 +176,8 @@ namespace FunctionBlockDesigner
                         if (value is Pin)
                         {
                             var pin = value as Pin;
-                            // A program with no instance yet (-1) leaves the stored instances; values above 255 wrap.
+                            // A program with no instance yet (-1) leaves the stored instances;
+                            // values above 255 wrap.
                             if (this.CurrentInstance >= 0)
                             {
                                 pin.Address.Instance = (byte)this.CurrentInstance.Value;
