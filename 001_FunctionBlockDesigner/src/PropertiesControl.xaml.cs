@@ -64,6 +64,12 @@ namespace FunctionBlockDesigner
         /// </summary>
         protected List<TextBox> m_lstTextEditors = new List<TextBox>();
 
+        /// <summary>
+        /// The alias category last chosen for the external location being edited. It only picks
+        /// the parameters offered, so it is kept here while the target stays the same.
+        /// </summary>
+        protected string m_strAliasCategory = null;
+
         #endregion Protected Members
 
         public PropertiesControl()
@@ -81,6 +87,10 @@ namespace FunctionBlockDesigner
             get { return m_fbTarget; }
             set
             {
+                if (value != m_fbTarget)
+                {
+                    m_strAliasCategory = null;
+                }
                 m_fbTarget = value;
                 ReTarget();
             }
@@ -211,6 +221,8 @@ namespace FunctionBlockDesigner
             // The device address of an external location can be named in the program's alias list.
             if (fbSelected is ExternalLocationFunctionBlock)
             {
+                ConfigureLocationPicker(fbSelected as ExternalLocationFunctionBlock, ref iPropsRowNumber);
+
                 Button btnAlias = new Button();
                 btnAlias.Content = "Create alias...";
                 btnAlias.Margin = new Thickness(0, 2, 0, 2);
@@ -465,6 +477,93 @@ namespace FunctionBlockDesigner
             cbo.SelectionChanged += new SelectionChangedEventHandler(PinAssignment_SelectionChanged);
         }
 
+        /// <summary>
+        /// Adds the rows that pick an external location by name: its application, its instance (by
+        /// the names the profile gives them, else by number), and the alias category and parameter
+        /// of its array and register. Each application, instance and parameter choice holds the
+        /// location it leads to, so it is written through Location as any other choice; the
+        /// category only picks the parameters offered. A row with nothing to offer is disabled.
+        /// </summary>
+        protected void ConfigureLocationPicker(ExternalLocationFunctionBlock fb, ref int iRowNumber)
+        {
+            PropertyEditorItem item = new PropertyEditorItem();
+            item.Block = fb;
+            item.PropInfo = fb.GetType().GetProperty("Location");
+
+            Program prog = fb.AssignedProgram;
+            XSeriesAddress xsa = fb.Output.Address;
+            string strApp, strCategory = null, strParameter;
+            MainWindow.GetAliasAppIDName(xsa.AppID, out strApp);
+            List<KeyValuePair<string, object>> lstApps = new List<KeyValuePair<string, object>>();
+            List<KeyValuePair<string, object>> lstInstances = new List<KeyValuePair<string, object>>();
+            List<string> lstCategories = new List<string>();
+            List<KeyValuePair<string, object>> lstParameters = new List<KeyValuePair<string, object>>();
+
+            if (prog != null)
+            {
+                foreach (string strName in prog.AliasListApplications(null))
+                {
+                    int? iAppID;
+                    if (MainWindow.GetAliasAppIDValue(strName, out iAppID))
+                    {
+                        lstApps.Add(new KeyValuePair<string, object>(strName, string.Format("{0}.{1}.{2}.{3}", iAppID, xsa.Instance, xsa.Array, xsa.Register)));
+                    }
+                }
+
+                List<string> lstInstanceNames = prog.ProfileInstanceNames(strApp);
+                if (lstInstanceNames.Count == 0)
+                {
+                    short? sNumInstances;
+                    prog.GetProfileValue(strApp, out sNumInstances);
+                    for (int i = 0; i < sNumInstances.GetValueOrDefault(); i++)
+                    {
+                        lstInstanceNames.Add(i.ToString());
+                    }
+                }
+                for (int i = 0; i < lstInstanceNames.Count; i++)
+                {
+                    lstInstances.Add(new KeyValuePair<string, object>(lstInstanceNames[i], string.Format("{0}.{1}.{2}.{3}", xsa.AppID, i, xsa.Array, xsa.Register)));
+                }
+
+                // The category chosen last stays while the application has it; otherwise it is
+                // the one of the location's alias.
+                lstCategories = prog.AliasListCategories(strApp);
+                strCategory = m_strAliasCategory;
+                if (!lstCategories.Contains(strCategory))
+                {
+                    prog.GetAliasArrayAndRegisterNames(xsa.AppID, xsa.Array, xsa.Register, out strCategory, out strParameter);
+                }
+                foreach (string strName in prog.AliasListParameters(strApp, strCategory))
+                {
+                    int? iArray, iRegister;
+                    if (prog.GetAliasArrayAndRegisterValues(strApp, strCategory, strName, out iArray, out iRegister))
+                    {
+                        lstParameters.Add(new KeyValuePair<string, object>(strName, string.Format("{0}.{1}.{2}.{3}", xsa.AppID, xsa.Instance, iArray, iRegister)));
+                    }
+                }
+            }
+
+            ComboBox cboApp = CreateChoiceEditor(item, lstApps);
+            cboApp.IsEnabled = lstApps.Count > 0;
+            AddRowToGrid(cboApp, "Application", this.gridProps, ref iRowNumber);
+
+            ComboBox cboInstance = CreateChoiceEditor(item, lstInstances);
+            cboInstance.IsEnabled = lstInstances.Count > 0;
+            AddRowToGrid(cboInstance, "Instance", this.gridProps, ref iRowNumber);
+
+            ComboBox cboCategory = new ComboBox();
+            cboCategory.ItemsSource = lstCategories;
+            cboCategory.SelectedItem = strCategory;
+            cboCategory.IsEnabled = lstCategories.Count > 0;
+            cboCategory.Margin = new Thickness(0, 1, 0, 1);
+            cboCategory.SelectionChanged += new SelectionChangedEventHandler(AliasCategory_SelectionChanged);
+            AddRowToGrid(cboCategory, "Category", this.gridProps, ref iRowNumber);
+
+            ComboBox cboParameter = CreateChoiceEditor(item, lstParameters);
+            cboParameter.IsEnabled = lstParameters.Count > 0;
+            AddRowToGrid(cboParameter, "Parameter", this.gridProps, ref iRowNumber);
+        }
+
         #endregion Building the Editors
 
         #region Reading and Writing Values
@@ -657,6 +756,17 @@ namespace FunctionBlockDesigner
                 SetEditedValue(cbo.Tag as PropertyEditorItem, cboItem.Tag);
                 // A choice may change other properties (a variable renames its block), so the
                 // editors are rebuilt.
+                ReTarget();
+            }
+        }
+
+        private void AliasCategory_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            string strCategory = (sender as ComboBox).SelectedItem as string;
+            if (strCategory != null)
+            {
+                // The location is kept; the editors are rebuilt to offer the category's parameters.
+                m_strAliasCategory = strCategory;
                 ReTarget();
             }
         }
