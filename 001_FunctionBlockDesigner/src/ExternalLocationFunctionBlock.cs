@@ -172,35 +172,10 @@ namespace FunctionBlockDesigner
                 FlowDirection.LeftToRight, new Typeface("Verdana"),
                 (m_dHeight >= 1.0) ? FunctionBlock.s_dTitleFontSize * dScale :
                 FunctionBlock.s_dTitleFontSize * m_dHeight * dScale, br);
-            // The block is sized from the location texts before the title is laid out, so the
-            // widest of them sets the width.
+            // The block is sized from the location texts before the base draws it, so the widest
+            // of them sets the width.
             ResizeToFitContent(ft, new FormattedText[] { FormatText(m_strAddressText), FormatText(m_strInstanceText), FormatText(m_strAliasText) }, dScale);
-            FormattedText ftTitle, ftSubtitle;
-            bool bSubtitleVisible;
-            ResizeToFitTitle(LongName, dScale, out ftTitle, out ftSubtitle, out bSubtitleVisible);
-
-            if (FunctionBlock.s_bShowBlocks)
-            {
-                RenderBlock(dc, dOffsetX, dOffsetY, m_dWidth, m_dHeight);
-                if (bSubtitleVisible)
-                {
-                    dc.DrawText(ftTitle, new Point(dOffsetX + 5.0 * dScale, dOffsetY - ftTitle.Height * 0.06));
-                    dc.DrawText(ftSubtitle, new Point(dOffsetX + 5.0 * dScale, dOffsetY + ftTitle.Height * 0.7));
-                }
-                else
-                {
-                    dc.DrawText(ftTitle, new Point(dOffsetX + 5.0 * dScale, dOffsetY + 5.0 * dScale));
-                }
-            }
-            // Pins are drawn even when blocks are hidden, so connections stay visible.
-            RenderPins(dc, visual, dOffsetX, dOffsetY);
-            if (FunctionBlock.s_bShowBlocks)
-                RenderFunctionBlockVisualContent(dc, iHighlight, dOffsetX, dOffsetY);
-
-            if (iHighlight > 0)
-            {
-                RenderBlockHighlight(dc, dOffsetX, dOffsetY, m_dWidth, m_dHeight, FunctionBlock.s_penHighlight);
-            }
+            base.Render(visual, dc, iHighlight, dOffsetX, dOffsetY);
         }
 
         internal override void RenderFunctionBlockVisualContent(DrawingContext dc, int iHighlight, double dOffsetX, double dOffsetY)
