@@ -217,7 +217,8 @@ namespace FunctionBlockDesigner {
 					if(string.IsNullOrEmpty(m_strFileNameToOpen) == false) {
 		                string	strDevAppName = System.IO.Path.GetFileNameWithoutExtension(m_strFileNameToOpen);
 						
-						MainWindow.Window.SetCurrentProgram(progFromFileInDevice, progFromFileInDevice.ProgramName);
+						// Made current for LoadFile only; the program chosen below gets the tab.
+						MainWindow.Window.SetCurrentProgram(progFromFileInDevice, progFromFileInDevice.ProgramName, false);
 						progFromFileInDevice.LoadFile(m_strFileNameToOpen, progFromFileInDevice.Instance);
 						if(progFromFileInDevice.ComplexFunctionBlock != null) {
 							progFromFileInDevice.ComplexFunctionBlock.SetAllInstances(progFromFileInDevice.Instance);
@@ -235,7 +236,7 @@ namespace FunctionBlockDesigner {
                 try {
                     // If the register read failed, m_progFromRegisters may be null and this
                     // throws; the catch then leaves bRegistersLoaded false.
-                    MainWindow.Window.SetCurrentProgram(m_progFromRegisters, m_progFromRegisters.ProgramName);
+                    MainWindow.Window.SetCurrentProgram(m_progFromRegisters, m_progFromRegisters.ProgramName, false);
                     m_progFromRegisters.LoadFile(m_strProgFromRegistersInDeviceTempFile, m_progFromRegisters.Instance);
                     if (m_progFromRegisters.ComplexFunctionBlock != null)
                     {
@@ -407,6 +408,9 @@ namespace FunctionBlockDesigner {
 					MainWindow.Window.CurrentProgram.ProgramFileFullPath = string.Format(@"{0}\{1}", Program.DefaultConfigurationFilePath, MainWindow.Window.CurrentProgram.ProgramName);
                     MainWindow.Window.UpdateTitleBar();
                     Close();
+                } else {
+                    // Nothing was opened: the shown tab's program becomes current again.
+                    MainWindow.Window.MakeSelectedTabCurrent();
                 }
             } else {
                 Close();

@@ -1138,14 +1138,20 @@ namespace FunctionBlockDesigner
             // Cancel any value monitoring
             try
             {
-                // Stops the monitor loop before the programs close and the device connection is
-                // disposed.
-                m_evtCancelMonitor.Set();
-
                 // Closing the files clears the last file, which the preferences save on exit.
                 String strLastFileLoaded = m_strLastFileLoaded;
                 CloseAllFiles();
                 m_strLastFileLoaded = strLastFileLoaded;
+                // A program left open means the user cancelled its save prompt: the window stays.
+                if ( CurrentProgram != null )
+                {
+                    e.Cancel = true;
+                    return;
+                }
+
+                // Stops the monitor loop before the device connection is disposed.
+                m_evtCancelMonitor.Set();
+
                 // Only one connection is disposed. The local device takes precedence over the
                 // remote one.
                 if ( Communications.DeviceComm.LocalDevice != null )
@@ -1171,10 +1177,16 @@ namespace FunctionBlockDesigner
         /// </summary>
         /// <param name="prog"></param>
         /// <param name="strFilename"></param>
-        public void SetCurrentProgram( Program prog, String strFilename )
+        /// <param name="bShowInTab">False only makes the program current so that it can be loaded:
+        /// no tab, recent file entry or last file.</param>
+        public void SetCurrentProgram( Program prog, String strFilename, bool bShowInTab = true )
         {
             CurrentProgramControl = new ProgramControl();
             CurrentProgram = prog;
+            if ( !bShowInTab )
+            {
+                return;
+            }
 
             CurrentProgram.SynchronizePinAddresses();
 
@@ -1284,6 +1296,8 @@ namespace FunctionBlockDesigner
                 // An already open file with the same full path gets its tab selected instead of a
                 // second tab.
                 AddTabIfNeeded();
+                // Selecting the tab already selected raises no selection change.
+                MakeSelectedTabCurrent();
 
                 AddToRecentFileList( CurrentProgram.ProgramFileFullPath );
 
@@ -1719,8 +1733,11 @@ namespace FunctionBlockDesigner
         /// <param name="e"></param>
         private void OnFilePrintPreview( object sender, ExecutedRoutedEventArgs e )
         {
-            PrintPreviewWindow dlgPrintPreview = new PrintPreviewWindow();
-            dlgPrintPreview.ShowDialog();
+            if ( CurrentProgramControl != null && CurrentProgramControl.Canvas.ComplexFunctionBlock != null )
+            {
+                PrintPreviewWindow dlgPrintPreview = new PrintPreviewWindow();
+                dlgPrintPreview.ShowDialog();
+            }
         }
 
         /// <summary>
@@ -2096,7 +2113,10 @@ namespace FunctionBlockDesigner
 
         private void Undo()
         {
-            if ( CurrentProgram != null )
+            // The property editor would go on editing a block of the program being replaced.
+            OnFunctionBlockSelected( null );
+            // With nothing to undo the program stays as it is.
+            if ( CurrentProgram != null && CurrentProgram.m_Undo.m_stkUndoStreams.Count > 0 )
             {
                 Tile.ResetTileNumbering();
 
@@ -2128,6 +2148,8 @@ namespace FunctionBlockDesigner
                 // Undo replaces the control inside the selected tab. A new tab is made only when
                 // there is none.
                 SetProgramInTabIfNeeded();
+                // The tab stays selected, so the view flags are pushed to the new control here.
+                MakeSelectedTabCurrent();
 
                 // Tiles are rebuilt before connectors are rerouted, because routing runs over the
                 // new tile layout.
@@ -3579,6 +3601,15 @@ namespace FunctionBlockDesigner
             gridSplitterDebug.Visibility = Visibility.Hidden;
         }
 
+        /// <summary>
+        /// Makes the selected tab's control and program current as a change of tab does, where the
+        /// tab is selected again or its content replaced, which raises no selection change.
+        /// </summary>
+        public void MakeSelectedTabCurrent()
+        {
+            tabControl_SelectionChanged( tabControl, null );
+        }
+
         private void tabControl_SelectionChanged( object sender, SelectionChangedEventArgs e )
         {
             bool b = false;
@@ -3623,6 +3654,7 @@ namespace FunctionBlockDesigner
                 // With no tab selected, the current program becomes null. The setter still builds
                 // a control to hold that null.
                 CurrentProgram = null;
+                OnFunctionBlockSelected( null );
                 HideDebugWindow();
             }
 

@@ -1488,6 +1488,8 @@ namespace FunctionBlockDesigner
     #region Function Block Management Routines
     public void OnFunctionBlockAdded(FunctionBlock block)
       {
+      // The pins flag is shared by all blocks; a page with no blocks yet keeps it only here.
+      block.ShowPins = m_bShowPins ;
       DrawingVisual dv = block.CreateFunctionBlockVisual();
       AddVisual(dv);
 

@@ -28,9 +28,12 @@ namespace FunctionBlockDesigner
     {
       this.InitializeComponent();
 
-      // The page is 11 by 8.5 inches in landscape at 96 DIPs per inch: 11 × 96 = 1056 and 8.5 × 96
-      // = 816.
-      Size pagesize = new Size(1056, 816);	// 11x8.5 landscape at 96dpi.
+      // The page has the program's paper size, width and height swapped in landscape, as Print
+      // uses.
+      ComplexFunctionBlock cfb = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock;
+      Size pagesize = cfb.PrinterPageIsLandscape
+        ? new Size(cfb.PaperSize.HeightInWpfPixels, cfb.PaperSize.WidthInWpfPixels)
+        : new Size(cfb.PaperSize.WidthInWpfPixels, cfb.PaperSize.HeightInWpfPixels);
 
       // Set the data context for the page indicator.
       this.DataContext = this;

@@ -104,7 +104,14 @@ namespace FunctionBlockDesigner
             TreeView senderTree = (TreeView)e.Source;
             TreeViewItem item = (TreeViewItem)(senderTree.SelectedItem);
             if (item != null && MainWindow.Window.CurrentProgramControl != null)
+            {
+                // Moving to another page leaves no block of the page left in the property editor.
+                if (MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock != (ComplexFunctionBlock)item.Tag)
+                {
+                    MainWindow.Window.OnFunctionBlockSelected(null);
+                }
                 MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock = (ComplexFunctionBlock)item.Tag;
+            }
         }
         #endregion
         #region Interface Methods
