@@ -15,7 +15,9 @@
  *   2 int16, 3 byte, sent as 2 bytes), a 65-byte string (type 4), or packed bytes (type 5
  *   slot.array.reg address, type 6 struct). A number is answered in the numeric type asked, or as
  *   decimal text when asked as type 4; a string or packed value is answered as its stored bytes
- *   whatever type is asked. A register the controller does not hold is left out of the response.
+ *   whatever type is asked. A register the controller does not hold is left out of the response,
+ *   except in a type 6 read: there it is answered with DEBUG_STRUCT zero bytes (the largest debug
+ *   struct 001 reads, ArrayDat), as the debug data of a block that has not run yet reads.
  *   Every register in a parsed response has at least 65 readable bytes.
  * - Seeded: 0.0.0 part number "2102838"; 0.1.0 count of firmware revisions at 0.12.0..n-1; app table
  *   0.3.0 size and 0.3.k app IDs (slot k-1: system app 0x01, Operations app 0x12, spare 0xFF),
@@ -80,6 +82,7 @@ enum { XS_OK = 0, XS_BADREQ = -1, XS_NOFILE = -2, XS_NOLINK = -3 };
 enum { K_NUM, K_TEXT, K_RAW };
 enum { IT_READ = 1, IT_WRITE = 2, IT_DOWNLOAD = 3, IT_READFILE = 11, IT_DELETE = 22 };
 #define STRLEN 65
+#define DEBUG_STRUCT 73
 #define PACKET_DATA 1024
 #define PACKET_SIZE 1536
 
@@ -302,7 +305,10 @@ static void dev_transact(const uint8_t *q, uint32_t qlen, Buf *out)
             uint16_t reg = get16(&r), nreg = get16(&r);
             if (kind == IT_READ) {
                 for (uint32_t g = reg; g < (uint32_t)reg + nreg && g <= 0xFFFF; g++) {
+                    static uint8_t zeros[DEBUG_STRUCT];
+                    Reg unwritten = { slot, arry, (uint16_t)g, K_RAW, 0, DEBUG_STRUCT, zeros };
                     Reg *x = dev_find(slot, arry, (uint16_t)g);
+                    if (!x && type == 6) x = &unwritten;
                     if (!x) continue;
                     Buf v = { 0 };
                     uint32_t n = dev_encode(x, type, &v);
