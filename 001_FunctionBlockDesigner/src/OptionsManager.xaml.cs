@@ -146,7 +146,8 @@ namespace FunctionBlockDesigner
 
             // save to the program
             m_Program.AliasListEnabled = (bool)chkEnableAliasList.IsChecked;
-            // A disabled list leaves the program without an alias archive, as a disabled profile does.
+            // A disabled list leaves the program without an alias archive, as a disabled profile
+            // does.
             m_Program.AliasListArchive = (bool)chkEnableAliasList.IsChecked ? m_AliasListArchive : null;
 
             m_Program.ProfileEnabled = (bool)chkEnableProfile.IsChecked;

@@ -33,7 +33,7 @@ namespace FunctionBlockDesigner
         #region Constructor
 
         //---------------------------------------------------------------------------
-        public OverrideDefaultNameWindow( string strDefaultName )
+        public OverrideDefaultNameWindow(string strDefaultName)
         {
             m_strDescription = (strDefaultName != null) ? strDefaultName.Trim() : string.Empty;
 
@@ -46,7 +46,7 @@ namespace FunctionBlockDesigner
 
         #region Methods
 
-        #region Protected
+        #region Private
 
         //---------------------------------------------------------------------------
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -63,7 +63,7 @@ namespace FunctionBlockDesigner
             // A program on the device must have a name, so an empty one is not accepted.
             if (string.IsNullOrEmpty(strName))
             {
-                MessageBox.Show("Enter a name for the program.", Constants.AppName, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Enter a name for the program.", "EZ Block Builder", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
 
@@ -80,7 +80,7 @@ namespace FunctionBlockDesigner
             Close();
         }
 
-        #endregion //Protected
+        #endregion //Private
 
         #endregion //Methods
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -15,8 +14,9 @@ namespace FunctionBlockDesigner
     /// <summary>
     /// Interaction logic for PropertiesControl.xaml
     /// The property editor of the selected block: one row for each property carrying
-    /// FBConfigurableProperty, in SortOrder, labelled by its Description, as FBPropertySummaryWindow
-    /// lists them read-only. Name and the input pins go in the upper grid, the rest in the lower one.
+    /// FBConfigurableProperty, in SortOrder, labelled by its Description, as
+    /// FBPropertySummaryWindow lists them read-only. Name and the input pins go in the upper grid,
+    /// the rest in the lower one.
     /// </summary>
     public partial class PropertiesControl : UserControl
     {
@@ -144,14 +144,12 @@ namespace FunctionBlockDesigner
 
             var propsList = from props in fbSelected.GetType().GetProperties()
                             let att = (FBConfigurablePropertyAttribute)Attribute.GetCustomAttribute(props, typeof(FBConfigurablePropertyAttribute))
-                            let attSource = (FBConfigurablePropertyDataSourceAttribute)Attribute.GetCustomAttribute(props, typeof(FBConfigurablePropertyDataSourceAttribute))
                             where att != null
                             orderby att.SortOrder
                             select new
                             {
                                 AttName = string.IsNullOrEmpty(att.Description) ? props.Name : att.Description
                                 , Att = att
-                                , Method = (attSource != null ? attSource.Method : string.Empty)
                                 , IsExternal = Attribute.IsDefined(props, typeof(ExternalAssignmentAttribute))
                                 , PropInfo = props
                             };
@@ -189,11 +187,11 @@ namespace FunctionBlockDesigner
                 }
                 else if (element.AttName == "Name")
                 {
-                    AddRowToGrid(CreateEditor(item, element.Method), element.AttName, this.gridInputs, ref iInputsRowNumber);
+                    AddRowToGrid(CreateEditor(item), element.AttName, this.gridInputs, ref iInputsRowNumber);
                 }
                 else
                 {
-                    AddRowToGrid(CreateEditor(item, element.Method), element.AttName, this.gridProps, ref iPropsRowNumber);
+                    AddRowToGrid(CreateEditor(item), element.AttName, this.gridProps, ref iPropsRowNumber);
                 }
             }
 
@@ -254,41 +252,14 @@ namespace FunctionBlockDesigner
         }
 
         /// <summary>
-        /// Picks the editor from the edited type: TimeSpanBox for times, ScalarBox for the float and
-        /// short values the device holds, NumericTextBox for other numbers, ColorComboBox for colours,
-        /// a choice list for enumerations, data sources and the other value sets, and a text box for
-        /// strings. Anything else is shown read-only.
+        /// Picks the editor from the property's type: TimeSpanBox for times, ScalarBox for the
+        /// float and short values the device holds, ColorComboBox for colours, a choice list for
+        /// enumerations and the other value sets, and a text box for strings.
         /// </summary>
-        protected UIElement CreateEditor(PropertyEditorItem item, string strDataSourceMethod)
+        protected UIElement CreateEditor(PropertyEditorItem item)
         {
-            Type type = GetEditedType(item.PropInfo);
+            Type type = item.PropInfo.PropertyType;
             object objValue = GetEditedValue(item);
-            // A FunctionBlockProperty is written through its Property field, so it needs no setter.
-            bool bWritable = IsFunctionBlockProperty(item.PropInfo.PropertyType) ? item.PropInfo.GetValue(item.Block, null) != null : item.PropInfo.CanWrite;
-
-            if (!bWritable)
-            {
-                TextBlock txtReadOnly = new TextBlock();
-                txtReadOnly.Text = objValue.ToStringNullSafe();
-                txtReadOnly.Margin = new Thickness(0, 3, 0, 0);
-                return txtReadOnly;
-            }
-
-            if (!string.IsNullOrEmpty(strDataSourceMethod))
-            {
-                // The choices are what the block's data source method returns.
-                List<KeyValuePair<string, object>> lstChoices = new List<KeyValuePair<string, object>>();
-                MethodInfo miSource = item.Block.GetType().GetMethod(strDataSourceMethod);
-                IEnumerable choices = (miSource != null) ? miSource.Invoke(item.Block, null) as IEnumerable : null;
-                if (choices != null)
-                {
-                    foreach (object objChoice in choices)
-                    {
-                        lstChoices.Add(new KeyValuePair<string, object>(objChoice.ToStringNullSafe(), objChoice));
-                    }
-                }
-                return CreateChoiceEditor(item, lstChoices);
-            }
 
             if (type == typeof(TimeSpan))
             {
@@ -296,27 +267,11 @@ namespace FunctionBlockDesigner
             }
             else if (type == typeof(float))
             {
-                double dMin = GetLimit(item.Block, item.Attribute.MinValueMethod, item.Attribute.MinValue);
-                double dMax = GetLimit(item.Block, item.Attribute.MaxValueMethod, item.Attribute.MaxValue);
-                float? fMin = (dMin > float.MinValue) ? (float?)dMin : null;
-                float? fMax = (dMax < float.MaxValue) ? (float?)dMax : null;
-                return AddTextEditor(new ScalarBox(ScalarType.Float, (float?)objValue, fMin, fMax), item);
+                return AddTextEditor(new ScalarBox(ScalarType.Float, (float?)objValue, null, null), item);
             }
             else if (type == typeof(short))
             {
-                double dMin = GetLimit(item.Block, item.Attribute.MinValueMethod, item.Attribute.MinValue);
-                double dMax = GetLimit(item.Block, item.Attribute.MaxValueMethod, item.Attribute.MaxValue);
-                short? sMin = (dMin > short.MinValue) ? (short?)dMin : null;
-                short? sMax = (dMax < short.MaxValue) ? (short?)dMax : null;
-                return AddTextEditor(new ScalarBox(ScalarType.Short, (short?)objValue, sMin, sMax), item);
-            }
-            else if ((type.IsPrimitive && type != typeof(bool) && type != typeof(char)) || type == typeof(decimal))
-            {
-                NumericTextBox txtNumber = new NumericTextBox();
-                txtNumber.Text = objValue.ToStringNullSafe();
-                txtNumber.DecimalsAllowed = (type == typeof(double) || type == typeof(decimal));
-                txtNumber.MinusAllowed = !(type == typeof(byte) || type == typeof(ushort) || type == typeof(uint) || type == typeof(ulong));
-                return AddTextEditor(txtNumber, item);
+                return AddTextEditor(new ScalarBox(ScalarType.Short, (short?)objValue, null, null), item);
             }
             else if (type == typeof(Color))
             {
@@ -365,25 +320,19 @@ namespace FunctionBlockDesigner
                 }
                 return CreateChoiceEditor(item, lstChoices);
             }
-            else if (type == typeof(string))
-            {
-                TextBox txtString = new TextBox();
-                txtString.Text = objValue.ToStringNullSafe();
-                if (item.Attribute.NumLines > 1)
-                {
-                    txtString.AcceptsReturn = true;
-                    txtString.TextWrapping = TextWrapping.Wrap;
-                    txtString.MinLines = item.Attribute.NumLines;
-                    txtString.MaxLines = item.Attribute.NumLines;
-                    txtString.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-                }
-                return AddTextEditor(txtString, item);
-            }
 
-            TextBlock txtValue = new TextBlock();
-            txtValue.Text = objValue.ToStringNullSafe();
-            txtValue.Margin = new Thickness(0, 3, 0, 0);
-            return txtValue;
+            // The other configurable properties are strings.
+            TextBox txtString = new TextBox();
+            txtString.Text = objValue.ToStringNullSafe();
+            if (item.Attribute.NumLines > 1)
+            {
+                txtString.AcceptsReturn = true;
+                txtString.TextWrapping = TextWrapping.Wrap;
+                txtString.MinLines = item.Attribute.NumLines;
+                txtString.MaxLines = item.Attribute.NumLines;
+                txtString.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            }
+            return AddTextEditor(txtString, item);
         }
 
         protected TextBox AddTextEditor(TextBox txt, PropertyEditorItem item)
@@ -433,9 +382,9 @@ namespace FunctionBlockDesigner
         }
 
         /// <summary>
-        /// Fills a pin control's list with the pins this pin can be assigned to: those of the blocks
-        /// beside it that it can consume, after an empty entry that clears the assignment. A pin
-        /// marked ExternalAssignment is assigned from outside this level, so it only shows its
+        /// Fills a pin control's list with the pins this pin can be assigned to: those of the
+        /// blocks beside it that it can consume, after an empty entry that clears the assignment. A
+        /// pin marked ExternalAssignment is assigned from outside this level, so it only shows its
         /// assignment.
         /// </summary>
         protected void ConfigurePinAssignment(ComboBox cbo, Pin pin, bool bExternalAssignment)
@@ -568,27 +517,9 @@ namespace FunctionBlockDesigner
 
         #region Reading and Writing Values
 
-        protected static bool IsFunctionBlockProperty(Type type)
-        {
-            return type.IsGenericType && type.GetGenericTypeDefinition() == typeof(FunctionBlockProperty<>);
-        }
-
-        /// <summary>
-        /// The type edited: for a FunctionBlockProperty&lt;T&gt; it is T, the type of its Property.
-        /// </summary>
-        protected static Type GetEditedType(PropertyInfo pi)
-        {
-            return IsFunctionBlockProperty(pi.PropertyType) ? pi.PropertyType.GetGenericArguments()[0] : pi.PropertyType;
-        }
-
         protected static object GetEditedValue(PropertyEditorItem item)
         {
-            object objValue = item.PropInfo.GetValue(item.Block, null);
-            if (IsFunctionBlockProperty(item.PropInfo.PropertyType) && objValue != null)
-            {
-                objValue = item.PropInfo.PropertyType.GetField("Property").GetValue(objValue);
-            }
-            return objValue;
+            return item.PropInfo.GetValue(item.Block, null);
         }
 
         /// <summary>
@@ -608,36 +539,11 @@ namespace FunctionBlockDesigner
                 MainWindow.Window.CurrentProgram.Modified = true;
             }
 
-            if (IsFunctionBlockProperty(item.PropInfo.PropertyType))
-            {
-                object objProperty = item.PropInfo.GetValue(item.Block, null);
-                item.PropInfo.PropertyType.GetField("Property").SetValue(objProperty, objNewValue);
-            }
-            else
-            {
-                item.PropInfo.SetValue(item.Block, objNewValue, null);
-            }
+            item.PropInfo.SetValue(item.Block, objNewValue, null);
             if (PropertyUpdated != null)
             {
                 PropertyUpdated(item.Block);
             }
-        }
-
-        /// <summary>
-        /// A limit comes from the named method of the block when one is given, otherwise it is the
-        /// fixed one of the attribute.
-        /// </summary>
-        protected static double GetLimit(FunctionBlock fb, string strMethod, double dFixedLimit)
-        {
-            if (!string.IsNullOrEmpty(strMethod))
-            {
-                MethodInfo mi = fb.GetType().GetMethod(strMethod);
-                if (mi != null)
-                {
-                    return Convert.ToDouble(mi.Invoke(fb, null));
-                }
-            }
-            return dFixedLimit;
         }
 
         /// <summary>
@@ -668,25 +574,6 @@ namespace FunctionBlockDesigner
                 if (string.IsNullOrEmpty(strError))
                 {
                     objValue = (box.ScalarType == ScalarType.Short) ? (object)short.Parse(box.Text) : (object)float.Parse(box.Text);
-                }
-            }
-            else if (txt is NumericTextBox)
-            {
-                Type type = GetEditedType(item.PropInfo);
-                try
-                {
-                    objValue = Convert.ChangeType(txt.Text, type);
-                    double dValue = Convert.ToDouble(objValue);
-                    double dMin = GetLimit(item.Block, item.Attribute.MinValueMethod, item.Attribute.MinValue);
-                    double dMax = GetLimit(item.Block, item.Attribute.MaxValueMethod, item.Attribute.MaxValue);
-                    if (dValue > dMax)
-                        strError = string.Format("The property value is not valid. The value must not exceed {0}.", dMax);
-                    else if (dValue < dMin)
-                        strError = string.Format("The property value is not valid. The value must not be less than {0}.", dMin);
-                }
-                catch (Exception)
-                {
-                    strError = "The property value is not valid. The value must be a number.";
                 }
             }
             else
@@ -731,11 +618,17 @@ namespace FunctionBlockDesigner
             {
                 // Escape puts back the value last committed.
                 if (txt is TimeSpanBox)
+                {
                     (txt as TimeSpanBox).RestoreValue();
+                }
                 else if (txt is ScalarBox)
+                {
                     (txt as ScalarBox).RestoreValue();
+                }
                 else
+                {
                     txt.Text = GetEditedValue(item).ToStringNullSafe();
+                }
                 e.Handled = true;
             }
         }

@@ -1,11 +1,12 @@
 /*
  * tfcomm.c - a plain stand-in for the maker's native tfcomm.dll, for Linux only.
  *
- * The real library and the X-Series controller behind it cannot be had. This one exports every
+ * The real library and the X-Series controller behind it cannot be had. This one exports each
  * function that 002_TFRmtComm declares with [DllImport("tfcomm.dll")] (LanroFen.Comm, RmtConnect,
- * CommPort), with the signatures and Pack=1 layouts those declarations marshal, and keeps one
- * simulated X-Series controller in memory. Built by tfcomm.targets into libtfcomm.dll.so beside the
- * assemblies that load it; on Windows the real DLL is used and this file is not built.
+ * CommPort) and calls, with the signatures and Pack=1 layouts those declarations marshal, and
+ * keeps one simulated X-Series controller in memory. Built by tfcomm.targets into
+ * libtfcomm.dll.so beside the assemblies that load it; on Windows the real DLL is used and this
+ * file is not built.
  *
  * Strings: declarations without CharSet pass UTF-8; CharSet.Unicode ones and [MarshalAs(LPWStr)]
  * pass UTF-16 (char16_t). A C# bool is a 4-byte BOOL (int32_t).
@@ -149,11 +150,9 @@ static char *utf8_from16(const char16_t *s)
     Buf b = { 0 };
     for (; s && *s; s++) {
         uint32_t c = *s;
-        if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) { c = 0x10000 + ((c - 0xD800) << 10) + (s[1] - 0xDC00); s++; }
         if (c < 0x80) put8(&b, c);
         else if (c < 0x800) { put8(&b, 0xC0 | c >> 6); put8(&b, 0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { put8(&b, 0xE0 | c >> 12); put8(&b, 0x80 | (c >> 6 & 0x3F)); put8(&b, 0x80 | (c & 0x3F)); }
-        else { put8(&b, 0xF0 | c >> 18); put8(&b, 0x80 | (c >> 12 & 0x3F)); put8(&b, 0x80 | (c >> 6 & 0x3F)); put8(&b, 0x80 | (c & 0x3F)); }
+        else { put8(&b, 0xE0 | c >> 12); put8(&b, 0x80 | (c >> 6 & 0x3F)); put8(&b, 0x80 | (c & 0x3F)); }
     }
     put8(&b, 0);
     return (char *)b.p;
@@ -576,7 +575,7 @@ EXPORT void *TFComm_XProto_GetRegister(void *pResp, XRegister xreg)
 /* ---------- comm objects and their request queue ---------- */
 typedef struct QNode { Req *req; struct QNode *next; } QNode;
 typedef struct Comm {
-    int type, port, protocol, connected, stop, running, selfdelete;
+    int type, port, connected, stop, running, selfdelete;
     char addr[64];
     pthread_t th;
     pthread_cond_t cv;
@@ -638,7 +637,8 @@ static void *comm_worker(void *arg)
 EXPORT void *TFComm_Create(int32_t PortType, int32_t PortNum, int32_t InitialProtocol, const char *Parms)
 {
     Comm *c = calloc(1, sizeof *c);
-    c->type = PortType; c->port = PortNum; c->protocol = InitialProtocol;
+    (void)InitialProtocol;
+    c->type = PortType; c->port = PortNum;
     copyz(c->addr, Parms, sizeof c->addr);
     pthread_cond_init(&c->cv, NULL);
     pthread_mutex_lock(&g_mu);
@@ -969,21 +969,6 @@ EXPORT int32_t GetMessageLength(const uint8_t *pBfr)
 }
 EXPORT void *TFComm_XProto_CreateCommResp(const uint8_t *pBfr, int32_t length, int32_t stat) { return resp_parse(pBfr, length, stat); }
 EXPORT void TFComm_XProto_DeleteCommResp(void *comrsp) { resp_free(comrsp); }
-/* At most 15 characters, so a default StringBuilder holds it. */
-EXPORT int32_t GetErrorText(int32_t nCode, char16_t *sb)
-{
-    char t[16];
-    switch (nCode) {
-    case XS_OK: copyz(t, "OK", sizeof t); break;
-    case 9: copyz(t, "Timed out", sizeof t); break;
-    case XS_BADREQ: copyz(t, "Request failed", sizeof t); break;
-    case XS_NOFILE: copyz(t, "File not found", sizeof t); break;
-    case XS_NOLINK: copyz(t, "Not connected", sizeof t); break;
-    default: snprintf(t, sizeof t, "Error %d", nCode); break;
-    }
-    if (sb) to16(sb, 16, t);
-    return (int32_t)strlen(t);
-}
 
 /* ---------- test-only calls ---------- */
 EXPORT void TFSim_Reset(void) { pthread_mutex_lock(&g_mu); dev_seed(); pthread_mutex_unlock(&g_mu); }

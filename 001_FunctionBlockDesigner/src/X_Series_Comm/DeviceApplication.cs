@@ -37,8 +37,8 @@ namespace X_Series_Comm
         }
 
         /// <summary>
-        /// The name of the application's file on the device, without folder and extension: AppID and
-        /// Instance in decimal joined by an underscore, e.g. "18_0" (at most 7 characters).
+        /// The name of the application's file on the device, without folder and extension: AppID
+        /// and Instance in decimal joined by an underscore, e.g. "18_0" (at most 7 characters).
         /// </summary>
         public override string ToString()
         {
