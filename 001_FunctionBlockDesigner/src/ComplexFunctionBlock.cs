@@ -2006,6 +2006,21 @@ namespace FunctionBlockDesigner
             }
         }
 
+        /// <summary>
+        /// The printed page in WPF pixels: the paper size, width and height swapped in landscape.
+        /// </summary>
+        public Size PrinterPageSize
+        {
+            get
+            {
+                if (this.m_bPrinterPageIsLandscape)
+                {
+                    return new Size(this.m_paperSize.HeightInWpfPixels, this.m_paperSize.WidthInWpfPixels);
+                }
+                return new Size(this.m_paperSize.WidthInWpfPixels, this.m_paperSize.HeightInWpfPixels);
+            }
+        }
+
         public double PrintMarginLeft
         {
             get

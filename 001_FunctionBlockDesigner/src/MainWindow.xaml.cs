@@ -1772,18 +1772,7 @@ namespace FunctionBlockDesigner
                         // before.
                         CurrentProgramControl.ShowPageBreaks( false );
 
-                        Size size;
-                        if ( cfb.PrinterPageIsLandscape )
-                        {
-                            // If Landscape, then the width and height will be swapped
-                            size = new Size( cfb.PaperSize.HeightInWpfPixels, cfb.PaperSize.WidthInWpfPixels );
-                        }
-                        else
-                        {
-                            size = new Size( cfb.PaperSize.WidthInWpfPixels, cfb.PaperSize.HeightInWpfPixels );
-                        }
-
-                        DrawingPagePaginator paginator = new DrawingPagePaginator( CurrentProgramControl.Canvas.DrawingPage, size );
+                        DrawingPagePaginator paginator = new DrawingPagePaginator( CurrentProgramControl.Canvas.DrawingPage, cfb.PrinterPageSize );
                         Transform xformOriginal = CurrentProgramControl.Canvas.DrawingPage.Transform;
                         Boolean bShowGrid = CurrentProgramControl.Canvas.ShowGrid;
 

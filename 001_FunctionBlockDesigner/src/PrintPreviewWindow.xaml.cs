@@ -28,12 +28,8 @@ namespace FunctionBlockDesigner
     {
       this.InitializeComponent();
 
-      // The page has the program's paper size, width and height swapped in landscape, as Print
-      // uses.
-      ComplexFunctionBlock cfb = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock;
-      Size pagesize = cfb.PrinterPageIsLandscape
-        ? new Size(cfb.PaperSize.HeightInWpfPixels, cfb.PaperSize.WidthInWpfPixels)
-        : new Size(cfb.PaperSize.WidthInWpfPixels, cfb.PaperSize.HeightInWpfPixels);
+      // The page Print uses.
+      Size pagesize = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.PrinterPageSize;
 
       // Set the data context for the page indicator.
       this.DataContext = this;
