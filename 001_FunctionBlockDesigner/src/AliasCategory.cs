@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Security;
 
 namespace FunctionBlockDesigner
 {
@@ -28,7 +29,7 @@ namespace FunctionBlockDesigner
             // A category without a name writes nothing, not even its parameters.
             if (!String.IsNullOrEmpty(CategoryName))
             {
-                sbBlockXML.AppendFormat("<Category Name=\"{0}\">", CategoryName);
+                sbBlockXML.AppendFormat("<Category Name=\"{0}\">", SecurityElement.Escape(CategoryName));
                 // Parameters must not be null once a name is set, or this loop throws. An empty
                 // list gives an empty Category element.
                 foreach (AliasParameter ParA in Parameters)
