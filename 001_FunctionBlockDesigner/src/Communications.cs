@@ -294,6 +294,7 @@ namespace FunctionBlockDesigner
                 catch (Exception ex)
                 {
                     Console.WriteLine("Exception while attempting to save Operations app to device: {0}", ex.ToString());
+                    Log(string.Format("Failed to save Operations application to device: {0}", ex.Message));
                 }
             }
         }
@@ -440,9 +441,15 @@ namespace FunctionBlockDesigner
 
                             // The description read from the n + 220 array is attached to the
                             // value. Pin-to-variable matching later compares against it.
-                            vArrayVar.OptionalDescription = vArrayVarDesc.StringValue;
+                            if (vArrayVar != null && vArrayVarDesc != null)
+                            {
+                                vArrayVar.OptionalDescription = vArrayVarDesc.StringValue;
+                            }
 
-                            hrvi.VariableList.Add(XSeriesComm.Device.GetVariable(arrayVarAddress));
+                            if (vArrayVar != null)
+                            {
+                                hrvi.VariableList.Add(vArrayVar);
+                            }
                         }
                     }
                 }
@@ -706,7 +713,13 @@ namespace FunctionBlockDesigner
                     {
                         if (fb is ComplexFunctionBlock)
                         {
+                            Dictionary<XSeriesAddress, Pin> dictOuter = s_dictPollDebugAddresses;
                             ConfigureFBOutputValuePolling(iAppID, iInstance, fb as ComplexFunctionBlock);
+                            foreach (KeyValuePair<XSeriesAddress, Pin> kvp in s_dictPollDebugAddresses)
+                            {
+                                dictOuter[kvp.Key] = kvp.Value;
+                            }
+                            s_dictPollDebugAddresses = dictOuter;
                         }
 
                         // These block kinds are not polled for output values.
