@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text;
+using System.Globalization;
 using TorbeFen;
 using FunctionBlockDesigner.Extensions;
 using FunctionBlockDesigner.BlockCalculator;
@@ -2512,7 +2513,7 @@ namespace FunctionBlockDesigner
 
 						double dX = m_dX / serializeInBlockScaleFactor / 96;
 
-						sb.Append( string.Format( "{0}, {1}", p.X / serializeInBlockScaleFactor / 96, p.Y / serializeInBlockScaleFactor / 96 ) );
+						sb.Append( string.Format( CultureInfo.InvariantCulture, "{0}, {1}", p.X / serializeInBlockScaleFactor / 96, p.Y / serializeInBlockScaleFactor / 96 ) );
 					}
 
 					string strPoints = sb.ToString();
@@ -2570,8 +2571,8 @@ namespace FunctionBlockDesigner
 					{
 						for ( int i = 0; i < iLength / 2; i++ )
 						{
-							x = Double.Parse( astrPoints[ 2 * i ] );
-							y = Double.Parse( astrPoints[ 2 * i + 1 ] );
+							x = Double.Parse( astrPoints[ 2 * i ], CultureInfo.InvariantCulture );
+							y = Double.Parse( astrPoints[ 2 * i + 1 ], CultureInfo.InvariantCulture );
 							x *= serializeInBlockScaleFactor * 96;
 							y *= serializeInBlockScaleFactor * 96;
 							point = new Point( x, y );
