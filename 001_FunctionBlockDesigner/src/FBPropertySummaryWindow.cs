@@ -185,7 +185,7 @@ namespace FunctionBlockDesigner
                 foreach(var element in propsList)
                 {
                     TextBlock txtProp = new TextBlock();
-                    txtProp.Height = 15;
+                    txtProp.Height = 15 * Math.Max(1, element.AttNumLines);
                     txtProp.FontSize = 12;
                     txtProp.FontWeight = FontWeights.Normal;
                     txtProp.Margin = new Thickness(0, 0, 0, 0);
