@@ -397,7 +397,7 @@ namespace FunctionBlockDesigner
                 // loaded name as its label.
                 if (m_complexInputPin == null)
                 {
-                    m_complexInputPin = new Pin(Parent, PinType.ReferenceConsumer, Name);
+                    m_complexInputPin = new Pin(Parent, PinType.ReferenceSupplier, Name);
                 }
                 else
                 {
