@@ -98,7 +98,7 @@ namespace FunctionBlockDesigner
             if (dgIV.SelectedIndex >= 0)
             {
                 // Deletion only happens while more than one variable exists, since variable blocks
-                // that used the deleted entry are rebound to the first list entry.
+                // that used the deleted entry are rebound to the first remaining list entry.
                 if (MainWindow.Window != null && MainWindow.Window.CurrentProgram != null && MainWindow.Window.CurrentProgram.ComplexFunctionBlock != null && MainWindow.Window.CurrentProgramControl != null && MainWindow.Window.CurrentProgramControl.Canvas != null && MainWindow.Window.CurrentProgram.IVMgr.m_lstVars.Count > 1)
                 {
                     int iIndex = dgIV.SelectedIndex;
@@ -129,9 +129,9 @@ namespace FunctionBlockDesigner
                                 }
 
                                 // Blocks bound to the deleted variable are rebound to the first
-                                // list entry and redrawn, so none keep a reference to a removed
-                                // variable.
-                                vfb.Variable = MainWindow.Window.CurrentProgram.IVMgr.m_lstVars[0];
+                                // remaining list entry and redrawn, so none keep a reference to a
+                                // removed variable.
+                                vfb.Variable = MainWindow.Window.CurrentProgram.IVMgr.m_lstVars[(iIndex + m_iNumUnassigned == 0) ? 1 : 0];
                                 MainWindow.Window.CurrentProgramControl.Canvas.UpdateFunctionBlockAppearance(vfb);
                             }
                         }
