@@ -96,7 +96,7 @@ namespace FunctionBlockDesigner
           // the right.
           if (tile.Right < rect.X + rect.Width)
           {
-            tile = tile.BottomRight;
+            tile = FindTile(tile.Right, Math.Max(tile.Y, rect.Y));
           }
           else
           {
@@ -686,7 +686,10 @@ namespace FunctionBlockDesigner
 
               Tile.s_bSuspendDebugChecks = false;
 
-              Tiles.Add(newTile);
+              if (currObstructionTile == leftTile)
+              {
+                Tiles.Add(newTile);
+              }
             }
           }
           else
@@ -798,7 +801,10 @@ namespace FunctionBlockDesigner
 
               Tile.s_bSuspendDebugChecks = false;
 
-              Tiles.Add(newTile);
+              if (currObstructionTile == leftTile)
+              {
+                Tiles.Add(newTile);
+              }
             } // if (rect.Right < currObstructionTile.Right)
             else
             {
@@ -1220,7 +1226,8 @@ namespace FunctionBlockDesigner
             iVSegmentMinY = Math.Min(vSegment.Y1, vSegment.Y2);
             iVSegmentMaxY = Math.Max(vSegment.Y1, vSegment.Y2);
 
-            if ((iVSegmentMinY > iMinY && iVSegmentMinY < iMaxY) ||
+            if ((iVSegmentMinY == iMinY && iVSegmentMaxY == iMaxY && iMinY < iMaxY) ||
+                (iVSegmentMinY > iMinY && iVSegmentMinY < iMaxY) ||
                 (iVSegmentMaxY > iMinY && iVSegmentMaxY < iMaxY) ||
                 (iMinY > iVSegmentMinY && iMinY < iVSegmentMaxY) ||
                 (iMaxY > iVSegmentMinY && iMaxY < iVSegmentMaxY))
@@ -1288,7 +1295,8 @@ namespace FunctionBlockDesigner
             iHSegmentMinX = Math.Min(hSegment.X1, hSegment.X2);
             iHSegmentMaxX = Math.Max(hSegment.X1, hSegment.X2);
 
-            if ((iHSegmentMinX > iMinX && iHSegmentMinX < iMaxX) ||
+            if ((iHSegmentMinX == iMinX && iHSegmentMaxX == iMaxX && iMinX < iMaxX) ||
+                (iHSegmentMinX > iMinX && iHSegmentMinX < iMaxX) ||
                 (iHSegmentMaxX > iMinX && iHSegmentMaxX < iMaxX) ||
                 (iMinX > iHSegmentMinX && iMinX < iHSegmentMaxX) ||
                 (iMaxX > iHSegmentMinX && iMaxX < iHSegmentMaxX))
