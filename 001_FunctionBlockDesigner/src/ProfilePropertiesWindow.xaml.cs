@@ -140,10 +140,9 @@ namespace FunctionBlockDesigner
                     ((ProfileListViewDataItem)(lvProfile.SelectedItem)).InstanceNames = instanceNameWindow.InstanceDataItem.InstanceNames;
                 }
 
-                // BeginInit/EndInit forces the list to refresh so the Instances column shows the
+                // Refreshing the items forces the list to update so the Instances column shows the
                 // new count.
-                lvProfile.BeginInit();
-                lvProfile.EndInit();
+                lvProfile.Items.Refresh();
             }
             catch (System.Exception except)
             {
