@@ -392,9 +392,8 @@ namespace FunctionBlockDesigner
         }
 
         /// <summary>
-        /// Returns false only when the user cancels or abandons Save As, so callers go ahead with
-        /// closing or replacing the program otherwise. A save that fails with an error still
-        /// returns true.
+        /// Returns false when the user cancels or abandons Save As, or when the save fails, so
+        /// callers go ahead with closing or replacing the program otherwise.
         /// </summary>
         public bool HandleDirtyBit()
         {
@@ -416,6 +415,9 @@ namespace FunctionBlockDesigner
                     {
                         this.SaveFile();
                     }
+
+                    if (this.Modified)
+                        bReturn = false;
                 }
                 else if (result == System.Windows.MessageBoxResult.Cancel)
                 {
@@ -427,8 +429,8 @@ namespace FunctionBlockDesigner
         }
 
         /// <summary>
-        /// Writes the program like SaveFile but does not change the stored path or the recent-file
-        /// list; it still clears the dirty flag.
+        /// Writes the program like SaveFile but does not change the stored path, the recent-file
+        /// list, or the new and modified flags.
         /// </summary>
         public void ExportToFile(string strFilename, int? iInstance)
         {
@@ -449,8 +451,6 @@ namespace FunctionBlockDesigner
 
                 SerializeAll(ar, string.Empty);
 
-                m_bNew = false;
-                this.Modified = false;
                 MainWindow.Window.UpdateTitleBar();
                 MainWindow.Window.UpdateTabName();
             }
@@ -635,7 +635,7 @@ namespace FunctionBlockDesigner
 
                 if (addr != null)
                 {
-                    if (dictLookup.ContainsKey(addr))
+                    if (dictLookup.ContainsKey(addr) && dictLookup[addr] != null)
                     {
                         iterPin.Assignment = dictLookup[addr];
                     }
@@ -648,7 +648,7 @@ namespace FunctionBlockDesigner
                         XSeriesAddress addrOld = new XSeriesAddress();
                         addrOld.FromString(iterPin.AssignmentOLD);
 
-                        if (dictLookup.ContainsKey(addrOld))
+                        if (dictLookup.ContainsKey(addrOld) && dictLookup[addrOld] != null)
                             iterPin.Assignment = dictLookup[addrOld];
                     }
                 }
@@ -663,7 +663,7 @@ namespace FunctionBlockDesigner
 
                 if (addr != null)
                 {
-                    if (dictLookup.ContainsKey(addr))
+                    if (dictLookup.ContainsKey(addr) && dictLookup[addr] != null)
                         iterPin.Assignment = dictLookup[addr];
                 }
                 else
@@ -673,7 +673,7 @@ namespace FunctionBlockDesigner
                         XSeriesAddress addrOld = new XSeriesAddress();
                         addrOld.FromString(iterPin.AssignmentOLD);
 
-                        if (dictLookup.ContainsKey(addrOld))
+                        if (dictLookup.ContainsKey(addrOld) && dictLookup[addrOld] != null)
                             iterPin.Assignment = dictLookup[addrOld];
                     }
                 }
