@@ -97,9 +97,8 @@ namespace FunctionBlockDesigner
             if (XSeriesComm.Device != null)
             {
                 XSeriesComm.Device.ConnectionProgressChangedEvent += new Device.ConnectionProgressChangedEventHandler(ConnectionProgressChanged);
+                XSeriesComm.Device.ReadAppTableFromDevice();
             }
-            // Dereferences Device even when the null check above failed.
-            XSeriesComm.Device.ReadAppTableFromDevice();
             m_bgwCommWorker.RunWorkerAsync();
         }
 
@@ -257,6 +256,8 @@ namespace FunctionBlockDesigner
             catch (Exception ex)
             {
                 Console.WriteLine("Exception while saving Operations app to device: {0}", ex.ToString());
+                Communications.Log("ERROR while saving application to device.");
+                throw;
             }
         }
 
@@ -304,9 +305,12 @@ namespace FunctionBlockDesigner
             // Refresh the app table after the save
             RefreshAppTable();
 
-            // Once saved, selection changes no longer re-enable OK, so only one save is allowed
-            // per window.
-            m_bApplicationHasBeenSaved = true;
+            // Once a save succeeds, selection changes no longer re-enable OK, so only one
+            // successful save is allowed per window; a failed one can be retried.
+            if (e.Error == null)
+            {
+                m_bApplicationHasBeenSaved = true;
+            }
 
             // And update all of the FBs to reflect the new instance and conection
             if (MainWindow.Window != null && MainWindow.Window.CurrentProgramControl != null && 
