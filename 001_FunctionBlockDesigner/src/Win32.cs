@@ -30,10 +30,9 @@ namespace FunctionBlockDesigner
             if (windowHandle != IntPtr.Zero)
             {
                 int extendedStyle = GetWindowLong(windowHandle, WindowStyle);
-                // Both boxes are always removed; the two bool arguments have no effect on the
-                // result.
-                extendedStyle &= ~MaximizeBox;
-                extendedStyle &= ~MinimizeBox;
+                // Each box is shown or removed according to its bool argument.
+                extendedStyle = bShowMaximizeBox ? extendedStyle | MaximizeBox : extendedStyle & ~MaximizeBox;
+                extendedStyle = bShowMinimizeBox ? extendedStyle | MinimizeBox : extendedStyle & ~MinimizeBox;
                 SetWindowLong(windowHandle, WindowStyle, extendedStyle);
             }
         }
