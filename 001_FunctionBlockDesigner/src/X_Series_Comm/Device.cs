@@ -313,6 +313,9 @@ namespace X_Series_Comm
 
             default:
               Console.WriteLine("Timeout in Device.LocalConnect()");
+              m_LocalConnection.Abort();
+              m_LocalConnection.Dispose();
+              m_LocalConnection = null;
               if (ConnectionProgressChangedEvent != null)
               {
                 ConnectionProgressChangedEvent(9999);
@@ -461,6 +464,7 @@ namespace X_Series_Comm
     protected void ProcessReadRequest()
     {
       LanroFen.Comm.TFComm_XProto_FinalizeXRequest(m_ReadRequest, MeterID, m_strSecurityCode);
+      m_evtCommComplete.Reset();
       Communicating = true;
       if (m_bLocalProtocol)
       {
@@ -1518,7 +1522,7 @@ namespace X_Series_Comm
             int size = Math.Abs(Marshal.SizeOf((object)value));
             m_oWriteValue = new byte[size];
             IntPtr ptrData = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr((object)value, ptrData, true);
+            Marshal.StructureToPtr((object)value, ptrData, false);
             Marshal.Copy(ptrData, m_oWriteValue, 0, size);
             Marshal.FreeHGlobal(ptrData);
             bRetVal = true;
