@@ -385,20 +385,23 @@ namespace X_Series_Comm
                             if (data.Length == 3)
                             {
                                 // Each part must fit its type (byte, byte, UInt16); non-numeric or
-                                // out-of-range parts throw rather than returning null.
-                                byte device = Convert.ToByte(data[0]);
-                                byte mcode = Convert.ToByte(data[1]);
-                                UInt16 point = Convert.ToUInt16(data[2]);
-
-
-                                // Translate the device number to the correct app ID and instance.
-                                byte appId = 0;
-                                byte instance = 0;
-                                // The device number is mapped to an app ID and instance; an
-                                // unknown device leaves the address null.
-                                if (XSeriesComm.Device.GetAppIDAndInstance(device, out appId, out instance))
+                                // out-of-range parts leave the address null.
+                                byte device;
+                                byte mcode;
+                                UInt16 point;
+                                if (byte.TryParse(data[0], out device) &&
+                                    byte.TryParse(data[1], out mcode) &&
+                                    UInt16.TryParse(data[2], out point))
                                 {
-                                    addr = new XSeriesAddress(appId, instance, mcode, point);
+                                    // Translate the device number to the correct app ID and instance.
+                                    byte appId = 0;
+                                    byte instance = 0;
+                                    // The device number is mapped to an app ID and instance; an
+                                    // unknown device leaves the address null.
+                                    if (XSeriesComm.Device.GetAppIDAndInstance(device, out appId, out instance))
+                                    {
+                                        addr = new XSeriesAddress(appId, instance, mcode, point);
+                                    }
                                 }
                             }
                         }
