@@ -36,7 +36,7 @@ namespace X_Series_Comm
         //Slot is a read-only property with a get accessor only.  The reason we don't attempt to resolve the 3-tuple from the 4-tuple
         //When the 3-tuple property is accessed is that resolving the 3-tuple could fail, and we'd have nothing to return in the case
         //of a failure, further, it's a waste of resources to continually attempt a failed operation
-        public byte Slot { get { ResolveSlot(); return m_bySlot; } }
+        public byte Slot { get { if (!m_bSlotResolved) ResolveSlot(); return m_bySlot; } }
 
 
         protected bool m_bInstanceSetByDevice = false;
@@ -94,9 +94,9 @@ namespace X_Series_Comm
         }
 
         /// <summary>
-        /// On failure the slot is set to 0 but the resolved flag is not cleared, so an earlier good
-        /// result still counts as resolved. Exceptions are logged and swallowed, and a missing
-        /// device is created on demand first.
+        /// On failure the resolved flag is not cleared and a resolved slot is kept, so an earlier good
+        /// result still counts as resolved; an unresolved slot is set to 0. Exceptions are logged
+        /// and swallowed, and a missing device is created on demand first.
         /// </summary>
         public void ResolveSlot()
         {
@@ -125,7 +125,8 @@ namespace X_Series_Comm
             }
             else
             {
-                m_bySlot = 0;
+                if (!m_bSlotResolved)
+                    m_bySlot = 0;
             }
         }
         #endregion Constructors
@@ -200,8 +201,7 @@ namespace X_Series_Comm
         {
             try
             {
-                // Reading Slot starts a lookup on every call, even when the slot is already
-                // resolved.
+                // Reading Slot starts a lookup only while the slot is not yet resolved.
                 byte bySlot = Slot;
 
                 // Shows "X" in place of the slot unless it is resolved and the device set the
