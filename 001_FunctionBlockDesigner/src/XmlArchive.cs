@@ -83,7 +83,10 @@ namespace FunctionBlockDesigner
             if (m_stream != null)
             {
                 // The stream is only flushed and released here, not closed.
-                m_stream.Flush();
+                if (m_stream.CanWrite)
+                {
+                    m_stream.Flush();
+                }
                 m_stream = null;
             }
         }
@@ -254,7 +257,7 @@ namespace FunctionBlockDesigner
 
         public IEnumerable<T> ReadCollection<T>(string strCollectionName) where T : IXmlSerialize
         {
-            AddLevelToPath(strCollectionName, string.Empty);
+            bool bAdded = AddLevelToPath(strCollectionName, string.Empty);
 
             List<T> uniqueItems = new List<T>();
 
@@ -306,7 +309,8 @@ namespace FunctionBlockDesigner
             }
             else // couldn't find node
             {
-                RemoveLevelFromPath(false);                
+                if (bAdded)
+                    RemoveLevelFromPath(false);                
             }
 
             return uniqueItems;
