@@ -1279,6 +1279,9 @@ namespace ID_Manager
             }
             else
             {
+                oRecordSet.Close();
+                if (bKeepConnectionOpen == false)
+                    FCUIDS_CloseConnection();
                 throw new System.Exception("Meter id not found");			
             }
             // With bKeepConnectionOpen set, the caller is responsible for closing the connection.
