@@ -19,7 +19,7 @@ namespace FunctionBlockDesigner
             if (!string.IsNullOrEmpty(ParameterName))
             {
                 xml = string.Format("<Parameter Alias=\"{0}\">{1}.{2}</Parameter>",
-                                    ParameterName, ArrayValue, RegisterValue);
+                                    System.Security.SecurityElement.Escape(ParameterName), ArrayValue, RegisterValue);
             }
 
             return xml;
