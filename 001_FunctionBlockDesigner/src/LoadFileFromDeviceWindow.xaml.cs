@@ -778,7 +778,7 @@ namespace FunctionBlockDesigner {
 
 				if(xsaAssignment != null) {
 					// Check our dictionary for a matching internal address
-					if(dictAddresses.ContainsKey(xsaAssignment) == true) {
+					if(dictAddresses.ContainsKey(xsaAssignment) == true && dictAddresses[xsaAssignment] != null) {
 						pinAssignment.Assignment = dictAddresses[xsaAssignment];
 					} else {	// Found an external loc, but the internal location might have been added via our algorithm above if needed. Check the other dictionary
 						if(dictLinkAddresses.ContainsKey(xsaAssignment) == true) {
@@ -789,7 +789,7 @@ namespace FunctionBlockDesigner {
 					// Check for constant values here. Get to a deprecated location by converting the AssignmentOLD to a xsa				
 				    XSeriesAddress xsaConstant = new XSeriesAddress();
                     xsaConstant.FromString(pinAssignment.AssignmentOLD);
-                    if (dictAddresses.ContainsKey(xsaConstant) == true)
+                    if (dictAddresses.ContainsKey(xsaConstant) == true && dictAddresses[xsaConstant] != null)
                     {
                         pinAssignment.Assignment = dictAddresses[xsaConstant];
                     }
@@ -821,7 +821,7 @@ namespace FunctionBlockDesigner {
 
 				if(xsaAssignment != null) {
 					// Check our dictionary for a matching internal address
-					if(dictAddresses.ContainsKey(xsaAssignment) == true) {
+					if(dictAddresses.ContainsKey(xsaAssignment) == true && dictAddresses[xsaAssignment] != null) {
 						pinAssignment.Assignment = dictAddresses[xsaAssignment];
 					} else {	// Found an external loc, but the internal location might have been added via our algorithm above if needed. Check the other dictionary
 						if(dictLinkAddresses.ContainsKey(xsaAssignment) == true) {
@@ -832,7 +832,7 @@ namespace FunctionBlockDesigner {
 					// Check for constant values here. Get to a deprecated location by converting the AssignmentOLD to a xsa				
 				    XSeriesAddress xsaConstant = new XSeriesAddress();
                     xsaConstant.FromString(pinAssignment.AssignmentOLD);
-                    if (dictAddresses.ContainsKey(xsaConstant) == true)
+                    if (dictAddresses.ContainsKey(xsaConstant) == true && dictAddresses[xsaConstant] != null)
                     {
                         pinAssignment.Assignment = dictAddresses[xsaConstant];
                     }
