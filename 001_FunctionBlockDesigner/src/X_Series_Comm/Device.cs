@@ -920,6 +920,7 @@ namespace X_Series_Comm
         m_WriteRequest = LanroFen.Comm.TFComm_XProto_RequestCreate(IntPtr.Zero, m_LocalCommComplete, 0, true, 0, true, false, 255); // bIsFlash = false, bUseSecurity = True, byDestinationDevice = 255 
         LanroFen.Comm.TFComm_XProto_AddRegisterDownload(m_WriteRequest, m_WriteXRegister, m_oWriteValue, m_oWriteValue.Length);
         LanroFen.Comm.TFComm_XProto_FinalizeXRequest(m_WriteRequest, MeterID, m_strSecurityCode);
+        m_evtCommComplete.Reset();
         Communicating = true;
         if (m_bLocalProtocol && (m_LocalConnection != null))
         {
@@ -1581,6 +1582,7 @@ namespace X_Series_Comm
         m_WriteRequest = LanroFen.Comm.TFComm_XProto_RequestCreate(IntPtr.Zero, m_LocalCommComplete, 0, true, 0, true, false, 255); // bIsFlash = false, bUseSecurity = True, byDestinationDevice = 255 
         LanroFen.Comm.TFComm_XProto_DownloadFile(m_WriteRequest, null, BuildDeviceFilename(daAddr), abFunctionBlockApp, abFunctionBlockApp.Length);
         LanroFen.Comm.TFComm_XProto_FinalizeXRequest(m_WriteRequest, MeterID, m_strSecurityCode);
+        m_evtCommComplete.Reset();
         Communicating = true;
         if (m_bLocalProtocol && (m_LocalConnection != null))
         {
