@@ -281,8 +281,7 @@ namespace FunctionBlockDesigner
                 // current array and register slot. The casts truncate silently: an array index
                 // above 255 or a register above 65535 wraps.
                 MainWindow.Window.CurrentProgram.IVMgr.GetArrayAndRegister(m_ivVar, out iArray, out iRegister);
-                // The application ID is the same 0x12 as Constants.OperationsAppID.
-                m_Output.Address.AppID = 0x12;
+                m_Output.Address.AppID = Constants.OperationsAppID;
                 m_Output.Address.Instance = (byte)MainWindow.Window.CurrentProgram.Instance;
                 m_Output.Address.Array = (byte)iArray;
                 m_Output.Address.Register = (ushort)iRegister;

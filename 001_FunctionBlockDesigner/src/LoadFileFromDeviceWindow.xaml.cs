@@ -88,7 +88,7 @@ namespace FunctionBlockDesigner {
 				m_lstAppTable.Clear();
 				// Only applications with ID 18 are listed. The out flag decides below whether a
 				// connection timeout is simulated.
-				m_lstAppTable = Communications.GetFilteredAppTable(new int[] { 18 }, true, out m_bConnectedToDevice);
+				m_lstAppTable = Communications.GetFilteredAppTable(new int[] { Constants.OperationsAppID }, true, out m_bConnectedToDevice);
 			} catch(Exception ex) {
 				Console.WriteLine("Exception while getting App Table from device: {0}", ex.ToString());
 			}

@@ -1835,7 +1835,7 @@ namespace FunctionBlockDesigner
 
                         Boolean bAppFound;
                         // bAppFound is not consulted. Only the filtered list is used.
-                        List<DeviceApplication> lstDeviceApps = Communications.GetFilteredAppTable( new int[] { 18 }, false,
+                        List<DeviceApplication> lstDeviceApps = Communications.GetFilteredAppTable( new int[] { Constants.OperationsAppID }, false,
                                                                     out bAppFound );
                         // The filtered application table is indexed by the instance number of the
                         // application picked in OnDebugStart, so DebugApp must be set before this

@@ -385,7 +385,7 @@ namespace FunctionBlockDesigner
 
                 // Pin resolution and address sync run even when deserialization threw and was
                 // reported, so they operate on whatever state was loaded before the failure.
-                ResolveFunctionBlockLocationsProg(this, 18);
+                ResolveFunctionBlockLocationsProg(this, Constants.OperationsAppID);
 
                 SynchronizePinAddresses();
             }
@@ -612,9 +612,8 @@ namespace FunctionBlockDesigner
             m_bModified = false;
             m_bNew = false;
 
-            // Inputs and periodic outputs are relinked by address after every file load; 18 is the
-            // application ID this program's own addresses use throughout this class.
-            ResolveFunctionBlockLocationsProg(this, 18);
+            // Inputs and periodic outputs are relinked by address after every file load.
+            ResolveFunctionBlockLocationsProg(this, Constants.OperationsAppID);
         }
 
         protected void ResolveFunctionBlockLocationsProg(Program prog, int iAppID)
@@ -1228,7 +1227,7 @@ namespace FunctionBlockDesigner
             if (cfbTarget != null && !string.IsNullOrEmpty(strItemTag))
             {
                 XSeriesAddress xsAddr = new XSeriesAddress();
-                xsAddr.AppID = 18;
+                xsAddr.AppID = Constants.OperationsAppID;
                 xsAddr.Instance = (byte)Instance;
                 // Both splits are taken up front; a tag with no ':' gives args.Length 1, so the
                 // four-part dotted form has to be tested before the bare-name case or it would be
@@ -1487,7 +1486,7 @@ namespace FunctionBlockDesigner
 
                 if (bSetInstance)
                 {
-                    xsAddr.AppID = 18;
+                    xsAddr.AppID = Constants.OperationsAppID;
                     xsAddr.Instance = (byte)Instance;
                 }
             }
@@ -1651,7 +1650,7 @@ namespace FunctionBlockDesigner
                 {
                     // Example: instance 2, array 3, register 10 gives the key 18.2.3.10.
                     XSeriesAddress addr = new XSeriesAddress();
-                    addr.AppID = 18;
+                    addr.AppID = Constants.OperationsAppID;
                     addr.Instance = (byte)Instance;
                     addr.Array = (byte)mat.ArrayNumber;
                     addr.Register = (ushort)fb.Register;

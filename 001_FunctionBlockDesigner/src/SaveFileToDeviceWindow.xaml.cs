@@ -119,7 +119,7 @@ namespace FunctionBlockDesigner
                 m_lstAppTable.Clear(); // Clear prior app table from memory
 
                 // Pass only occurrances of NONE amd Operations Functions
-                m_lstAppTable = Communications.GetFilteredAppTable(new int[] { 255, 18 }, 
+                m_lstAppTable = Communications.GetFilteredAppTable(new int[] { Constants.SpareAppID, Constants.OperationsAppID }, 
                                                                    m_bDisplayAppTableRefreshStatus,
                                                                    out bDeviceIsCompatible);
             }
@@ -151,11 +151,11 @@ namespace FunctionBlockDesigner
             {
                 foreach (DeviceApplication da in m_lstAppTable)
                 {
-                    if (da.AppID == 18)
+                    if (da.AppID == Constants.OperationsAppID)
                     {
                         this.listView1.Items.Add(new DevAppListViewDataItem(da));
                     }
-                    if (da.AppID == 255)
+                    if (da.AppID == Constants.SpareAppID)
                     {
                         this.listViewSpare.Items.Add(new DevAppListViewDataItem(da));
                     }
@@ -212,7 +212,7 @@ namespace FunctionBlockDesigner
                             String.Format("Attempting to claim App ID {0}, Instance {1} as Slot #{2}", m_daSelected.AppID, m_daSelected.Instance, iSlotNumber));
 
                         // Claim the slot in the device's application table
-                        DeviceApplication da = XSeriesComm.Device.ClaimSlot((byte)iSlotNumber.Value, 18, m_daSelected.Description);
+                        DeviceApplication da = XSeriesComm.Device.ClaimSlot((byte)iSlotNumber.Value, Constants.OperationsAppID, m_daSelected.Description);
 
                         if (da != null)
                         {

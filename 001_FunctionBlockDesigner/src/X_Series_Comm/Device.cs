@@ -1081,7 +1081,7 @@ namespace X_Series_Comm
       bool bRetVal = false;
       if (iSlot >= 0 && iSlot < m_lstDeviceApplications.Count)
       {
-        bRetVal = m_lstDeviceApplications[iSlot].AppID == 0x12;
+        bRetVal = m_lstDeviceApplications[iSlot].AppID == FunctionBlockDesigner.Constants.OperationsAppID;
       }
 
       return bRetVal;
@@ -1178,7 +1178,7 @@ namespace X_Series_Comm
 
           // For app ID 255 no description is written, and the local description is set empty. If
           // the description write fails, Description keeps its constructed value.
-          if (byAppID != 255)
+          if (byAppID != FunctionBlockDesigner.Constants.SpareAppID)
           {
             // Set description
             addr = new XSeriesAddress((byte)0, (byte)4, (ushort)(bySlot + 1));
