@@ -574,7 +574,7 @@ namespace FunctionBlockDesigner
             // write the table in the device
             foreach (KeyValuePair<FBCapacityRegister, int> kvp in dictCapacityTable)
             {
-                XSeriesAddress xsa = new XSeriesAddress((byte)iAppID, (byte)iInstance, 255, (ushort)kvp.Key);
+                XSeriesAddress xsa = new XSeriesAddress((byte)iAppID, (byte)iInstance, Constants.CapacityArray, (ushort)kvp.Key);
                 bool bWriteValue = true;
 
                 if (bWriteValue)
@@ -1735,7 +1735,7 @@ namespace FunctionBlockDesigner
             {
                 // The block kind is used as the register in array 255. It is cast to byte, which
                 // all FBCapacityRegister values fit.
-                XSeriesAddress xsa = new XSeriesAddress((byte)iAppID, (byte)iInstance, 255, (byte)eFunctionBlock);
+                XSeriesAddress xsa = new XSeriesAddress((byte)iAppID, (byte)iInstance, Constants.CapacityArray, (byte)eFunctionBlock);
 
                 XSeriesComm.Device.AddVariable(xsa, Variable.VariableType.Short);
                 XSeriesComm.Device.Poll();
@@ -1785,7 +1785,7 @@ namespace FunctionBlockDesigner
 
             if (IsConnected)
             {
-                XSeriesAddress xsa = new XSeriesAddress((byte)iAppID, (byte)iInstance, 255, 0);
+                XSeriesAddress xsa = new XSeriesAddress((byte)iAppID, (byte)iInstance, Constants.CapacityArray, 0);
 
                 // This reads CapacityArraySize consecutive shorts from array 255, starting at
                 // register 0. The largest enum value, 24, is within that range.

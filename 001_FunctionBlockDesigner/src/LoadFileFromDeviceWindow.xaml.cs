@@ -96,7 +96,7 @@ namespace FunctionBlockDesigner {
 			if (!m_bConnectedToDevice) {
 				// A progress report runs PerformAbortIfRequired, so a cancel issued during the
 				// read still aborts the device connection.
-				ConnectionProgressChanged(9999); // Pretend that connection timed out
+				ConnectionProgressChanged(Constants.ConnectionFailureProgessCode); // Pretend that connection timed out
 			}
         }
 

@@ -60,7 +60,7 @@ namespace FunctionBlockDesigner
 
                 // 9999 is the value the progress handler treats as a communication error, not a
                 // percentage.
-                if (dProgress == 9999)
+                if (dProgress == Constants.ConnectionFailureProgessCode)
                 {
                     pbProgress.Foreground = c_scbRed;
                 }
@@ -91,7 +91,7 @@ namespace FunctionBlockDesigner
             {
                 pbProgress.Value = uiProgress;
 
-                if (uiProgress == 9999)     // Comm error
+                if (uiProgress == Constants.ConnectionFailureProgessCode)     // Comm error
                 {
                     lblLinkStateStatus.Content = "Connection failed";
                     pbProgress.Foreground = c_scbRed;

@@ -293,7 +293,7 @@ namespace X_Series_Comm
           // The index returned by WaitAny follows the array order: 0 means connected and 1 means
           // failed or aborted. ProgressUpdate signals both events, and they must be listed in this
           // order for the switch to hold.
-          switch (WaitHandle.WaitAny(new WaitHandle[] { m_evtConnected, m_evtFailedOrAborted }, 10000, false))
+          switch (WaitHandle.WaitAny(new WaitHandle[] { m_evtConnected, m_evtFailedOrAborted }, FunctionBlockDesigner.Constants.ConnectTimeoutMS, false))
           {
             case 0:
               // Succeeded
@@ -318,7 +318,7 @@ namespace X_Series_Comm
               m_LocalConnection = null;
               if (ConnectionProgressChangedEvent != null)
               {
-                ConnectionProgressChangedEvent(9999);
+                ConnectionProgressChangedEvent(FunctionBlockDesigner.Constants.ConnectionFailureProgessCode);
               }
               break;
           }
@@ -347,7 +347,7 @@ namespace X_Series_Comm
       CommunicationStatus = "Connecting";
       m_bConnectionAttemptInProgress = true;
       m_RemoteConnection = TFRmtComm.RmtConnect.RConnect(MeterID, FunctionBlockDesigner.Constants.ConnectTimeoutMS / 1000, "7777", 1, m_RemoteProgress);
-      bool bSucceeded = (m_RemoteConnection != null) && (WaitHandle.WaitAny(new WaitHandle[] { m_evtConnected, m_evtFailedOrAborted }, 10000, false) == 0);
+      bool bSucceeded = (m_RemoteConnection != null) && (WaitHandle.WaitAny(new WaitHandle[] { m_evtConnected, m_evtFailedOrAborted }, FunctionBlockDesigner.Constants.ConnectTimeoutMS, false) == 0);
       if (bSucceeded)
       {
         Location = m_RemoteConnection.ID.Location;
@@ -428,7 +428,7 @@ namespace X_Series_Comm
           XSeriesComm.DebugLog(System.Diagnostics.EventLogEntryType.Information, "Connection failed");
           if (ConnectionProgressChangedEvent != null)
           {
-            ConnectionProgressChangedEvent(9999);
+            ConnectionProgressChangedEvent(FunctionBlockDesigner.Constants.ConnectionFailureProgessCode);
           }
           break;
 
@@ -475,7 +475,7 @@ namespace X_Series_Comm
         m_RemoteConnection.AddToQueue(m_RemoteCommComplete, m_ReadRequest);
       }
 
-      if (m_evtCommComplete.WaitOne(10000, false))
+      if (m_evtCommComplete.WaitOne(FunctionBlockDesigner.Constants.ReadTimeoutMS, false))
       {
         // Succeeded
       }
@@ -484,7 +484,7 @@ namespace X_Series_Comm
         Console.WriteLine("Timeout in Device.ProcessReadRequest()");
         if (ConnectionProgressChangedEvent != null)
         {
-          ConnectionProgressChangedEvent(9999);
+          ConnectionProgressChangedEvent(FunctionBlockDesigner.Constants.ConnectionFailureProgessCode);
         }
       }
 
@@ -585,7 +585,7 @@ namespace X_Series_Comm
               Console.WriteLine("Timeout in Device.ProcessReadRequest()");
               if (ConnectionProgressChangedEvent != null)
               {
-                ConnectionProgressChangedEvent(9999);
+                ConnectionProgressChangedEvent(FunctionBlockDesigner.Constants.ConnectionFailureProgessCode);
               }
 
               // A bad read status drops the local connection, so Connected turns false and later
@@ -941,7 +941,7 @@ namespace X_Series_Comm
           Console.WriteLine("Timeout in Device.ProcessWriteRequest()");
           if (ConnectionProgressChangedEvent != null)
           {
-            ConnectionProgressChangedEvent(9999);
+            ConnectionProgressChangedEvent(FunctionBlockDesigner.Constants.ConnectionFailureProgessCode);
           }
         }
 
@@ -1606,7 +1606,7 @@ namespace X_Series_Comm
           Console.WriteLine("Timeout in Device.ProcessWriteRequest()");
           if (ConnectionProgressChangedEvent != null)
           {
-            ConnectionProgressChangedEvent(9999);
+            ConnectionProgressChangedEvent(FunctionBlockDesigner.Constants.ConnectionFailureProgessCode);
           }
         }
 
