@@ -1771,20 +1771,20 @@ namespace FunctionBlockDesigner
                 // Refreshed before writing so that, with FitToPage on, the stored page size
                 // matches the paper and margins.
                 this.UpdateDrawingPageSizeBasedOnFitToPaperSetting();
-                ar.Write("PageWidth", this.m_dDrawingPageWidth / 96.0);
-                ar.Write("PageHeight", this.m_dDrawingPageHeight / 96.0);
+                ar.Write("PageWidth", this.m_dDrawingPageWidth / Constants.WPF_Dpi);
+                ar.Write("PageHeight", this.m_dDrawingPageHeight / Constants.WPF_Dpi);
                 ar.Write("PaperSize", this.m_paperSize.Name);
-                ar.Write("LookAtX", this.m_dLookAtX / 96.0);
-                ar.Write("LookAtY", this.m_dLookAtY / 96.0);
+                ar.Write("LookAtX", this.m_dLookAtX / Constants.WPF_Dpi);
+                ar.Write("LookAtY", this.m_dLookAtY / Constants.WPF_Dpi);
 
                 ar.Write("ZoomFactor", this.m_dZoomFactor);
                 ar.Write("BlockScale", this.m_dBlockScale);
                 ar.Write("FitToPage", this.m_bFitToPaperSize);
                 ar.Write("PrinterPageIsLandscape", this.m_bPrinterPageIsLandscape);
-                ar.Write("MarginLeft", this.m_dMarginLeft / 96.0);
-                ar.Write("MarginRight", this.m_dMarginRight / 96.0);
-                ar.Write("MarginTop", this.m_dMarginTop / 96.0);
-                ar.Write("MarginBottom", this.m_dMarginBottom / 96.0);
+                ar.Write("MarginLeft", this.m_dMarginLeft / Constants.WPF_Dpi);
+                ar.Write("MarginRight", this.m_dMarginRight / Constants.WPF_Dpi);
+                ar.Write("MarginTop", this.m_dMarginTop / Constants.WPF_Dpi);
+                ar.Write("MarginBottom", this.m_dMarginBottom / Constants.WPF_Dpi);
                 ar.WriteCollection<FunctionBlock>("FunctionBlockCollection", this.FunctionBlocks);
             }
             else
@@ -1794,9 +1794,9 @@ namespace FunctionBlockDesigner
                 // can reach the program through their parent.
                 this.AssignedProgram = ar.ArchiveProg;
                 ar.Read<double>("PageWidth", ref this.m_dDrawingPageWidth);
-                this.m_dDrawingPageWidth *= 96.0;
+                this.m_dDrawingPageWidth *= Constants.WPF_Dpi;
                 ar.Read<double>("PageHeight", ref this.m_dDrawingPageHeight);
-                this.m_dDrawingPageHeight *= 96.0;
+                this.m_dDrawingPageHeight *= Constants.WPF_Dpi;
                 string strPaperSize = "";
                 bool flag = false;
                 ar.Read<string>("PaperSize", ref strPaperSize);
@@ -1814,9 +1814,9 @@ namespace FunctionBlockDesigner
                     this.m_paperSize = PaperSize.SizeList[0];
                 }
                 ar.Read<double>("LookAtX", ref this.m_dLookAtX);
-                this.m_dLookAtX *= 96;
+                this.m_dLookAtX *= Constants.WPF_Dpi;
                 ar.Read<double>("LookAtY", ref this.m_dLookAtY);
-                this.m_dLookAtY *= 96;
+                this.m_dLookAtY *= Constants.WPF_Dpi;
                 ar.Read<double>("ZoomFactor", ref this.m_dZoomFactor);
                 ar.Read<double>("BlockScale", ref this.m_dBlockScale);
                 // Each default is set before its Read so that a value the Read leaves unset keeps
@@ -1831,13 +1831,13 @@ namespace FunctionBlockDesigner
                 this.m_dMarginTop = c_dDefaultMarginInches;
                 this.m_dMarginBottom = c_dDefaultMarginInches;
                 ar.Read<double>("MarginLeft", ref this.m_dMarginLeft);
-                this.m_dMarginLeft *= 96;
+                this.m_dMarginLeft *= Constants.WPF_Dpi;
                 ar.Read<double>("MarginRight", ref this.m_dMarginRight);
-                this.m_dMarginRight *= 96;
+                this.m_dMarginRight *= Constants.WPF_Dpi;
                 ar.Read<double>("MarginTop", ref this.m_dMarginTop);
-                this.m_dMarginTop *= 96;
+                this.m_dMarginTop *= Constants.WPF_Dpi;
                 ar.Read<double>("MarginBottom", ref this.m_dMarginBottom);
-                this.m_dMarginBottom *= 96;
+                this.m_dMarginBottom *= Constants.WPF_Dpi;
                 // With FitToPage on, this replaces the PageWidth and PageHeight just read with
                 // values worked out from the paper and margins.
                 this.UpdateDrawingPageSizeBasedOnFitToPaperSetting();
@@ -1868,20 +1868,20 @@ namespace FunctionBlockDesigner
             {
                 base.Serialize(ar);
                 this.UpdateDrawingPageSizeBasedOnFitToPaperSetting();
-                ar.Write(this.m_dDrawingPageWidth / 96.0);
-                ar.Write(this.m_dDrawingPageHeight / 96.0);
+                ar.Write(this.m_dDrawingPageWidth / Constants.WPF_Dpi);
+                ar.Write(this.m_dDrawingPageHeight / Constants.WPF_Dpi);
                 ar.Write(this.m_paperSize.Name);
-                ar.Write(this.m_dLookAtX / 96.0);
-                ar.Write(this.m_dLookAtY / 96.0);
+                ar.Write(this.m_dLookAtX / Constants.WPF_Dpi);
+                ar.Write(this.m_dLookAtY / Constants.WPF_Dpi);
 
                 ar.Write(this.m_dZoomFactor);
                 ar.Write(this.m_dBlockScale);
                 ar.Write(this.m_bFitToPaperSize);
                 ar.Write(this.m_bPrinterPageIsLandscape);
-                ar.Write(this.m_dMarginLeft / 96.0);
-                ar.Write(this.m_dMarginRight / 96.0);
-                ar.Write(this.m_dMarginTop / 96.0);
-                ar.Write(this.m_dMarginBottom / 96.0);
+                ar.Write(this.m_dMarginLeft / Constants.WPF_Dpi);
+                ar.Write(this.m_dMarginRight / Constants.WPF_Dpi);
+                ar.Write(this.m_dMarginTop / Constants.WPF_Dpi);
+                ar.Write(this.m_dMarginBottom / Constants.WPF_Dpi);
                 ar.Write(this.FunctionBlocks.Count);
                 foreach (FunctionBlock block in this.FunctionBlocks)
                 {
@@ -1896,9 +1896,9 @@ namespace FunctionBlockDesigner
                 this.AssignedProgram = ar.ArchiveProg;
                 base.Serialize(ar);
                 this.m_dDrawingPageWidth = ar.ReadDouble();
-                this.m_dDrawingPageWidth *= 96;
+                this.m_dDrawingPageWidth *= Constants.WPF_Dpi;
                 this.m_dDrawingPageHeight = ar.ReadDouble();
-                this.m_dDrawingPageHeight *= 96;
+                this.m_dDrawingPageHeight *= Constants.WPF_Dpi;
                 string strPaperSize = ar.ReadString();
                 bool flag = false;
                 for (int i = 0; i < PaperSize.SizeList.Count; i++)
@@ -1915,21 +1915,21 @@ namespace FunctionBlockDesigner
                     this.m_paperSize = PaperSize.SizeList[0];
                 }
                 this.m_dLookAtX = ar.ReadDouble();
-                this.m_dLookAtX *= 96;
+                this.m_dLookAtX *= Constants.WPF_Dpi;
                 this.m_dLookAtY = ar.ReadDouble();
-                this.m_dLookAtY *= 96;
+                this.m_dLookAtY *= Constants.WPF_Dpi;
                 this.m_dZoomFactor = ar.ReadDouble();
                 this.m_dBlockScale = ar.ReadDouble();
                 this.m_bFitToPaperSize = ar.ReadBool();
                 this.m_bPrinterPageIsLandscape = ar.ReadBool();
                 this.m_dMarginLeft = ar.ReadDouble();
-                this.m_dMarginLeft *= 96;
+                this.m_dMarginLeft *= Constants.WPF_Dpi;
                 this.m_dMarginRight = ar.ReadDouble();
-                this.m_dMarginRight *= 96;
+                this.m_dMarginRight *= Constants.WPF_Dpi;
                 this.m_dMarginTop = ar.ReadDouble();
-                this.m_dMarginTop *= 96;
+                this.m_dMarginTop *= Constants.WPF_Dpi;
                 this.m_dMarginBottom = ar.ReadDouble();
-                this.m_dMarginBottom *= 96;
+                this.m_dMarginBottom *= Constants.WPF_Dpi;
                 this.UpdateDrawingPageSizeBasedOnFitToPaperSetting();
                 int num2 = ar.ReadInt32();
                 List<FunctionBlock> lstBlocks = new List<FunctionBlock>();

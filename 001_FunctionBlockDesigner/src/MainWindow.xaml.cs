@@ -1669,8 +1669,8 @@ namespace FunctionBlockDesigner
                 if ( Window.CurrentProgramControl != null )
                 {
                     // WPF units are 1/96 inch. A 1056-unit page width shows as 11 inches.
-                    dlgPageSetup.DrawingPageWidthInches = cfb.DrawingPageWidth / 96.0;
-                    dlgPageSetup.DrawingPageHeightInches = cfb.DrawingPageHeight / 96.0;
+                    dlgPageSetup.DrawingPageWidthInches = cfb.DrawingPageWidth / Constants.WPF_Dpi;
+                    dlgPageSetup.DrawingPageHeightInches = cfb.DrawingPageHeight / Constants.WPF_Dpi;
 
                     dlgPageSetup.BlockScaleFactor = cfb.BlockScale;
 
@@ -1678,10 +1678,10 @@ namespace FunctionBlockDesigner
                     dlgPageSetup.PaperOrientationIsLandscape = cfb.PrinterPageIsLandscape;
                     dlgPageSetup.FitToPrinterPage = cfb.FitToPrinterPaper;
 
-                    dlgPageSetup.MarginLeftInches = cfb.PrintMarginLeft / 96.0;
-                    dlgPageSetup.MarginRightInches = cfb.PrintMarginRight / 96.0;
-                    dlgPageSetup.MarginTopInches = cfb.PrintMarginTop / 96.0;
-                    dlgPageSetup.MarginBottomInches = cfb.PrintMarginBottom / 96.0;
+                    dlgPageSetup.MarginLeftInches = cfb.PrintMarginLeft / Constants.WPF_Dpi;
+                    dlgPageSetup.MarginRightInches = cfb.PrintMarginRight / Constants.WPF_Dpi;
+                    dlgPageSetup.MarginTopInches = cfb.PrintMarginTop / Constants.WPF_Dpi;
+                    dlgPageSetup.MarginBottomInches = cfb.PrintMarginBottom / Constants.WPF_Dpi;
                 }
 
                 Nullable<bool> dlgResult = dlgPageSetup.ShowDialog();
@@ -1695,17 +1695,17 @@ namespace FunctionBlockDesigner
                         {
                             // Inches from the dialog are converted back to WPF units, e.g. 8.5 in
                             // becomes 816.
-                            cfb.DrawingPageWidth = dlgPageSetup.DrawingPageWidthInches * 96.0;
-                            cfb.DrawingPageHeight = dlgPageSetup.DrawingPageHeightInches * 96.0;
+                            cfb.DrawingPageWidth = dlgPageSetup.DrawingPageWidthInches * Constants.WPF_Dpi;
+                            cfb.DrawingPageHeight = dlgPageSetup.DrawingPageHeightInches * Constants.WPF_Dpi;
 
                             cfb.PaperSize = dlgPageSetup.PaperSize;
                             cfb.PrinterPageIsLandscape = dlgPageSetup.PaperOrientationIsLandscape;
                             cfb.FitToPrinterPaper = dlgPageSetup.FitToPrinterPage;
 
-                            cfb.PrintMarginLeft = dlgPageSetup.MarginLeftInches * 96.0;
-                            cfb.PrintMarginRight = dlgPageSetup.MarginRightInches * 96.0;
-                            cfb.PrintMarginTop = dlgPageSetup.MarginTopInches * 96.0;
-                            cfb.PrintMarginBottom = dlgPageSetup.MarginBottomInches * 96.0;
+                            cfb.PrintMarginLeft = dlgPageSetup.MarginLeftInches * Constants.WPF_Dpi;
+                            cfb.PrintMarginRight = dlgPageSetup.MarginRightInches * Constants.WPF_Dpi;
+                            cfb.PrintMarginTop = dlgPageSetup.MarginTopInches * Constants.WPF_Dpi;
+                            cfb.PrintMarginBottom = dlgPageSetup.MarginBottomInches * Constants.WPF_Dpi;
 
                             CurrentProgramControl.Canvas.UpdatePageSize();
                             CurrentProgramControl.ZoomPage();

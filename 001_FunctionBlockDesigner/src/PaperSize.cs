@@ -48,8 +48,8 @@ namespace FunctionBlockDesigner
         {
             // WPF measures in device-independent units of 1/96 inch, so Letter width 8.5 in gives
             // 816 units.
-            get { return m_dWidth * 96; }
-            set { m_dWidth = value / 96; }
+            get { return m_dWidth * Constants.WPF_Dpi; }
+            set { m_dWidth = value / Constants.WPF_Dpi; }
         }
 
         /// <summary>
@@ -59,8 +59,8 @@ namespace FunctionBlockDesigner
         {
             // The mm view is derived the same way; A4 is stored as 210 / 25.4 = 8.2677 in and
             // returns 210 here.
-            get { return m_dWidth * 25.4; }
-            set { m_dWidth = value / 25.4; }
+            get { return m_dWidth * Constants.MM_perInch; }
+            set { m_dWidth = value / Constants.MM_perInch; }
         }
 
 
@@ -79,8 +79,8 @@ namespace FunctionBlockDesigner
         /// </summary>
         public double HeightInWpfPixels
         {
-            get { return m_dHeight * 96; }
-            set { m_dHeight = value / 96; }
+            get { return m_dHeight * Constants.WPF_Dpi; }
+            set { m_dHeight = value / Constants.WPF_Dpi; }
         }
 
         /// <summary>
@@ -88,8 +88,8 @@ namespace FunctionBlockDesigner
         /// </summary>
         public double HeightInMillimeters
         {
-            get { return m_dHeight * 25.4; }
-            set { m_dHeight = value / 25.4; }
+            get { return m_dHeight * Constants.MM_perInch; }
+            set { m_dHeight = value / Constants.MM_perInch; }
         }
 
         /// <summary>
@@ -141,8 +141,8 @@ namespace FunctionBlockDesigner
             {
                 // Converting here keeps the inch fields as the single stored unit that every
                 // getter and setter reads.
-                m_dWidth = dWidth / 25.4;
-                m_dHeight = dHeight / 25.4;
+                m_dWidth = dWidth / Constants.MM_perInch;
+                m_dHeight = dHeight / Constants.MM_perInch;
             }
         }
 
