@@ -543,8 +543,8 @@ namespace X_Series_Comm
                         range.m_aoValues[i] = abyMem4[0];
                         break;
                       case 4: // String
-                        byte[] abyMem5 = new byte[65];
-                        Marshal.Copy(ptrData, abyMem5, 0, 65);
+                        byte[] abyMem5 = new byte[FunctionBlockDesigner.Constants.MaxG4StringLength];
+                        Marshal.Copy(ptrData, abyMem5, 0, FunctionBlockDesigner.Constants.MaxG4StringLength);
                         // The whole fixed 65-byte field is decoded, so any bytes after the text's
                         // terminator stay in the resulting string.
                         range.m_aoValues[i] = Encoding.ASCII.GetString(abyMem5);
