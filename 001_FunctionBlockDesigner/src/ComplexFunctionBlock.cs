@@ -79,20 +79,20 @@ namespace FunctionBlockDesigner
             // The scale comes from the complex block currently shown on the canvas, not from this
             // instance's own BlockScale.
             double zoomFactor = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.BlockScale;
-            double num2 = 0.0;
-            double num3 = 0.0;
+            double dMaxInputLabelWidth = 0.0;
+            double dMaxOutputLabelWidth = 0.0;
             for (int i = 0; i < this.m_lstInputs.Count; i++)
             {
                 FormattedText text = FormatText(this.m_lstInputs[i].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
-                if (text.Width > num2)
+                if (text.Width > dMaxInputLabelWidth)
                 {
-                    num2 = text.Width;
+                    dMaxInputLabelWidth = text.Width;
                 }
             }
             for (int j = 0; j < this.m_lstOutputs.Count; j++)
             {
-                FormattedText text2 = FormatText(this.m_lstOutputs[j].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultTypeFace);
-                FormattedText text3;
+                FormattedText textLabel = FormatText(this.m_lstOutputs[j].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultTypeFace);
+                FormattedText textWidest;
                 // With array notation on, a supplier output is sized by the wider of its label and
                 // the address of the pin it resolves to, falling back to its own address.
                 if (MainWindow.IsAppArrayRegisterNotationEnabled && (this.m_lstOutputs[j].HasPinMask(PinType.ReferenceSupplier) || this.m_lstOutputs[j].HasPinMask(PinType.ValueSupplier)))
@@ -102,63 +102,62 @@ namespace FunctionBlockDesigner
                     {
                         pin = this.m_lstOutputs[j];
                     }
-                    FormattedText text4 = FormatText(pin.Address.ThreeTupleAddressFormattedForUI(), FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
-                    text3 = (text2.Width > text4.Width) ? text2 : text4;
+                    FormattedText textAddress = FormatText(pin.Address.ThreeTupleAddressFormattedForUI(), FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
+                    textWidest = (textLabel.Width > textAddress.Width) ? textLabel : textAddress;
                 }
                 else
                 {
-                    text3 = FormatText(this.m_lstOutputs[j].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
+                    textWidest = FormatText(this.m_lstOutputs[j].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
                 }
-                if (text3.Width > num3)
+                if (textWidest.Width > dMaxOutputLabelWidth)
                 {
-                    num3 = text3.Width;
+                    dMaxOutputLabelWidth = textWidest.Width;
                 }
             }
             this.m_dHeight = 96.0 * zoomFactor;
-            double a = 0.0;
+            double dLastPinY = 0.0;
             for (int k = 0; k < this.m_lstInputs.Count; k++)
             {
                 double inputPinYValue = this.GetInputPinYValue(k);
-                if (inputPinYValue > a)
+                if (inputPinYValue > dLastPinY)
                 {
-                    a = inputPinYValue;
+                    dLastPinY = inputPinYValue;
                 }
             }
             for (int m = 0; m < this.m_lstOutputs.Count; m++)
             {
                 double outputPinYValue = this.GetOutputPinYValue(m);
-                if (outputPinYValue > a)
+                if (outputPinYValue > dLastPinY)
                 {
-                    a = outputPinYValue;
+                    dLastPinY = outputPinYValue;
                 }
             }
             // Tall pin stacks extend the block to the last pin plus 12 times the scale. At scale 1
             // with four inputs the last pin is at 36+3*24=108, so the height becomes 120.
-            if (a > this.m_dHeight)
+            if (dLastPinY > this.m_dHeight)
             {
-                this.m_dHeight = a + (12.0 * this.m_dBlockScale);
+                this.m_dHeight = dLastPinY + (12.0 * this.m_dBlockScale);
             }
-            if (((num2 + num3) + 16.0) > (96.0 * zoomFactor))
+            if (((dMaxInputLabelWidth + dMaxOutputLabelWidth) + 16.0) > (96.0 * zoomFactor))
             {
-                this.m_dWidth = (num2 + num3) + 16.0;
+                this.m_dWidth = (dMaxInputLabelWidth + dMaxOutputLabelWidth) + 16.0;
             }
             else
             {
                 this.m_dWidth = 96.0 * zoomFactor;
             }
             FormattedText title;
-            FormattedText text6;
-            bool flag;
-            // The flag means the title was split into two lines, which are drawn higher and closer
-            // together.
-            this.ResizeToFitTitle(this.LongName, zoomFactor, out title, out text6, out flag);
+            FormattedText titleSecondLine;
+            bool bTitleOnTwoLines;
+            // A title split into two lines is drawn higher and closer together.
+            this.ResizeToFitTitle(this.LongName, zoomFactor, out title, out titleSecondLine, out bTitleOnTwoLines);
             if (FunctionBlock.s_bShowBlocks)
             {
                 this.RenderBlock(dc, dOffsetX, dOffsetY, this.m_dWidth, this.m_dHeight);
-                if (flag)
+                if (bTitleOnTwoLines)
                 {
                     dc.DrawText(title, new Point(dOffsetX + (5.0 * zoomFactor), (dOffsetY - (title.Height * 0.06))));
-                    dc.DrawText(text6, new Point(dOffsetX + (5.0 * zoomFactor), dOffsetY + (title.Height * 0.7)));
+                    dc.DrawText(titleSecondLine, new Point(dOffsetX + (5.0 * zoomFactor), dOffsetY + (title.Height * 0.7)));
                 }
                 else
                 {
@@ -287,15 +286,13 @@ namespace FunctionBlockDesigner
         protected override double GetInputPinYValue(int uiZeroBasedPinLocation)
         {
             double zoomFactor = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.BlockScale;
-            double num2 = (36 + (uiZeroBasedPinLocation * 0x18)) * zoomFactor;
-            return num2;
+            return (36 + (uiZeroBasedPinLocation * 24)) * zoomFactor;
         }
 
         protected override double GetOutputPinYValue(int uiZeroBasedPinLocation)
         {
             double zoomFactor = MainWindow.Window.CurrentProgramControl.Canvas.ComplexFunctionBlock.BlockScale;
-            double num2 = (36 + (uiZeroBasedPinLocation * 0x18)) * zoomFactor;
-            return num2;
+            return (36 + (uiZeroBasedPinLocation * 24)) * zoomFactor;
         }
 
         public void ScaleBlocks(double dOldScale, double dNewScale)
