@@ -29,11 +29,11 @@ namespace FunctionBlockDesigner
             IntPtr windowHandle = new WindowInteropHelper(window).Handle;
             if (windowHandle != IntPtr.Zero)
             {
-                int extendedStyle = GetWindowLong(windowHandle, WindowStyle);
+                int style = GetWindowLong(windowHandle, WindowStyle);
                 // Each box is shown or removed according to its bool argument.
-                extendedStyle = bShowMaximizeBox ? extendedStyle | MaximizeBox : extendedStyle & ~MaximizeBox;
-                extendedStyle = bShowMinimizeBox ? extendedStyle | MinimizeBox : extendedStyle & ~MinimizeBox;
-                SetWindowLong(windowHandle, WindowStyle, extendedStyle);
+                style = bShowMaximizeBox ? style | MaximizeBox : style & ~MaximizeBox;
+                style = bShowMinimizeBox ? style | MinimizeBox : style & ~MinimizeBox;
+                SetWindowLong(windowHandle, WindowStyle, style);
             }
         }
     }
