@@ -1496,8 +1496,8 @@ namespace X_Series_Comm
               // "a.b.c" is packed as byte a, byte b, then c as an unsigned 16-bit value in
               // BitConverter order. For example, "1.2.300" becomes {1, 2, 0x2C, 0x01}.
               m_oWriteValue = new byte[4];
-              string strTwisted = deviceAddress.ThreeTupleAddressFormattedForTransmission();
-              string[] values = strTwisted.Split('.');
+              string strThreeTuple = deviceAddress.ThreeTupleAddressFormattedForTransmission();
+              string[] values = strThreeTuple.Split('.');
               if (values.Length != 3)
                 throw new ApplicationException("Illegal register write, must be x.x.xx format");
 
