@@ -327,11 +327,11 @@ namespace FunctionBlockDesigner
                 this.m_listSelectedFunctionBlocks.Add(block);
                 if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
                 {
-                    foreach (FunctionBlock block2 in this.FunctionBlocks)
+                    foreach (FunctionBlock child in this.FunctionBlocks)
                     {
-                        if (block2 is Connector)
+                        if (child is Connector)
                         {
-                            Connector connector = block2 as Connector;
+                            Connector connector = child as Connector;
                             if (((connector.Endpoint1 != null) && (connector.Endpoint1.FunctionBlock == block)) || ((connector.Endpoint2 != null) && (connector.Endpoint2.FunctionBlock == block)))
                             {
                                 this.m_listSelectedFunctionBlocks.Add(connector);
@@ -421,16 +421,16 @@ namespace FunctionBlockDesigner
 
         public bool IsSelected(FunctionBlock block)
         {
-            bool flag = false;
-            foreach (FunctionBlock block2 in this.m_listSelectedFunctionBlocks)
+            bool bSelected = false;
+            foreach (FunctionBlock selected in this.m_listSelectedFunctionBlocks)
             {
-                if (block == block2)
+                if (block == selected)
                 {
-                    flag = true;
+                    bSelected = true;
                     break;
                 }
             }
-            return flag;
+            return bSelected;
         }
 
         /// <summary>
@@ -439,11 +439,11 @@ namespace FunctionBlockDesigner
         public FunctionBlock GetFirstSelectedNonConnector()
         {
             FunctionBlock block = null;
-            foreach (FunctionBlock block2 in this.m_listSelectedFunctionBlocks)
+            foreach (FunctionBlock selected in this.m_listSelectedFunctionBlocks)
             {
-                if (!(block2 is Connector))
+                if (!(selected is Connector))
                 {
-                    block = block2;
+                    block = selected;
                     break;
                 }
             }
@@ -466,36 +466,34 @@ namespace FunctionBlockDesigner
         /// </summary>
         protected void RecalculateRegister(Program prog, FunctionBlock block)
         {
-            List<int> collection = new List<int>();
+            List<int> lstUsedRegisters = new List<int>();
             // The per-type cache is filled once, from the whole program tree, the first time a
             // type is seen. After that it changes only through the Add calls below, so blocks
             // removed later still count as used in the Preserve and Prompt paths.
             if (!this.m_dictUsedRegisters.ContainsKey(block.Type))
             {
-                collection = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
-                collection.Sort();
-                this.m_dictUsedRegisters.Add(block.Type, collection);
+                lstUsedRegisters = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
+                lstUsedRegisters.Sort();
+                this.m_dictUsedRegisters.Add(block.Type, lstUsedRegisters);
             }
             // Reads the mode from this container's AssignedProgram, which nested containers take
             // from their root. A root with no program throws here.
             eOperationalModes assignedProgram = this.AssignedProgram.OperationalMode;
-            int num;
             // Optimize mode, or a block not yet on the device, always searches the live tree and
             // ignores the cache. This can reuse a number that the cache still holds.
             if ((assignedProgram == eOperationalModes.Optimize) || !block.IsUploadedToDevice())
             {
-                collection = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
-                collection.Sort();
-                int num2 = 0;
-                foreach (int num3 in collection)
+                lstUsedRegisters = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
+                lstUsedRegisters.Sort();
+                int iFree = 0;
+                foreach (int iUsed in lstUsedRegisters)
                 {
-                    num = num3;
-                    if (num == num2)
+                    if (iUsed == iFree)
                     {
-                        num2++;
+                        iFree++;
                     }
                 }
-                block.Register = num2;
+                block.Register = iFree;
                 if (!this.m_dictUsedRegisters[block.Type].Contains(block.Register))
                 {
                     this.m_dictUsedRegisters[block.Type].Add(block.Register);
@@ -506,66 +504,62 @@ namespace FunctionBlockDesigner
                 // Preserve searches only the cached list, so numbers freed by deleting blocks are
                 // never given out again in this mode.
                 this.m_dictUsedRegisters[block.Type].Sort();
-                int num4 = 0;
-                foreach (int num5 in this.m_dictUsedRegisters[block.Type])
+                int iFree = 0;
+                foreach (int iUsed in this.m_dictUsedRegisters[block.Type])
                 {
-                    num = num5;
-                    if (num == num4)
+                    if (iUsed == iFree)
                     {
-                        num4++;
+                        iFree++;
                     }
                 }
-                block.Register = num4;
+                block.Register = iFree;
                 this.m_dictUsedRegisters[block.Type].Add(block.Register);
             }
             else if (assignedProgram == eOperationalModes.Prompt)
             {
                 // Prompt first finds the lowest number free in the live tree. If the cache says
                 // that number was used before, the user is asked whether to reuse it.
-                collection = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
-                collection.Sort();
-                int num6 = 0;
-                foreach (int num7 in collection)
+                lstUsedRegisters = this.GetRegistersInUseByFBType(prog.ComplexFunctionBlock, block.Type);
+                lstUsedRegisters.Sort();
+                int iFree = 0;
+                foreach (int iUsed in lstUsedRegisters)
                 {
-                    num = num7;
-                    if (num == num6)
+                    if (iUsed == iFree)
                     {
-                        num6++;
+                        iFree++;
                     }
                 }
-                if (this.m_dictUsedRegisters[block.Type].Contains(num6))
+                if (this.m_dictUsedRegisters[block.Type].Contains(iFree))
                 {
-                    RegisterPromptWindow window = new RegisterPromptWindow(block.Type, num6);
-                    bool? nullable = window.ShowDialog();
-                    bool? nullable2 = nullable;
+                    RegisterPromptWindow window = new RegisterPromptWindow(block.Type, iFree);
+                    bool? bAccepted = window.ShowDialog();
                     // Only an explicit true from ShowDialog counts as accepting; false or a closed
                     // window takes the cache-based number instead.
-                    if ((nullable2.GetValueOrDefault() == true) && nullable2.HasValue)
+                    if ((bAccepted.GetValueOrDefault() == true) && bAccepted.HasValue)
                     {
-                        block.Register = num6;
+                        block.Register = iFree;
                     }
                     else
                     {
                         // The user declined, so search the cache instead. The result is free in
                         // both the cache and the live tree only as far as the cache covers the
                         // tree.
-                        num6 = 0;
+                        iFree = 0;
                         this.m_dictUsedRegisters[block.Type].Sort();
-                        foreach (int num9 in this.m_dictUsedRegisters[block.Type])
+                        foreach (int iUsed in this.m_dictUsedRegisters[block.Type])
                         {
-                            num = num9;
-                            if (num == num6)
+                            if (iUsed == iFree)
                             {
-                                num6++;
+                                iFree++;
                             }
                         }
-                        block.Register = num6;
+                        block.Register = iFree;
                         this.m_dictUsedRegisters[block.Type].Add(block.Register);
                     }
                 }
                 else
                 {
-                    block.Register = num6;
+                    block.Register = iFree;
                     this.m_dictUsedRegisters[block.Type].Add(block.Register);
                 }
             }
@@ -646,13 +640,13 @@ namespace FunctionBlockDesigner
                 // values; deeper levels keep theirs.
                 if (block is ComplexFunctionBlock)
                 {
-                    ComplexFunctionBlock block2 = block as ComplexFunctionBlock;
-                    if (block2.FunctionBlocks != null)
+                    ComplexFunctionBlock cfb = block as ComplexFunctionBlock;
+                    if (cfb.FunctionBlocks != null)
                     {
-                        foreach (FunctionBlock block3 in (block as ComplexFunctionBlock).FunctionBlocks)
+                        foreach (FunctionBlock child in (block as ComplexFunctionBlock).FunctionBlocks)
                         {
-                            this.RecalculateInstance(prog, block3);
-                            this.RecalculateRegister(prog, block3);
+                            this.RecalculateInstance(prog, child);
+                            this.RecalculateRegister(prog, child);
                         }
                     }
                 }
@@ -670,27 +664,27 @@ namespace FunctionBlockDesigner
             // to this so outside wiring sees the container as the owner.
             if (block is ComplexValueInput)
             {
-                ComplexValueInput input = block as ComplexValueInput;
-                input.ComplexInputPin.FunctionBlock = this;
-                this.m_lstInputs.Add(input.ComplexInputPin);
+                ComplexValueInput valueInput = block as ComplexValueInput;
+                valueInput.ComplexInputPin.FunctionBlock = this;
+                this.m_lstInputs.Add(valueInput.ComplexInputPin);
             }
             else if (block is ComplexReferenceInput)
             {
-                ComplexReferenceInput input2 = block as ComplexReferenceInput;
-                input2.ComplexInputPin.FunctionBlock = this;
-                this.m_lstInputs.Add(input2.ComplexInputPin);
+                ComplexReferenceInput referenceInput = block as ComplexReferenceInput;
+                referenceInput.ComplexInputPin.FunctionBlock = this;
+                this.m_lstInputs.Add(referenceInput.ComplexInputPin);
             }
             else if (block is ComplexValueOutput)
             {
-                ComplexValueOutput output = block as ComplexValueOutput;
-                output.ComplexOutputPin.FunctionBlock = this;
-                this.m_lstOutputs.Add(output.ComplexOutputPin);
+                ComplexValueOutput valueOutput = block as ComplexValueOutput;
+                valueOutput.ComplexOutputPin.FunctionBlock = this;
+                this.m_lstOutputs.Add(valueOutput.ComplexOutputPin);
             }
             else if (block is ComplexReferenceOutput)
             {
-                ComplexReferenceOutput output2 = block as ComplexReferenceOutput;
-                output2.ComplexOutputPin.FunctionBlock = this;
-                this.m_lstOutputs.Add(output2.ComplexOutputPin);
+                ComplexReferenceOutput referenceOutput = block as ComplexReferenceOutput;
+                referenceOutput.ComplexOutputPin.FunctionBlock = this;
+                this.m_lstOutputs.Add(referenceOutput.ComplexOutputPin);
             }
             if (this.FunctionBlockAdded != null)
             {
@@ -706,7 +700,7 @@ namespace FunctionBlockDesigner
         /// </summary>
         public void AddFunctionBlocks(List<FunctionBlock> blocks)
         {
-            List<Connector> list = new List<Connector>();
+            List<Connector> lstLoadedConnectors = new List<Connector>();
             foreach (FunctionBlock block in blocks)
             {
                 block.Parent = this;
@@ -714,170 +708,167 @@ namespace FunctionBlockDesigner
             this.FunctionBlocks.AddRange(blocks);
             // Iterates the whole list, including blocks that were already present, not just the
             // new ones.
-            foreach (FunctionBlock block2 in this.FunctionBlocks)
+            foreach (FunctionBlock child in this.FunctionBlocks)
             {
-                List<Pin> pinList = block2.GetPinList(false);
+                List<Pin> pinList = child.GetPinList(false);
                 foreach (Pin pin in pinList)
                 {
                     // Assignments are resolved against this container's children, so every block
                     // must be in FunctionBlocks before any pin is resolved.
                     pin.ResolveAssignment(this);
                 }
-                if (block2 is Connector)
+                if (child is Connector)
                 {
-                    Connector item = block2 as Connector;
-                    list.Add(item);
-                    item.ResolveEndpoints();
+                    Connector connector = child as Connector;
+                    lstLoadedConnectors.Add(connector);
+                    connector.ResolveEndpoints();
                 }
-                if (block2 is ComplexValueInput)
+                if (child is ComplexValueInput)
                 {
-                    ComplexValueInput input = block2 as ComplexValueInput;
-                    if (input.ComplexInputPin == null)
+                    ComplexValueInput valueInput = child as ComplexValueInput;
+                    if (valueInput.ComplexInputPin == null)
                     {
-                        Pin pin2 = new Pin(this, PinType.ValueConsumer, block2.Name);
-                        input.ComplexInputPin = pin2;
+                        valueInput.ComplexInputPin = new Pin(this, PinType.ValueConsumer, child.Name);
                     }
-                    input.ComplexInputPin.FunctionBlock = this;
-                    this.m_lstInputs.Add(input.ComplexInputPin);
+                    valueInput.ComplexInputPin.FunctionBlock = this;
+                    this.m_lstInputs.Add(valueInput.ComplexInputPin);
                     continue;
                 }
-                if (block2 is ComplexReferenceInput)
+                if (child is ComplexReferenceInput)
                 {
-                    ComplexReferenceInput input2 = block2 as ComplexReferenceInput;
-                    if (input2.ComplexInputPin == null)
+                    ComplexReferenceInput referenceInput = child as ComplexReferenceInput;
+                    if (referenceInput.ComplexInputPin == null)
                     {
-                        Pin pin4 = new Pin(this, PinType.ReferenceSupplier, block2.Name);
-                        input2.ComplexInputPin = pin4;
+                        referenceInput.ComplexInputPin = new Pin(this, PinType.ReferenceSupplier, child.Name);
                     }
-                    input2.ComplexInputPin.FunctionBlock = this;
-                    this.m_lstInputs.Add(input2.ComplexInputPin);
+                    referenceInput.ComplexInputPin.FunctionBlock = this;
+                    this.m_lstInputs.Add(referenceInput.ComplexInputPin);
                     continue;
                 }
-                if (block2 is ComplexValueOutput)
+                if (child is ComplexValueOutput)
                 {
-                    ComplexValueOutput output = block2 as ComplexValueOutput;
+                    ComplexValueOutput valueOutput = child as ComplexValueOutput;
                     // A value output always gets a fresh pin, while the other three interface
                     // types keep a pin that already exists.
-                    Pin item = new Pin(this, PinType.ValueSupplier, block2.Name);
-                    output.ComplexOutputPin = item;
-                    this.m_lstOutputs.Add(item);
+                    Pin outputPin = new Pin(this, PinType.ValueSupplier, child.Name);
+                    valueOutput.ComplexOutputPin = outputPin;
+                    this.m_lstOutputs.Add(outputPin);
                     continue;
                 }
-                if (block2 is ComplexReferenceOutput)
+                if (child is ComplexReferenceOutput)
                 {
-                    ComplexReferenceOutput output2 = block2 as ComplexReferenceOutput;
-                    if (output2.ComplexOutputPin == null)
+                    ComplexReferenceOutput referenceOutput = child as ComplexReferenceOutput;
+                    if (referenceOutput.ComplexOutputPin == null)
                     {
-                        Pin pin6 = new Pin(this, PinType.ReferenceConsumer, block2.Name);
-                        output2.ComplexOutputPin = pin6;
+                        referenceOutput.ComplexOutputPin = new Pin(this, PinType.ReferenceConsumer, child.Name);
                     }
                     else
                     {
-                        output2.ComplexOutputPin.FunctionBlock = this;
+                        referenceOutput.ComplexOutputPin.FunctionBlock = this;
                     }
-                    this.m_lstOutputs.Add(output2.ComplexOutputPin);
+                    this.m_lstOutputs.Add(referenceOutput.ComplexOutputPin);
                 }
             }
             // Connectors whose two endpoints both resolved are indexed by the concatenated full
             // names of Endpoint1 and Endpoint2. Two connectors with the same pair make
             // Dictionary.Add throw an ArgumentException.
-            List<Connector> list2 = new List<Connector>();
-            Dictionary<string, Connector> dictionary = new Dictionary<string, Connector>();
-            foreach (Connector connector3 in list)
+            List<Connector> lstUnresolved = new List<Connector>();
+            Dictionary<string, Connector> dictResolved = new Dictionary<string, Connector>();
+            foreach (Connector connector in lstLoadedConnectors)
             {
-                if ((connector3.Endpoint1 == null) || (connector3.Endpoint2 == null))
+                if ((connector.Endpoint1 == null) || (connector.Endpoint2 == null))
                 {
-                    list2.Add(connector3);
+                    lstUnresolved.Add(connector);
                 }
                 else
                 {
-                    dictionary.Add(connector3.Endpoint1.ToFullName() + connector3.Endpoint2.ToFullName(), connector3);
+                    dictResolved.Add(connector.Endpoint1.ToFullName() + connector.Endpoint2.ToFullName(), connector);
                 }
             }
             // Every loaded connector is taken out. The matched ones come back below with new
             // names, and the unresolved ones are added after them.
-            foreach (Connector connector4 in list)
+            foreach (Connector connector in lstLoadedConnectors)
             {
-                this.FunctionBlocks.Remove(connector4);
+                this.FunctionBlocks.Remove(connector);
             }
             // Connectors are collected here and appended after all blocks, so they sit at the end
             // of FunctionBlocks, the position BringFunctionBlockToFront uses.
-            List<FunctionBlock> collection = new List<FunctionBlock>();
-            int num = 0;
-            foreach (FunctionBlock block3 in this.FunctionBlocks)
+            List<FunctionBlock> lstConnectors = new List<FunctionBlock>();
+            int iConnector = 0;
+            foreach (FunctionBlock child in this.FunctionBlocks)
             {
-                List<Pin> list5 = block3.GetPinList(true);
-                foreach (Pin pin5 in list5)
+                List<Pin> lstPins = child.GetPinList(true);
+                foreach (Pin pin in lstPins)
                 {
-                    if ((pin5.Assignment != null) && pin5.IsVisible(block3))
+                    if ((pin.Assignment != null) && pin.IsVisible(child))
                     {
                         // Only consumer pins produce connectors, one per assignment. A visible
                         // supplier pin that has an assignment gets the assignment cleared instead.
-                        if ((pin5.Assignment != null) && ((pin5.PinType == PinType.ValueConsumer) || (pin5.PinType == PinType.ReferenceConsumer)))
+                        if ((pin.Assignment != null) && ((pin.PinType == PinType.ValueConsumer) || (pin.PinType == PinType.ReferenceConsumer)))
                         {
-                            Connector item;
-                            if (pin5.IsInputPin())
+                            Connector connector;
+                            if (pin.IsInputPin())
                             {
                                 // The key for an input pin is supplier then consumer, the same
                                 // Endpoint1+Endpoint2 order as the index above. A loaded connector
                                 // is reused only when its direction matches.
-                                string str = pin5.Assignment.ToFullName() + pin5.ToFullName();
-                                if (dictionary.ContainsKey(str))
+                                string strKey = pin.Assignment.ToFullName() + pin.ToFullName();
+                                if (dictResolved.ContainsKey(strKey))
                                 {
-                                    item = dictionary[str];
+                                    connector = dictResolved[strKey];
                                 }
                                 else
                                 {
-                                    item = new Connector();
-                                    item.Parent = this;
-                                    item.Endpoint1 = pin5.Assignment;
-                                    item.Endpoint2 = pin5;
+                                    connector = new Connector();
+                                    connector.Parent = this;
+                                    connector.Endpoint1 = pin.Assignment;
+                                    connector.Endpoint2 = pin;
                                 }
                                 // Names are renumbered from Connector0 in the order the pins are
                                 // visited, so loaded connector names are not kept.
-                                item.Name = string.Format("Connector{0}", num++);
+                                connector.Name = string.Format("Connector{0}", iConnector++);
                             }
                             else
                             {
-                                string str2 = pin5.ToFullName() + pin5.Assignment.ToFullName();
-                                if (dictionary.ContainsKey(str2))
+                                string strKey = pin.ToFullName() + pin.Assignment.ToFullName();
+                                if (dictResolved.ContainsKey(strKey))
                                 {
-                                    item = dictionary[str2];
+                                    connector = dictResolved[strKey];
                                 }
                                 else
                                 {
-                                    item = new Connector();
-                                    item.Parent = this;
-                                    item.Endpoint1 = pin5;
-                                    item.Endpoint2 = pin5.Assignment;
+                                    connector = new Connector();
+                                    connector.Parent = this;
+                                    connector.Endpoint1 = pin;
+                                    connector.Endpoint2 = pin.Assignment;
                                 }
-                                item.Name = string.Format("Connector{0}", num++);
+                                connector.Name = string.Format("Connector{0}", iConnector++);
                             }
                             // Routing uses the plane of the canvas currently shown, not one tied
                             // to this container.
-                            item.Route(MainWindow.Window.CurrentProgramControl.Canvas.Plane, true);
-                            collection.Add(item);
+                            connector.Route(MainWindow.Window.CurrentProgramControl.Canvas.Plane, true);
+                            lstConnectors.Add(connector);
                         }
                         else
                         {
-                            pin5.Assignment = null;
+                            pin.Assignment = null;
                         }
                     }
                 }
                 // The result is discarded; the call is made only for its refresh side effect.
-                block3.GetOutputs(true);
+                child.GetOutputs(true);
             }
             // Connectors with a missing endpoint are kept and numbered after the rebuilt ones.
-            foreach (Connector connector7 in list2)
+            foreach (Connector connector in lstUnresolved)
             {
-                connector7.Name = string.Format("Connector{0}", num++);
-                connector7.Parent = this;
-                connector7.Route(MainWindow.Window.CurrentProgramControl.Canvas.Plane, true);
-                collection.Add(connector7);
+                connector.Name = string.Format("Connector{0}", iConnector++);
+                connector.Parent = this;
+                connector.Route(MainWindow.Window.CurrentProgramControl.Canvas.Plane, true);
+                lstConnectors.Add(connector);
             }
-            foreach (FunctionBlock block4 in collection)
+            foreach (FunctionBlock connector in lstConnectors)
             {
-                this.FunctionBlocks.Add(block4);
+                this.FunctionBlocks.Add(connector);
             }
         }
 
@@ -905,33 +896,33 @@ namespace FunctionBlockDesigner
                 {
                     prog.Modified = true;
                 }
-                List<FunctionBlock> collection = new List<FunctionBlock>();
-                List<Pin> list2 = null;
-                foreach (FunctionBlock block2 in this.FunctionBlocks)
+                List<FunctionBlock> lstToRemove = new List<FunctionBlock>();
+                List<Pin> lstPins = null;
+                foreach (FunctionBlock child in this.FunctionBlocks)
                 {
-                    if (block2 == block)
+                    if (child == block)
                     {
                         if ((block is ComplexValueInput) || (block is ComplexReferenceInput))
                         {
-                            foreach (Pin pin3 in this.m_lstInputs)
+                            foreach (Pin pin in this.m_lstInputs)
                             {
-                                if (pin3.Label == block.Name)
+                                if (pin.Label == block.Name)
                                 {
                                     // The pin list is changed inside its own foreach. The break
                                     // right after Remove is what stops the enumerator from
                                     // throwing.
-                                    this.m_lstInputs.Remove(pin3);
+                                    this.m_lstInputs.Remove(pin);
                                     break;
                                 }
                             }
                         }
                         else if ((block is ComplexValueOutput) || (block is ComplexReferenceOutput))
                         {
-                            foreach (Pin pin4 in this.m_lstOutputs)
+                            foreach (Pin pin in this.m_lstOutputs)
                             {
-                                if (pin4.Label == block.Name)
+                                if (pin.Label == block.Name)
                                 {
-                                    this.m_lstOutputs.Remove(pin4);
+                                    this.m_lstOutputs.Remove(pin);
                                     break;
                                 }
                             }
@@ -951,46 +942,46 @@ namespace FunctionBlockDesigner
                                 connector.Endpoint2.ClearConsumerPinAssignment();
                             }
                         }
-                        collection.Add(block2);
+                        lstToRemove.Add(child);
                         continue;
                     }
-                    if (!(block2 is Connector))
+                    if (!(child is Connector))
                     {
                         if (bNullReferencesToDeletedBlock)
                         {
                             // Only pin assignments that resolve to the deleted block are cleared.
                             // Assignments of connectors are handled by deleting the connector
                             // itself.
-                            list2 = block2.GetPinList(false);
+                            lstPins = child.GetPinList(false);
                             FunctionBlock assignedFunctionBlockNEW = null;
-                            foreach (Pin pin5 in list2)
+                            foreach (Pin pin in lstPins)
                             {
-                                assignedFunctionBlockNEW = pin5.GetAssignedFunctionBlockNEW();
+                                assignedFunctionBlockNEW = pin.GetAssignedFunctionBlockNEW();
                                 if (assignedFunctionBlockNEW == block)
                                 {
-                                    pin5.Assignment = null;
+                                    pin.Assignment = null;
                                 }
                             }
                         }
                     }
                     else if (bDeleteAttachedConnectors)
                     {
-                        Connector connector2 = block2 as Connector;
-                        if (((connector2.Endpoint1 != null) && (connector2.Endpoint1.FunctionBlock == block)) || ((connector2.Endpoint2 != null) && (connector2.Endpoint2.FunctionBlock == block)))
+                        Connector connector = child as Connector;
+                        if (((connector.Endpoint1 != null) && (connector.Endpoint1.FunctionBlock == block)) || ((connector.Endpoint2 != null) && (connector.Endpoint2.FunctionBlock == block)))
                         {
-                            collection.Add(connector2);
+                            lstToRemove.Add(connector);
                         }
                     }
                 }
                 // Each removed block also leaves the selection, which raises SelectionChanged, and
                 // then FunctionBlockDeleted is raised for it.
-                foreach (FunctionBlock block4 in collection)
+                foreach (FunctionBlock removed in lstToRemove)
                 {
-                    this.FunctionBlocks.Remove(block4);
-                    this.RemoveBlockFromSelection(block4);
+                    this.FunctionBlocks.Remove(removed);
+                    this.RemoveBlockFromSelection(removed);
                     if (this.FunctionBlockDeleted != null)
                     {
-                        this.FunctionBlockDeleted(block4);
+                        this.FunctionBlockDeleted(removed);
                     }
                 }
             }
@@ -1052,44 +1043,44 @@ namespace FunctionBlockDesigner
                         // the loop are already visible here.
                         IEnumerable<FunctionBlock> enumerable = (from fbs in lstBlocks.AsEnumerable<FunctionBlock>()
                                                                  select fbs).Select(fbs => fbs);
-                        bool flag = true;
-                        string str = toChange.Name;
-                        string item = str;
-                        int num = 1;
+                        bool bClash = true;
+                        string strName = toChange.Name;
+                        string strBase = strName;
+                        int iSuffix = 1;
                         string newValue = string.Empty;
-                        while (flag)
+                        while (bClash)
                         {
-                            flag = false;
+                            bClash = false;
                             foreach (FunctionBlock fb in enumerable)
                             {
-                                if ((fb.Name == str) && (fb != toChange))
+                                if ((fb.Name == strName) && (fb != toChange))
                                 {
                                     // When the text after the last underscore is a number, the
                                     // name is rebuilt from the other parts joined by underscores
                                     // and the count continues from that number plus one. Otherwise
                                     // the suffix goes on the whole name.
-                                    string[] strArray = str.Split(new char[] { '_' });
+                                    string[] strArray = strName.Split(new char[] { '_' });
                                     if (strArray.Length > 1)
                                     {
-                                        int num2 = 0;
-                                        if (int.TryParse(strArray[strArray.Length - 1], out num2))
+                                        int iLast = 0;
+                                        if (int.TryParse(strArray[strArray.Length - 1], out iLast))
                                         {
-                                            num = num2 + 1;
-                                            item = strArray[0];
+                                            iSuffix = iLast + 1;
+                                            strBase = strArray[0];
                                             for (int i = 1; i < (strArray.Length - 1); i++)
                                             {
-                                                item = string.Format("{0}_{1}", item, strArray[i]);
+                                                strBase = string.Format("{0}_{1}", strBase, strArray[i]);
                                             }
                                         }
                                     }
-                                    newValue = string.Format("_{0}", num);
-                                    str = string.Format("{0}{1}", item, newValue);
-                                    num++;
-                                    flag = true;
+                                    newValue = string.Format("_{0}", iSuffix);
+                                    strName = string.Format("{0}{1}", strBase, newValue);
+                                    iSuffix++;
+                                    bClash = true;
                                 }
                             }
                         }
-                        toChange.Name = str;
+                        toChange.Name = strName;
                     }
                 }
             }
@@ -1103,7 +1094,7 @@ namespace FunctionBlockDesigner
         /// </summary>
         public static string GenerateUniqueName(ComplexFunctionBlock cfb, FunctionBlock block, string strProposedName, NamingStrategy ns)
         {
-            string str;
+            string strResult;
             if ((cfb != null) && (block != null) && (cfb.FunctionBlocks != null))
             {
                 if (ns == NamingStrategy.UseNameGiven)
@@ -1112,13 +1103,13 @@ namespace FunctionBlockDesigner
                 }
                 IEnumerable<FunctionBlock> enumerable = (from fbs in cfb.FunctionBlocks.AsEnumerable<FunctionBlock>()
                                                          select fbs).Select(fbs => fbs);
-                bool flag = true;
+                bool bClash = true;
                 string name = strProposedName;
-                int num = 1;
+                int iSuffix = 1;
                 string newValue = string.Empty;
-                while (flag)
+                while (bClash)
                 {
-                    flag = false;
+                    bClash = false;
                     foreach (FunctionBlock fb in enumerable)
                     {
                         if ((fb.Name == name) && (fb != block))
@@ -1126,10 +1117,10 @@ namespace FunctionBlockDesigner
                             string[] strArray = name.Split(new char[] { '_' });
                             if (strArray.Length > 1)
                             {
-                                int num2 = 0;
-                                if (int.TryParse(strArray[strArray.Length - 1], out num2))
+                                int iLast = 0;
+                                if (int.TryParse(strArray[strArray.Length - 1], out iLast))
                                 {
-                                    num = num2 + 1;
+                                    iSuffix = iLast + 1;
                                     strProposedName = strArray[0];
                                     for (int i = 1; i < (strArray.Length - 1); i++)
                                     {
@@ -1137,20 +1128,20 @@ namespace FunctionBlockDesigner
                                     }
                                 }
                             }
-                            newValue = string.Format("_{0}", num);
+                            newValue = string.Format("_{0}", iSuffix);
                             name = string.Format("{0}{1}", strProposedName, newValue);
-                            num++;
-                            flag = true;
+                            iSuffix++;
+                            bClash = true;
                         }
                     }
                 }
-                str = name;
+                strResult = name;
             }
             else
             {
-                str = string.Empty;
+                strResult = string.Empty;
             }
-            return str;
+            return strResult;
         }
 
         /// <summary>
@@ -1177,15 +1168,15 @@ namespace FunctionBlockDesigner
 
         public List<Connector> GetConnectors()
         {
-            List<Connector> list = new List<Connector>();
+            List<Connector> lstConnectors = new List<Connector>();
             foreach (FunctionBlock block in this.FunctionBlocks)
             {
                 if (block is Connector)
                 {
-                    list.Add(block as Connector);
+                    lstConnectors.Add(block as Connector);
                 }
             }
-            return list;
+            return lstConnectors;
         }
 
         /// <summary>
@@ -1193,19 +1184,19 @@ namespace FunctionBlockDesigner
         /// </summary>
         public List<Connector> GetConnectorsConnectedToFunctionBlock(FunctionBlock blockTarget)
         {
-            List<Connector> list = new List<Connector>();
+            List<Connector> lstConnectors = new List<Connector>();
             if (blockTarget.Parent == this)
             {
-                List<Connector> list2 = this.GetConnectors();
-                foreach (Connector connector in list2)
+                List<Connector> lstAll = this.GetConnectors();
+                foreach (Connector connector in lstAll)
                 {
                     if (((connector.Endpoint1 != null) && (connector.Endpoint1.FunctionBlock == blockTarget)) || ((connector.Endpoint2 != null) && (connector.Endpoint2.FunctionBlock == blockTarget)))
                     {
-                        list.Add(connector);
+                        lstConnectors.Add(connector);
                     }
                 }
             }
-            return list;
+            return lstConnectors;
         }
 
         /// <summary>
@@ -1429,11 +1420,11 @@ namespace FunctionBlockDesigner
                     }
                     else if (strArray.Length > 1)
                     {
-                        foreach (Pin pin2 in outputs)
+                        foreach (Pin output in outputs)
                         {
-                            if (pin2.Label == strArray[1])
+                            if (output.Label == strArray[1])
                             {
-                                item = pin2;
+                                item = output;
                                 break;
                             }
                         }
@@ -1523,19 +1514,19 @@ namespace FunctionBlockDesigner
             {
                 if (block is ComplexFunctionBlock)
                 {
-                    ComplexFunctionBlock cfb2 = block as ComplexFunctionBlock;
-                    item = this.SearchForPin(cfb2, strFullyQualifiedName);
+                    ComplexFunctionBlock cfbChild = block as ComplexFunctionBlock;
+                    item = this.SearchForPin(cfbChild, strFullyQualifiedName);
                     if (item != null)
                     {
                         return item;
                     }
                 }
                 List<Pin> pinList = block.GetPinList(true);
-                foreach (Pin pin2 in pinList)
+                foreach (Pin pin in pinList)
                 {
-                    if (pin2.FullyQualifiedName == strFullyQualifiedName)
+                    if (pin.FullyQualifiedName == strFullyQualifiedName)
                     {
-                        return pin2;
+                        return pin;
                     }
                 }
             }
@@ -1553,50 +1544,50 @@ namespace FunctionBlockDesigner
         /// </summary>
         public List<ValidationItem> ValidateChildren()
         {
-            List<ValidationItem> list = new List<ValidationItem>();
+            List<ValidationItem> lstItems = new List<ValidationItem>();
             if (this.FunctionBlocks != null)
             {
                 foreach (FunctionBlock block in this.FunctionBlocks)
                 {
-                    List<ValidationItem> collection = block.ValidateFunctionBlock();
-                    if (collection.Count > 0)
+                    List<ValidationItem> lstBlockItems = block.ValidateFunctionBlock();
+                    if (lstBlockItems.Count > 0)
                     {
-                        list.AddRange(collection);
+                        lstItems.AddRange(lstBlockItems);
                     }
                     if (block is ComplexFunctionBlock)
                     {
-                        List<ValidationItem> list3 = (block as ComplexFunctionBlock).ValidateChildren();
-                        if (list3.Count > 0)
+                        List<ValidationItem> lstChildItems = (block as ComplexFunctionBlock).ValidateChildren();
+                        if (lstChildItems.Count > 0)
                         {
                             ValidationItem item = new ValidationItem(block, null, true, "Child blocks have potential configuration problems");
-                            list.Add(item);
-                            list.AddRange(list3);
+                            lstItems.Add(item);
+                            lstItems.AddRange(lstChildItems);
                         }
                     }
                 }
             }
-            return list;
+            return lstItems;
         }
 
         public List<InternalVariable> FindUsedInternalVariables()
         {
-            List<InternalVariable> list = new List<InternalVariable>();
+            List<InternalVariable> lstVariables = new List<InternalVariable>();
             if (this.FunctionBlocks != null)
             {
                 foreach (FunctionBlock block in this.FunctionBlocks)
                 {
                     if (block is VariableFunctionBlock)
                     {
-                        VariableFunctionBlock block2 = block as VariableFunctionBlock;
-                        list.Add(block2.Variable);
+                        VariableFunctionBlock variableBlock = block as VariableFunctionBlock;
+                        lstVariables.Add(variableBlock.Variable);
                     }
                     if (block is ComplexFunctionBlock)
                     {
-                        list.AddRange((block as ComplexFunctionBlock).FindUsedInternalVariables());
+                        lstVariables.AddRange((block as ComplexFunctionBlock).FindUsedInternalVariables());
                     }
                 }
             }
-            return list;
+            return lstVariables;
         }
 
         public void UpdateOutputValues()
@@ -1669,19 +1660,19 @@ namespace FunctionBlockDesigner
 
         public override int GetHashCode()
         {
-            string objA = string.Format("{0}{1}", base.GetHashCode(), this.FunctionBlocks.GetHashCode());
-            return objA.GetHashCode();
+            string strHash = string.Format("{0}{1}", base.GetHashCode(), this.FunctionBlocks.GetHashCode());
+            return strHash.GetHashCode();
         }
 
         public override bool Equals(object obj)
         {
-            bool flag = false;
+            bool bEqual = false;
             if (obj is ComplexFunctionBlock)
             {
                 ComplexFunctionBlock block = obj as ComplexFunctionBlock;
-                flag = (block.Name == this.Name) && this.HasSameConfigurationAs(block);
+                bEqual = (block.Name == this.Name) && this.HasSameConfigurationAs(block);
             }
-            return flag;
+            return bEqual;
         }
 
         /// <summary>
@@ -1691,42 +1682,42 @@ namespace FunctionBlockDesigner
         /// </summary>
         public bool HasSameConfigurationAs(object obj)
         {
-            bool flag = false;
+            bool bSame = false;
             if (obj is ComplexFunctionBlock)
             {
-                ComplexFunctionBlock block = obj as ComplexFunctionBlock;
-                if (this.FunctionBlocks.Count == block.FunctionBlocks.Count)
+                ComplexFunctionBlock cfbOther = obj as ComplexFunctionBlock;
+                if (this.FunctionBlocks.Count == cfbOther.FunctionBlocks.Count)
                 {
                     if (this.FunctionBlocks.Count == 0)
                     {
-                        flag = true;
+                        bSame = true;
                     }
                     else
                     {
-                        foreach (FunctionBlock block2 in this.FunctionBlocks)
+                        foreach (FunctionBlock child in this.FunctionBlocks)
                         {
-                            if (!(block2 is Connector))
+                            if (!(child is Connector))
                             {
-                                bool flag2 = false;
-                                foreach (FunctionBlock block3 in block.FunctionBlocks)
+                                bool bFound = false;
+                                foreach (FunctionBlock otherChild in cfbOther.FunctionBlocks)
                                 {
-                                    if (block3.Equals(block2))
+                                    if (otherChild.Equals(child))
                                     {
-                                        flag2 = true;
-                                        flag = true;
+                                        bFound = true;
+                                        bSame = true;
                                     }
                                 }
-                                if (!flag2)
+                                if (!bFound)
                                 {
-                                    flag = false;
-                                    return flag;
+                                    bSame = false;
+                                    return bSame;
                                 }
                             }
                         }
                     }
                 }
             }
-            return flag;
+            return bSame;
         }
 
         public override void SerializeAll(XmlArchive ar, string strInstance)
@@ -1795,18 +1786,18 @@ namespace FunctionBlockDesigner
                 ar.Read<double>("PageHeight", ref this.m_dDrawingPageHeight);
                 this.m_dDrawingPageHeight *= Constants.WPF_Dpi;
                 string strPaperSize = "";
-                bool flag = false;
+                bool bPaperSizeFound = false;
                 ar.Read<string>("PaperSize", ref strPaperSize);
                 for (int i = 0; i < PaperSize.SizeList.Count; i++)
                 {
                     if (PaperSize.SizeList[i].Name == strPaperSize)
                     {
                         this.m_paperSize = PaperSize.SizeList[i];
-                        flag = true;
+                        bPaperSizeFound = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!bPaperSizeFound)
                 {
                     this.m_paperSize = PaperSize.SizeList[0];
                 }
@@ -1897,17 +1888,17 @@ namespace FunctionBlockDesigner
                 this.m_dDrawingPageHeight = ar.ReadDouble();
                 this.m_dDrawingPageHeight *= Constants.WPF_Dpi;
                 string strPaperSize = ar.ReadString();
-                bool flag = false;
+                bool bPaperSizeFound = false;
                 for (int i = 0; i < PaperSize.SizeList.Count; i++)
                 {
                     if (PaperSize.SizeList[i].Name == strPaperSize)
                     {
                         this.m_paperSize = PaperSize.SizeList[i];
-                        flag = true;
+                        bPaperSizeFound = true;
                         break;
                     }
                 }
-                if (!flag)
+                if (!bPaperSizeFound)
                 {
                     this.m_paperSize = PaperSize.SizeList[0];
                 }
@@ -1928,9 +1919,9 @@ namespace FunctionBlockDesigner
                 this.m_dMarginBottom = ar.ReadDouble();
                 this.m_dMarginBottom *= Constants.WPF_Dpi;
                 this.UpdateDrawingPageSizeBasedOnFitToPaperSetting();
-                int num2 = ar.ReadInt32();
+                int iBlockCount = ar.ReadInt32();
                 List<FunctionBlock> lstBlocks = new List<FunctionBlock>();
-                for (int j = 0; j < num2; j++)
+                for (int j = 0; j < iBlockCount; j++)
                 {
                     FunctionBlock item = ar.Read<FunctionBlock>();
                     lstBlocks.Add(item);
