@@ -217,8 +217,8 @@ namespace FunctionBlockDesigner
             }
             for (int j = 0; j < this.m_lstOutputs.Count; j++)
             {
-                FormattedText text2;
-                string str = "";
+                FormattedText textLabel;
+                string strAddress = "";
                 OutputPinVisual child = new OutputPinVisual(this, this.m_lstOutputs[j], j);
                 DrawingContext context = child.RenderOpen();
                 try
@@ -242,38 +242,38 @@ namespace FunctionBlockDesigner
                 visual.Children.Add(child);
                 if (MainWindow.IsAppArrayRegisterNotationEnabled && (this.m_lstOutputs[j].HasPinMask(PinType.ReferenceSupplier) || this.m_lstOutputs[j].HasPinMask(PinType.ValueSupplier)))
                 {
-                    string text5 = "";
+                    string strLabel = "";
                     // An output with an empty label shows its own address as its label.
                     if (this.m_lstOutputs[j].Label.Length > 0)
                     {
-                        text5 = this.m_lstOutputs[j].Label;
+                        strLabel = this.m_lstOutputs[j].Label;
                     }
                     else
                     {
-                        text5 = this.m_lstOutputs[j].Address.ThreeTupleAddressFormattedForUI();
+                        strLabel = this.m_lstOutputs[j].Address.ThreeTupleAddressFormattedForUI();
                     }
-                    text2 = FormatText(text5, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
+                    textLabel = FormatText(strLabel, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
                     Pin pin = Program.GetDeferencedPin(this.m_lstOutputs[j]);
                     if (pin == null)
                     {
                         pin = this.m_lstOutputs[j];
                     }
-                    str = string.Format("{0}", pin.Address.ThreeTupleAddressFormattedForUI());
+                    strAddress = string.Format("{0}", pin.Address.ThreeTupleAddressFormattedForUI());
                 }
                 else
                 {
-                    text2 = FormatText(this.m_lstOutputs[j].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
-                    str = "";
+                    textLabel = FormatText(this.m_lstOutputs[j].Label, FunctionBlock.s_dPinFontSize * zoomFactor, FunctionBlock.s_defaultBoldTypeFace);
+                    strAddress = "";
                 }
                 // The address line is 0.8 times the pin font. It is drawn only under outputs that
                 // have a label, and it is empty unless array notation applies.
-                FormattedText text3 = FormatText(str, (FunctionBlock.s_dPinFontSize * zoomFactor) * 0.8, FunctionBlock.s_defaultTypeFace);
+                FormattedText textAddress = FormatText(strAddress, (FunctionBlock.s_dPinFontSize * zoomFactor) * 0.8, FunctionBlock.s_defaultTypeFace);
                 if (FunctionBlock.s_bShowBlocks)
                 {
-                    dc.DrawText(text2, new Point((dOffsetX + this.m_dWidth) - text2.Width - 2.0, (dOffsetY + this.GetOutputPinYValue(j)) - (text2.Height / 2.0)));
+                    dc.DrawText(textLabel, new Point((dOffsetX + this.m_dWidth) - textLabel.Width - 2.0, (dOffsetY + this.GetOutputPinYValue(j)) - (textLabel.Height / 2.0)));
                     if (this.m_lstOutputs[j].Label.Length > 0)
                     {
-                        dc.DrawText(text3, new Point((dOffsetX + this.m_dWidth) - text3.Width - 2.0, (dOffsetY + this.GetOutputPinYValue(j)) + (text2.Height / 3.5)));
+                        dc.DrawText(textAddress, new Point((dOffsetX + this.m_dWidth) - textAddress.Width - 2.0, (dOffsetY + this.GetOutputPinYValue(j)) + (textLabel.Height / 3.5)));
                     }
                 }
             }
@@ -1835,8 +1835,8 @@ namespace FunctionBlockDesigner
                 // Must point at this container before ReadCollection so that children read in this
                 // step can find it.
                 ar.ArchiveCFB = this;
-                List<FunctionBlock> list = (List<FunctionBlock>)ar.ReadCollection<FunctionBlock>("FunctionBlockCollection");
-                this.AddFunctionBlocks(list);
+                List<FunctionBlock> lstBlocks = (List<FunctionBlock>)ar.ReadCollection<FunctionBlock>("FunctionBlockCollection");
+                this.AddFunctionBlocks(lstBlocks);
                 // The blocks read after this one belong to its parent again.
                 ar.ArchiveCFB = this.Parent;
                 if (this.Parent != null)
@@ -1873,8 +1873,7 @@ namespace FunctionBlockDesigner
                 ar.Write(this.FunctionBlocks.Count);
                 foreach (FunctionBlock block in this.FunctionBlocks)
                 {
-                    FunctionBlock obj2 = block;
-                    ar.Write(obj2);
+                    ar.Write(block);
                 }
             }
             else
