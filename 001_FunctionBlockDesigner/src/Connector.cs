@@ -1360,7 +1360,6 @@ namespace FunctionBlockDesigner
 		/// </summary>
 		private void GenerateRoutingPoints( List<Tile> listTiles, Point ptStart, Point ptEnd )
 		{
-			int num = listTiles.Count;
 			int iNextXPos;
 			int iNextYPos;
 

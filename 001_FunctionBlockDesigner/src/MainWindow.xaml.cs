@@ -3799,11 +3799,11 @@ namespace FunctionBlockDesigner
                 lock ( CurrentProgramControl.Program.objDebugListLock )
                 {
                     List<FunctionBlock> fbList = new List<FunctionBlock>();
-                    foreach ( Pin pin1 in CurrentProgramControl.Program.LockedPinList )
+                    foreach ( Pin lockedPin in CurrentProgramControl.Program.LockedPinList )
                     {
-                        if ( !fbList.Contains( pin1.FunctionBlock ) )
+                        if ( !fbList.Contains( lockedPin.FunctionBlock ) )
                         {
-                            fbList.Add( pin1.FunctionBlock );
+                            fbList.Add( lockedPin.FunctionBlock );
                         }
                     }
 
@@ -3813,23 +3813,23 @@ namespace FunctionBlockDesigner
                     Nullable<bool> dlgResult = dlgLockPins.ShowDialog();
                     if ( dlgResult != null && dlgResult.Value == true )
                     {
-                        foreach ( Pin pin1 in dlgLockPins.LockedPins )
+                        foreach ( Pin lockedPin in dlgLockPins.LockedPins )
                         {
-                            bool bExists = CurrentProgramControl.Program.LockedPinList.Contains( pin1 );
-                            if ( !bExists && pin1.IsLocked )
+                            bool bExists = CurrentProgramControl.Program.LockedPinList.Contains( lockedPin );
+                            if ( !bExists && lockedPin.IsLocked )
                             {
-                                CurrentProgramControl.Program.LockedPinList.Add( pin1 );
+                                CurrentProgramControl.Program.LockedPinList.Add( lockedPin );
                             }
-                            else if ( bExists && !pin1.IsLocked )
+                            else if ( bExists && !lockedPin.IsLocked )
                             {
-                                CurrentProgramControl.Program.LockedPinList.Remove( pin1 );
+                                CurrentProgramControl.Program.LockedPinList.Remove( lockedPin );
                             }
                         }
-                        foreach ( Pin pin1 in CurrentProgramControl.Program.LockedPinList )
+                        foreach ( Pin lockedPin in CurrentProgramControl.Program.LockedPinList )
                         {
-                            if ( !fbList.Contains( pin1.FunctionBlock ) )
+                            if ( !fbList.Contains( lockedPin.FunctionBlock ) )
                             {
-                                fbList.Add( pin1.FunctionBlock );
+                                fbList.Add( lockedPin.FunctionBlock );
                             }
                         }
                     }

@@ -374,11 +374,11 @@ namespace TFRmtComm
             if (cr.Req.cmd_type == 1)
             {
                 int dsize = RequestInfo.DlndPackSize;
-                int num = RequestInfo.NumDlndPacks;
+                int npacks = RequestInfo.NumDlndPacks;
 
-                if (num > 1)
+                if (npacks > 1)
                 {
-                    for (i = 0; i < num; i++)
+                    for (i = 0; i < npacks; i++)
                     {
                         cr.Bfr = new byte[dsize];
                         cr.Req.dnllen = Convert.ToInt16(TFComm_XProto_GetDndlPacketBuffer(rqst, i, cr.Bfr));
