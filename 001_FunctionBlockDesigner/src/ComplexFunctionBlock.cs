@@ -1039,10 +1039,6 @@ namespace FunctionBlockDesigner
                 {
                     foreach (FunctionBlock toChange in lstBlocks)
                     {
-                        // This is the list itself, enumerated lazily, so renames made earlier in
-                        // the loop are already visible here.
-                        IEnumerable<FunctionBlock> enumerable = (from fbs in lstBlocks.AsEnumerable<FunctionBlock>()
-                                                                 select fbs).Select(fbs => fbs);
                         bool bClash = true;
                         string strName = toChange.Name;
                         string strBase = strName;
@@ -1051,7 +1047,8 @@ namespace FunctionBlockDesigner
                         while (bClash)
                         {
                             bClash = false;
-                            foreach (FunctionBlock fb in enumerable)
+                            // Renames made earlier in the outer loop are already visible here.
+                            foreach (FunctionBlock fb in lstBlocks)
                             {
                                 if ((fb.Name == strName) && (fb != toChange))
                                 {
@@ -1101,8 +1098,6 @@ namespace FunctionBlockDesigner
                 {
                     return strProposedName;
                 }
-                IEnumerable<FunctionBlock> enumerable = (from fbs in cfb.FunctionBlocks.AsEnumerable<FunctionBlock>()
-                                                         select fbs).Select(fbs => fbs);
                 bool bClash = true;
                 string name = strProposedName;
                 int iSuffix = 1;
@@ -1110,7 +1105,7 @@ namespace FunctionBlockDesigner
                 while (bClash)
                 {
                     bClash = false;
-                    foreach (FunctionBlock fb in enumerable)
+                    foreach (FunctionBlock fb in cfb.FunctionBlocks)
                     {
                         if ((fb.Name == name) && (fb != block))
                         {
