@@ -2,7 +2,7 @@
  * tfcomm.c - a plain stand-in for the maker's native tfcomm.dll, for Linux only.
  *
  * The real library and the X-Series controller behind it cannot be had. This one exports each
- * function that 002_TFRmtComm declares with [DllImport("tfcomm.dll")] (LanroFen.Comm, RmtConnect,
+ * function that TFRmtComm declares with [DllImport("tfcomm.dll")] (LanroFen.Comm, RmtConnect,
  * CommPort) and calls, with the signatures and Pack=1 layouts those declarations marshal, and
  * keeps one simulated X-Series controller in memory. Built by tfcomm.targets into
  * libtfcomm.dll.so beside the assemblies that load it; on Windows the real DLL is used and this
