@@ -535,7 +535,7 @@ namespace FunctionBlockDesigner
                     bool? bAccepted = window.ShowDialog();
                     // Only an explicit true from ShowDialog counts as accepting; false or a closed
                     // window takes the cache-based number instead.
-                    if ((bAccepted.GetValueOrDefault() == true) && bAccepted.HasValue)
+                    if (bAccepted == true)
                     {
                         block.Register = iFree;
                     }
@@ -1156,7 +1156,7 @@ namespace FunctionBlockDesigner
             }
             catch (Exception exception)
             {
-                Console.WriteLine("Exception while trying to get block instance by name: {0}", new object[] { exception.ToString() });
+                Console.WriteLine("Exception while trying to get block instance by name: {0}", exception.ToString());
             }
             return null;
         }
@@ -1644,7 +1644,7 @@ namespace FunctionBlockDesigner
             }
             catch (Exception exception)
             {
-                Console.WriteLine("Unable to synchronize CFB pin addresses: {0}", new object[] { exception.ToString() });
+                Console.WriteLine("Unable to synchronize CFB pin addresses: {0}", exception.ToString());
             }
         }
 
