@@ -118,14 +118,19 @@ namespace TFRmtComm
 		/// </summary>
 		public bool QueueRequest(ComRec req)
 		{
-			RequestQueue.Enqueue(req);
-			ReqCount++;
-
-			if(PortThread == null)
+			// The queue's lock also covers the worker's empty check and its exit, so a request
+			// queued while the worker leaves starts a new one.
+			lock (RequestQueue)
 			{
-				ThreadStart start = new ThreadStart(this.ProcessPortThread);
-				PortThread = new Thread(start);
-				PortThread.Start();
+				RequestQueue.Enqueue(req);
+				ReqCount++;
+
+				if(PortThread == null)
+				{
+					ThreadStart start = new ThreadStart(this.ProcessPortThread);
+					PortThread = new Thread(start);
+					PortThread.Start();
+				}
 			}
 			return true;
 		}
@@ -136,16 +141,20 @@ namespace TFRmtComm
 		{
 		    bool bRetVal;
 
-			if(RequestQueue.Count <= 0)
-            {
-				Req.Req.idnum     = "";
-				Req.Location = "";
-				return false;
+			lock (RequestQueue)
+			{
+				if(RequestQueue.Count <= 0)
+				{
+					Req.Req.idnum     = "";
+					Req.Location = "";
+					PortThread = null;
+					return false;
+				}
+				// Req is a struct, so this copies the record; bComplete set here ends the do loop
+				// after one pass, as neither request path changes this copy.
+				Req = (ComRec) RequestQueue.Dequeue();
+				ReqCount--;
 			}
-			// Req is a struct, so this copies the record; bComplete set here ends the do loop
-			// after one pass, as neither request path changes this copy.
-			Req = (ComRec) RequestQueue.Dequeue();
-            ReqCount--;
 			Req.bComplete = true;
 
 			do
@@ -379,7 +388,12 @@ namespace TFRmtComm
 			// ending the thread.
 			while(ProcessQueue() == true)
 				Thread.Sleep(1000);
-			PortThread = null;
+			// An empty queue has already released the port; a newer worker keeps its place.
+			lock (RequestQueue)
+			{
+				if (PortThread == Thread.CurrentThread)
+					PortThread = null;
+			}
 		}
 
 	}
