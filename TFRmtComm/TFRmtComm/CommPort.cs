@@ -297,17 +297,16 @@ namespace TFRmtComm
 
             Int16 rslen;
 
-            // Strips the leading '@'; the rest is resolved by DNS and the first address is used,
-            // always on port 700.
-            string path = Req.CpcPath.Substring(1, Req.CpcPath.Length - 1);
-            IPHostEntry host = Dns.GetHostEntry(path);
-
-
-            IPAddress ipAddress = host.AddressList[0];
-            IPEndPoint RemoteEP = new IPEndPoint(ipAddress, 700);
-
             try
             {
+                // Strips the leading '@'; the rest is resolved by DNS and the first address is
+                // used, always on port 700. A name that does not resolve fails the request.
+                string path = Req.CpcPath.Substring(1, Req.CpcPath.Length - 1);
+                IPHostEntry host = Dns.GetHostEntry(path);
+
+
+                IPAddress ipAddress = host.AddressList[0];
+                IPEndPoint RemoteEP = new IPEndPoint(ipAddress, 700);
 
                 So.Skt = new Socket(RemoteEP.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
                 So.Skt.Connect(RemoteEP);
@@ -325,11 +324,17 @@ namespace TFRmtComm
                         break;
                     }
                     // The receive completes synchronously through EndReceive, so an abort only
-                    // takes effect between reads.
+                    // takes effect between reads. A host that sends nothing within the passes
+                    // left runs the wait counter out.
                     rslt = So.Skt.BeginReceive(So.CommBfr, Offset, 5000 - Offset, SocketFlags.None, null, (object) So);
 
                    
                     send = true;
+                    if (!rslt.AsyncWaitHandle.WaitOne((timecount + 1) * 1000))
+                    {
+                        timecount = -1;
+                        break;
+                    }
                     rslen = (Int16)So.Skt.EndReceive(rslt);
 
                     So.CommLen += rslen;
@@ -376,7 +381,8 @@ namespace TFRmtComm
             {
                 bRetVal = false;
             }
-            So.Skt.Close();
+            if (So.Skt != null)
+                So.Skt.Close();
             return bRetVal;
 
 		}

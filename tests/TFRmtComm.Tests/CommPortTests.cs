@@ -176,6 +176,34 @@ namespace TFRmtComm.Tests
         }
 
         [Fact]
+        public void Socket_HostAcceptsButNeverReplies_CallbackGetsFailure()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 700);
+            listener.Start();
+            try
+            {
+                new CommPort("TCP1").QueueRequest(Record("@127.0.0.1", 1));
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    Assert.True(m_Done.Wait(Sim.Wait));
+                    Assert.Equal(-1, m_iStatus);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void Socket_UnknownHost_CallbackGetsFailure()
+        {
+            new CommPort("TCP1").QueueRequest(Record("@no-such-host.invalid", 1));
+            Assert.True(m_Done.Wait(Sim.Wait));
+            Assert.Equal(-1, m_iStatus);
+        }
+
+        [Fact]
         public void EmptyCpcPath_EndsWorker_WithoutCallback()
         {
             CommPort port = new CommPort("COM2");
