@@ -746,29 +746,27 @@ namespace FunctionBlockDesigner
                         InternalVariable ivPrevious = null;
                         foreach (InternalVariable ivv in this.m_lstVars)
                         {
+                            // Count the current array and registers as UpdateArrayDotRegisters
+                            // labels them, so an unassigned variable in between changes nothing.
+                            if (ivPrevious != null && ivPrevious.IsAssigned)
+                            {
+                                if (!ivv.HasSameArray(ivPrevious))
+                                {
+                                    iCurArrayCount++;
+                                    iCurRegisterCount = 0;
+                                }
+                            }
+
                             // only interested in assigned variables
                             if (ivv.IsAssigned)
                             {
-                                // Count the current array and registers
-                                if (ivPrevious != null && ivPrevious.IsAssigned)
-                                {
-                                    if (!ivv.HasSameArray(ivPrevious))
-                                    {
-                                        iCurArrayCount++;
-                                        iCurRegisterCount = 0;
-                                    }
-                                    else
-                                    {
-                                        iCurRegisterCount++;
-                                    }
-                                }
-
                                 if ((iCurArrayCount == iVarArrayCount) && (iCurRegisterCount == iVarRegisterCount))
                                 {
                                     // found it!
                                     result = ivv;
                                     break;
                                 }
+                                iCurRegisterCount++;
                             }
 
                             ivPrevious = ivv;
