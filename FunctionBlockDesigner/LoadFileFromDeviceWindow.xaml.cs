@@ -65,14 +65,13 @@ namespace FunctionBlockDesigner {
 			}
 
 			// Progress events are the place where a pending cancel turns into an AbortConnect call
-			// on the device.
+			// on the device. The application table read is started here on the UI thread before the
+			// worker begins to gather the filtered table; without a device the worker's read fails
+			// and is reported as such.
 			if (XSeriesComm.Device != null) {
 				XSeriesComm.Device.ConnectionProgressChangedEvent += new Device.ConnectionProgressChangedEventHandler(ConnectionProgressChanged);
+				XSeriesComm.Device.ReadAppTableFromDevice();
 			}
-
-			// The application table read is started here on the UI thread before the worker begins
-			// to gather the filtered table.
-			XSeriesComm.Device.ReadAppTableFromDevice();
 			m_bgwCommWorker.RunWorkerAsync();  // Spawn background worker to read app table from device
         }
 
