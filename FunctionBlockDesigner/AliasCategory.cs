@@ -26,8 +26,9 @@ namespace FunctionBlockDesigner
         public string ToXML()
         {
             StringBuilder sbBlockXML = new StringBuilder();
-            // A category without a name writes nothing, not even its parameters.
-            if (!String.IsNullOrEmpty(CategoryName))
+            // A blank name, which the alias dialog accepts, is written as Name="" so that the
+            // category and its parameters survive a reload; only a null name writes nothing.
+            if (CategoryName != null)
             {
                 sbBlockXML.AppendFormat("<Category Name=\"{0}\">", SecurityElement.Escape(CategoryName));
                 // Parameters must not be null once a name is set, or this loop throws. An empty

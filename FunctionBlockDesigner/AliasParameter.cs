@@ -14,9 +14,10 @@ namespace FunctionBlockDesigner
         {
             string xml = string.Empty;
 
-            // Unnamed parameters produce no element at all, so they are dropped on save. The
-            // output has the form Alias="name" with body "3.12".
-            if (!string.IsNullOrEmpty(ParameterName))
+            // A blank name, which the alias dialog accepts, is written as Alias=""; only a null
+            // name is dropped. The output has the form Alias="name" with
+            // body "3.12".
+            if (ParameterName != null)
             {
                 xml = string.Format("<Parameter Alias=\"{0}\">{1}.{2}</Parameter>",
                                     System.Security.SecurityElement.Escape(ParameterName), ArrayValue, RegisterValue);
