@@ -1629,7 +1629,11 @@ namespace FunctionBlockDesigner
                                 f.Close();
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception)
+                        {
+                            // A file that could not be written is reported as no file.
+                            strFilename = null;
+                        }
                     }
                     else
                     {
@@ -1640,7 +1644,7 @@ namespace FunctionBlockDesigner
             }
 
             // When the device has no file, the name is returned as passed in, without the
-            // temp-folder prefix.
+            // temp-folder prefix; when the file could not be written, null is returned.
             return strFilename;
         }
 
