@@ -1112,6 +1112,8 @@ namespace FunctionBlockDesigner
             {
                 try
                 {
+                    // Stops the monitor loop as Debug > Stop does, before debugging ends.
+                    m_evtCancelMonitor.Set();
                     StopDebugging();
                 }
                 catch ( Exception ex )
