@@ -1226,8 +1226,9 @@ namespace FunctionBlockDesigner
         private void CloseAllFiles()
         {
             // If a program is being debugged, then ask the user if they want
-            // to cancel closing the window and instead stop debugging.
-            if ( IsDebugging )
+            // to cancel closing the window and instead stop debugging. All tabs close, so the
+            // debugged program counts even when another tab is selected.
+            if ( ProgramBeingDebugged != null )
             {
                 if ( !StopDebuggingIfUserApproves() )
                 {
