@@ -1626,7 +1626,7 @@ namespace FunctionBlockDesigner
                         String strFilePath = saveTemplateFile.FileName;
 
                         // FileMode.Create overwrites an existing template of the same name. The
-                        // stream is not closed here, so the file stays open after serialization.
+                        // stream is closed below, also when serialization fails.
                         stream = new FileStream( strFilePath, FileMode.Create, FileAccess.Write, FileShare.None );
                         XmlArchive archive = new XmlArchive( stream, true, prog.ComplexFunctionBlock.GetType().Namespace );
                         prog.SerializeAll( archive, String.Empty );
@@ -1652,6 +1652,11 @@ namespace FunctionBlockDesigner
                     {
                         System.Windows.MessageBox.Show( ex4.Message,
                             "EZ Block Builder", MessageBoxButton.OK, MessageBoxImage.Error );
+                    }
+                    finally
+                    {
+                        if ( stream != null )
+                            stream.Dispose();
                     }
                 }
             }
