@@ -15,8 +15,7 @@ namespace FunctionBlockDesigner
             string xml = string.Empty;
 
             // A blank name, which the alias dialog accepts, is written as Alias=""; only a null
-            // name is dropped. The output has the form Alias="name" with
-            // body "3.12".
+            // name is dropped. The output has the form Alias="name" with body "3.12".
             if (ParameterName != null)
             {
                 xml = string.Format("<Parameter Alias=\"{0}\">{1}.{2}</Parameter>",
